@@ -6,7 +6,6 @@ using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Runtime.Loader;
-using RevitMcpAddin.Management;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System.Linq;

@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using RevitMcpAddin.Models;
-using RevitMcpAddin.Mcp;
 using SWF = System.Windows.Forms;
 namespace RevitMcpAddin;
 
@@ -39,10 +37,17 @@ public partial class McpHttpServer
         // awaits its result.
         _requestHandler.TaskQueue.Enqueue(app =>
         {
-            // Null when no document is open; it is passed on unchanged.
-            var document = app.ActiveUIDocument?.Document;
-            var result = ExecuteCreateWallsSync(document, walls);
-            tcs.SetResult(result);
+            try
+            {
+                // Null when no document is open; it is passed on unchanged.
+                var document = app.ActiveUIDocument?.Document;
+                var result = ExecuteCreateWallsSync(document, walls);
+                tcs.SetResult(result);
+            }
+            catch (Exception ex)
+            {
+                tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+            }
         });
 
         // Raise only after enqueueing, so the handler finds the job when the event fires.
@@ -73,9 +78,16 @@ public partial class McpHttpServer
 
         _requestHandler.TaskQueue.Enqueue(app =>
         {
-            var document = app.ActiveUIDocument?.Document;
-            var result = ExecuteCreateStructureSync(document, columns, beams);
-            tcs.SetResult(result);
+            try
+            {
+                var document = app.ActiveUIDocument?.Document;
+                var result = ExecuteCreateStructureSync(document, columns, beams);
+                tcs.SetResult(result);
+            }
+            catch (Exception ex)
+            {
+                tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+            }
         });
 
         _externalEvent.Raise();
@@ -102,9 +114,16 @@ public partial class McpHttpServer
 
         _requestHandler.TaskQueue.Enqueue(app =>
         {
-            var document = app.ActiveUIDocument?.Document;
-            var result = ExecuteCreateMaterialsMasterFormatSync(document, materials);
-            tcs.SetResult(result);
+            try
+            {
+                var document = app.ActiveUIDocument?.Document;
+                var result = ExecuteCreateMaterialsMasterFormatSync(document, materials);
+                tcs.SetResult(result);
+            }
+            catch (Exception ex)
+            {
+                tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+            }
         });
 
         _externalEvent.Raise();

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Newtonsoft.Json;
-using RevitMcpAddin.Commands;
 
 namespace RevitMcpAddin
 {

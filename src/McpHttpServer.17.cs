@@ -145,11 +145,11 @@ namespace RevitMcpAddin
 
                 // Non-maximum suppression en el acumulador
                 int suppressSize = 8;
-                // The loops start and stop suppressSize cells in from each edge, so the 17×17
-                // window never indexes outside acc. A peak must beat every neighbour strictly, so
-                // two tied cells are both rejected.
+                // Se recorren todos los θ: la ventana de 17×17 cruza 0°/180°, donde θ±180° es la
+                // misma recta con ρ opuesto (índice espejado). Ante un empate (los dos lados de
+                // un trazo dan celdas iguales) gana la primera en orden (θ, luego ρ): un solo pico.
                 for (int ry = suppressSize; ry < rhoBins - suppressSize; ry++)
-                    for (int ti = suppressSize; ti < thetaSteps - suppressSize; ti++)
+                    for (int ti = 0; ti < thetaSteps; ti++)
                     {
                         int v = acc[ry, ti];
                         // Only cells with at least houghThreshold votes (default 40) are
@@ -161,7 +161,11 @@ namespace RevitMcpAddin
                         for (int dr = -suppressSize; dr <= suppressSize && isLocalMax; dr++)
                             for (int dt = -suppressSize; dt <= suppressSize && isLocalMax; dt++)
                                 if (dr != 0 || dt != 0)
-                                    if (acc[ry + dr, ti + dt] >= v) isLocalMax = false;
+                                {
+                                    int r2 = ry + dr, t2 = ti + dt;
+                                    if (t2 < 0 || t2 >= thetaSteps) { t2 = (t2 + thetaSteps) % thetaSteps; r2 = (int)(2 * maxRho) - r2; }
+                                    if (r2 >= 0 && r2 < rhoBins && (acc[r2, t2] > v || (acc[r2, t2] == v && (dt < 0 || (dt == 0 && dr < 0))))) isLocalMax = false;
+                                }
 
                         if (isLocalMax)
                             detectedLines.Add((ry - maxRho, ti * Math.PI / thetaSteps, v));

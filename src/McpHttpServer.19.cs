@@ -122,7 +122,7 @@ namespace RevitMcpAddin
                 {
                     for (int px = 0; px < w; px++)
                     {
-                        Color c = resized.GetPixel(px, py);
+                        System.Drawing.Color c = resized.GetPixel(px, py);
                         // Rec. 601 luma weights. Darker pixels below the threshold become ink (1).
                         int gray = (int)(0.299 * c.R + 0.587 * c.G + 0.114 * c.B);
                         grid[px, py] = (byte)(gray < effectiveThreshold ? 1 : 0);

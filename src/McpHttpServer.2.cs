@@ -34,15 +34,24 @@ namespace RevitMcpAddin
                 // this handler awaits the result. Every path inside the lambda, including the
                 // catch, must call SetResult, or the HTTP request never completes.
                 var tcs = new TaskCompletionSource<string>();
-                _requestHandler.TaskQueue.Enqueue(app =>
-                {
+                _requestHandler.TaskQueue.Enqueue(app => tcs.SetResult(ExecuteSeparatePipeFittingsSync(app, scheduleName, itemize)));
+
+                // Raise only after the item is enqueued, so the handler finds it when the event
+                // fires.
+                _externalEvent.Raise();
+                responseString = await tcs.Task;
+                await WriteResponseRaw(response, responseString);
+            }
+        }
+
+        public static string ExecuteSeparatePipeFittingsSync(UIApplication app, string scheduleName, bool? itemize)
+        {
                     try
                     {
                         var doc = app.ActiveUIDocument?.Document;
                         if (doc == null)
                         {
-                            tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." }));
-                            return;
+                            return JsonConvert.SerializeObject(new { status = "error", message = "No active document." });
                         }
 
                         ViewSchedule schedule = null;
@@ -62,8 +71,7 @@ namespace RevitMcpAddin
                             }
                             if (schedule == null)
                             {
-                                tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = $"No se encontró la tabla de planificación con nombre '{scheduleName}'." }));
-                                return;
+                                return JsonConvert.SerializeObject(new { status = "error", message = $"No se encontró la tabla de planificación con nombre '{scheduleName}'." });
                             }
                         }
                         else
@@ -110,8 +118,7 @@ namespace RevitMcpAddin
 
                         if (schedule == null)
                         {
-                            tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No se encontró ninguna tabla de planificación de uniones de tubería activa o disponible." }));
-                            return;
+                            return JsonConvert.SerializeObject(new { status = "error", message = "No se encontró ninguna tabla de planificación de uniones de tubería activa o disponible." });
                         }
 
                         // If anything throws before Commit, disposing the uncommitted transaction
@@ -312,20 +319,12 @@ namespace RevitMcpAddin
                             t.Commit();
                         }
 
-                        tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", message = $"Tabla '{schedule.Name}' organizada y separada por diámetros con éxito." }));
+                        return JsonConvert.SerializeObject(new { status = "success", message = $"Tabla '{schedule.Name}' organizada y separada por diámetros con éxito." });
                     }
                     catch (Exception ex)
                     {
-                        tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                        return JsonConvert.SerializeObject(new { status = "error", message = ex.Message });
                     }
-                });
-
-                // Raise only after the item is enqueued, so the handler finds it when the event
-                // fires.
-                _externalEvent.Raise();
-                responseString = await tcs.Task;
-                await WriteResponseRaw(response, responseString);
-            }
         }
 
         /// <summary>

@@ -124,7 +124,7 @@ namespace RevitMcpAddin
             }
         }
 
-        private static void MergeCollinearSegments(System.Collections.Generic.List<VectorSegment> segments, float maxBridgeGapH, float maxBridgeGapV)
+        internal static void MergeCollinearSegments(System.Collections.Generic.List<VectorSegment> segments, float maxBridgeGapH, float maxBridgeGapV)
         {
             bool changed = true;
             int iter = 10;
@@ -209,7 +209,7 @@ namespace RevitMcpAddin
             }
         }
 
-        private static void SnapOrthogonalCorners(System.Collections.Generic.List<VectorSegment> segments, float cornerTol)
+        internal static void SnapOrthogonalCorners(System.Collections.Generic.List<VectorSegment> segments, float cornerTol)
         {
             var activeSegments = segments.FindAll(s => !s.Merged);
             foreach (var h in activeSegments)
@@ -304,7 +304,7 @@ namespace RevitMcpAddin
             return res;
         }
 
-        private static System.Collections.Generic.List<VectorSegment> SplitAllOrthogonalIntersections(System.Collections.Generic.List<VectorSegment> segments)
+        internal static System.Collections.Generic.List<VectorSegment> SplitAllOrthogonalIntersections(System.Collections.Generic.List<VectorSegment> segments)
         {
             // The list is copied so the caller's list keeps its order. The segment objects
             // themselves are shared.

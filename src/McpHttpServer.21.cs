@@ -312,6 +312,37 @@ namespace RevitMcpAddin
                 });
             }
 
+        private async Task HandleImportCurtainWallSubcontract(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            string responseString = await RunOnRevitThread(request, (app, doc, json) => ExecuteImportCurtainWallSubcontractSync(doc, json));
+            await WriteResponseRaw(response, responseString);
+        }
+
+        // Escribe un parámetro integrado si existe y es editable (la transacción del llamador está abierta).
+        private static void SetParam(Element element, BuiltInParameter bip, string text, double? number)
+        {
+            Parameter p = element.get_Parameter(bip);
+            if (p == null || p.IsReadOnly) return;
+            if (text != null) p.Set(text);
+            else if (number.HasValue) p.Set(number.Value);
+        }
+
+        // Material de referencia (vidrio): se busca por nombre sin distinguir mayúsculas; si falta se crea translúcido con su costo por m2.
+        private static Material FindOrCreateRefMaterial(Document doc, string name, double rateM2, ref List<Material> all)
+        {
+            if (string.IsNullOrWhiteSpace(name)) return null;
+            string key = name.Trim();
+            Material material = all.FirstOrDefault(m => m.Name.Trim().Equals(key, StringComparison.OrdinalIgnoreCase));
+            if (material != null) return material;
+            material = doc.GetElement(Material.Create(doc, key)) as Material;
+            if (material == null) return null;
+            material.Color = new Autodesk.Revit.DB.Color(190, 215, 230);
+            material.Transparency = 60;
+            SetParam(material, BuiltInParameter.ALL_MODEL_COST, null, rateM2);
+            all.Add(material);
+            return material;
+        }
+
 
 
         private async Task WriteResponse(System.Net.HttpListenerResponse response, object data)

@@ -20,6 +20,19 @@ namespace RevitMcpAddin
     public partial class McpHttpServer
     {
         /// <summary>
+        /// Asignar EventExecutionMethod encola el trabajo en la cola del manejador; quien asigna
+        /// levanta _externalEvent.
+        /// </summary>
+        private RevitQueueEntry _externalEventHandler => new RevitQueueEntry(_requestHandler);
+
+        private sealed class RevitQueueEntry
+        {
+            private readonly McpRequestHandler _handler;
+            public RevitQueueEntry(McpRequestHandler handler) { _handler = handler; }
+            public Action<UIApplication> EventExecutionMethod { set { _handler.TaskQueue.Enqueue(value); } }
+        }
+
+        /// <summary>
         /// Runs the scan inside the external event handler and blocks until it reports back. The
         /// reply always has a status and counts every reducer, but lists details for only the first
         /// 50.
@@ -28,7 +41,7 @@ namespace RevitMcpAddin
         {
             var tcs = new TaskCompletionSource<string>();
 
-            // The handler holds one delegate, so this assignment replaces whatever was set before.
+            // Each assignment queues one more piece of work; it runs once _externalEvent is raised.
             // Every path below must call SetResult, or the caller blocks at GetResult
             // indefinitely.
             _externalEventHandler.EventExecutionMethod = (app) =>
@@ -314,15 +327,19 @@ namespace RevitMcpAddin
         {
             var tcs = new TaskCompletionSource<string>();
 
-            _externalEventHandler.EventExecutionMethod = (app) =>
-            {
+            _externalEventHandler.EventExecutionMethod = (app) => tcs.SetResult(ExecuteGetFurnitureDataSync(app.ActiveUIDocument?.Document));
+
+            _externalEvent.Raise();
+            return tcs.Task.GetAwaiter().GetResult();
+        }
+
+        public static string ExecuteGetFurnitureDataSync(Document doc)
+        {
                 try
                 {
-                    var doc = app.ActiveUIDocument?.Document;
                     if (doc == null)
                     {
-                        tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." }));
-                        return;
+                        return JsonConvert.SerializeObject(new { status = "error", message = "No active document." });
                     }
 
                     var furniture = new List<object>();
@@ -451,22 +468,18 @@ namespace RevitMcpAddin
                         });
                     }
 
-                    tcs.SetResult(JsonConvert.SerializeObject(new
+                    return JsonConvert.SerializeObject(new
                     {
                         status = "success",
                         activeDocPath = doc.PathName,
                         activeDocTitle = doc.Title,
                         furniture = furniture
-                    }));
+                    });
                 }
                 catch (Exception ex)
                 {
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                    return JsonConvert.SerializeObject(new { status = "error", message = ex.Message });
                 }
-            };
-
-            _externalEvent.Raise();
-            return tcs.Task.GetAwaiter().GetResult();
         }
 
         /// <summary>

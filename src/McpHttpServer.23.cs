@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB.Structure;
-using RevitMcpAddin.Commands;
-using RevitMcpAddin.Searchers;
 using System.Security.Cryptography;
 using System.Linq;
 using System.Collections.Generic;
@@ -19,7 +17,7 @@ namespace RevitMcpAddin
         /// Writes the description and cost of each named material in one transaction. It always
         /// resolves tcs with a JSON status string and never throws to the caller.
         /// </summary>
-        private void UpdateMaterialDescriptions_Handler(UIApplication app, TaskCompletionSource<string> tcs, dynamic mappings)
+        private static void UpdateMaterialDescriptions_Handler(UIApplication app, TaskCompletionSource<string> tcs, dynamic mappings)
         {
             try
             {
@@ -116,7 +114,7 @@ namespace RevitMcpAddin
         /// Writes only costs. A material counts as updated when at least one writable cost
         /// parameter was found.
         /// </summary>
-        private void UpdateCostsOnly_Handler(UIApplication app, TaskCompletionSource<string> tcs, dynamic mappings)
+        private static void UpdateCostsOnly_Handler(UIApplication app, TaskCompletionSource<string> tcs, dynamic mappings)
         {
             try
             {

@@ -66,7 +66,7 @@ namespace RevitMcpAddin
         }
 
 
-        private void GenerateIsoLevel(UIApplication app, TaskCompletionSource<string> tcs)
+        internal static void GenerateIsoLevel(UIApplication app, TaskCompletionSource<string> tcs)
         {
             try
             {

@@ -27,12 +27,27 @@ namespace RevitMcpAddin
             // Every path inside the delegate, including the catch, must call SetResult. Otherwise
             // the returned task never completes.
             var tcs = new TaskCompletionSource<string>();
-            _bridge.PendingTool(delegate(UIApplication app)
-            {
+            _bridge.PendingTool(app => tcs.SetResult(TSNEConcreteEvent.ExecuteAssignment(app.ActiveUIDocument?.Document, targetMaterialName, autoJoin)));
+            return tcs.Task;
+        }
+
+        // Alias de "ejecutar en el hilo de Revit" (_bridge.PendingTool aquí, m_requestQueue.Enqueue en .28): encolan y elevan el evento.
+        private RevitThreadAlias _bridge => new RevitThreadAlias(RunOnRevitThread);
+        private sealed record RevitThreadAlias(Action<Action<UIApplication>> Run)
+        {
+            public void PendingTool(Action<UIApplication> action) => Run(action);
+            public void Enqueue(Action<UIApplication> action) => Run(action);
+        }
+    }
+
+    /// <summary>sed-10: Asignación del material Concreto a vigas y columnas, en el hilo de Revit y con transacción propia.</summary>
+    public static class TSNEConcreteEvent
+    {
+        public static string ExecuteAssignment(Document doc, string targetMaterialName, bool autoJoin)
+        {
                 try
                 {
-                    var doc = app.ActiveUIDocument?.Document;
-                    if (doc == null) { tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." })); return; }
+                    if (doc == null) return JsonConvert.SerializeObject(new { status = "error", message = "No active document." });
                     var materials = new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>().ToList();
                     // An existing material whose trimmed name matches the target, ignoring case,
                     // is reused. If none matches, a material named "CONCRETO" is taken and renamed
@@ -202,26 +217,32 @@ namespace RevitMcpAddin
                         trans.Commit();
                     }
                     // appearanceAssetId holds the invalid id value when the material has no asset.
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", message = $"Material '{((Element)(object)newMaterial).Name}' asignado a {assignedBeams} vigas ({uniqueBTypes.Count} tipos) y {assignedCols} columnas ({uniqueCTypes.Count} tipos). Se unificaron {joinsCount} juntas de geometría.", materialName = ((Element)(object)newMaterial).Name, materialId = ((Element)(object)newMaterial).Id.Value, appearanceAssetId = newMaterial.AppearanceAssetId.Value, beamInstancesUpdated = assignedBeams, beamTypesUpdated = uniqueBTypes.Count, columnInstancesUpdated = assignedCols, columnTypesUpdated = uniqueCTypes.Count, geometryJoinsExecuted = joinsCount }));
+                    return JsonConvert.SerializeObject(new { status = "success", message = $"Material '{((Element)(object)newMaterial).Name}' asignado a {assignedBeams} vigas ({uniqueBTypes.Count} tipos) y {assignedCols} columnas ({uniqueCTypes.Count} tipos). Se unificaron {joinsCount} juntas de geometría.", materialName = ((Element)(object)newMaterial).Name, materialId = ((Element)(object)newMaterial).Id.Value, appearanceAssetId = newMaterial.AppearanceAssetId.Value, beamInstancesUpdated = assignedBeams, beamTypesUpdated = uniqueBTypes.Count, columnInstancesUpdated = assignedCols, columnTypesUpdated = uniqueCTypes.Count, geometryJoinsExecuted = joinsCount });
                 }
                 catch (Exception ex)
                 {
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message, stackTrace = ex.StackTrace }));
+                    return JsonConvert.SerializeObject(new { status = "error", message = ex.Message, stackTrace = ex.StackTrace });
                 }
-            });
-            return tcs.Task;
         }
+    }
 
+    public partial class McpHttpServer
+    {
         /// <summary>sed-10: Verifica las vistas de planta existentes y carga el CAD correspondiente.</summary>
         private Task<string> RunLinkCadFromLevelsAsync(string cadFolder)
         {
             var tcs = new TaskCompletionSource<string>();
-            _bridge.PendingTool(delegate(UIApplication app)
-            {
+            _bridge.PendingTool(app => tcs.SetResult(ExecuteLinkCadFromLevelsSync(app, cadFolder)));
+            return tcs.Task;
+        }
+
+        /// <summary>Cuerpo de RunLinkCadFromLevelsAsync en el hilo de Revit; devuelve el JSON del resultado.</summary>
+        public static string ExecuteLinkCadFromLevelsSync(UIApplication app, string cadFolder)
+        {
                 try
                 {
                     Document doc = app.ActiveUIDocument?.Document;
-                    if (doc == null) { tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." })); return; }
+                    if (doc == null) return JsonConvert.SerializeObject(new { status = "error", message = "No active document." });
 
                     // Stays invalid in non-workshared documents, and the workset step is then
                     // skipped for every import.
@@ -305,11 +326,9 @@ namespace RevitMcpAddin
                     }
                     // The status is "success" even when every view failed. Callers should read the
                     // summary counts.
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", summary = new { imported = linked, skipped, errors = failed, totalViewsChecked = plans.Count }, results }));
+                    return JsonConvert.SerializeObject(new { status = "success", summary = new { imported = linked, skipped, errors = failed, totalViewsChecked = plans.Count }, results });
                 }
-                catch (Exception ex) { tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message, stackTrace = ex.StackTrace })); }
-            });
-            return tcs.Task;
+                catch (Exception ex) { return JsonConvert.SerializeObject(new { status = "error", message = ex.Message, stackTrace = ex.StackTrace }); }
         }
     }
 }

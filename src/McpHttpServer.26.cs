@@ -22,14 +22,45 @@ namespace RevitMcpAddin
             {
                 try
                 {
+                    tcs.SetResult(ExecuteTaskTool(toolName, args, app));
+                }
+                catch (Exception ex)
+                {
+                    NotifyActivity("MCP Runner", $"Error en herramienta {toolName}: {ex.Message}", isError: true);
+                    // Any exception still produces a JSON error string, so the waiting caller
+                    // always gets an answer. That includes exceptions from reading args when args
+                    // is null.
+                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                }
+            });
+
+            // Blocks the calling thread until the callback passed to RunOnRevitThread sets the
+            // result. Every path in that callback must call SetResult exactly once, or this wait
+            // never ends.
+            return tcs.Task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>
+        /// Encola el trabajo en la cola del manejador y levanta el evento externo, para que Revit lo
+        /// ejecute en su propio hilo.
+        /// </summary>
+        private void RunOnRevitThread(Action<UIApplication> action)
+        {
+            _requestHandler.TaskQueue.Enqueue(action);
+            _externalEvent.Raise();
+        }
+
+        /// <summary>
+        /// Runs one MCP tool on Revit's thread and returns its JSON answer. Exceptions escape to
+        /// the caller.
+        /// </summary>
+        public static string ExecuteTaskTool(string toolName, JObject args, UIApplication app)
+        {
                     var uidoc = app.ActiveUIDocument;
                     var doc = uidoc?.Document;
                     if (doc == null)
                     {
-                        // The result must be set before this early return, otherwise the caller
-                        // stays blocked.
-                        tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No hay un documento activo en Autodesk Revit." }));
-                        return;
+                        return JsonConvert.SerializeObject(new { status = "error", message = "No hay un documento activo en Autodesk Revit." });
                     }
 
                     string result = "";
@@ -60,7 +91,7 @@ namespace RevitMcpAddin
                             break;
 
                         case "assign_concrete_material":
-                            result = ExecuteAssignConcreteMaterialSync(doc);
+                            result = TSNEConcreteEvent.ExecuteAssignment(doc, "concreto en estructuras f'c 250", true);
                             break;
 
                         case "split_walls":
@@ -284,29 +315,9 @@ namespace RevitMcpAddin
                                 if (elemId == 0) { result = JsonConvert.SerializeObject(new { status = "error", message = "Se requiere elementId." }); break; }
                                 var elem = doc?.GetElement(new ElementId(elemId));
                                 if (elem == null) { result = JsonConvert.SerializeObject(new { status = "error", message = $"Elemento {elemId} no encontrado." }); break; }
-                                var parametros = new List<object>();
-                                foreach (Parameter p in elem.Parameters)
-                                {
-                                    try
-                                    {
-                                        string valor = p.StorageType switch
-                                        {
-                                            StorageType.String => p.AsString() ?? "",
-                                            StorageType.Integer => p.AsInteger().ToString(),
-                                            StorageType.Double => p.AsDouble().ToString("F4"),
-                                            _ => p.AsElementId()?.Value.ToString() ?? ""
-                                        };
-                                        parametros.Add(new { name = p.Definition.Name, value = valor, type = p.StorageType.ToString() });
-                                    }
-                                    catch { }
-                                }
-                                var loc = elem.Location as LocationPoint;
-                                // Point locations are shown as millimetres, curve locations as
-                                // their length in millimetres. Any other kind of location gives an
-                                // empty string.
-                                string posStr = loc != null ? $"X:{loc.Point.X * 304.8:F1}mm Y:{loc.Point.Y * 304.8:F1}mm Z:{loc.Point.Z * 304.8:F1}mm" :
-                                               (elem.Location as LocationCurve != null ? $"Curva de {(elem.Location as LocationCurve).Curve.Length * 304.8:F1}mm" : "");
-                                result = JsonConvert.SerializeObject(new { status = "success", id = elemId, name = elem.Name, category = elem.Category?.Name ?? "", type = elem.GetType().Name, levelId = elem.LevelId?.Value, location = posStr, parameters = parametros });
+                                var info = JObject.FromObject(GetElementInfo.FromElement(elem, doc));
+                                info.AddFirst(new JProperty("status", "success"));
+                                result = info.ToString(Formatting.None);
                             }
                             break;
 
@@ -337,6 +348,80 @@ namespace RevitMcpAddin
                             }
                             break;
 
+                        case "create_revit_template":
+                            result = ExecuteCreateTemplateSync(app, args["name"]?.ToString());
+                            break;
+
+                        case "update_revit_material_descriptions":
+                        case "update_revit_material_costs":
+                            {
+                                var tcsMat = new TaskCompletionSource<string>();
+                                if (lowerToolName == "update_revit_material_costs") UpdateCostsOnly_Handler(app, tcsMat, args["mappings"]);
+                                else UpdateMaterialDescriptions_Handler(app, tcsMat, args["mappings"]);
+                                result = tcsMat.Task.Result;
+                            }
+                            break;
+
+                        case "rename_revit_materials":
+                            result = ExecuteRenameMaterialsSync(doc, args["mappings"]);
+                            break;
+
+                        case "create_material_takeoff":
+                            result = ExecuteCreateMaterialTakeoffSync(doc, args["scheduleName"]?.ToString());
+                            break;
+
+                        case "create_masterformat_takeoff":
+                            result = ExecuteCreateMasterFormatTakeoffSync(app);
+                            break;
+
+                        case "create_revit_sheets":
+                            // The tool names each sheet by number and name; the sheet code reads
+                            // sheetNumber and sheetName.
+                            result = ExecuteCreateSheetsSync(doc, new JArray((args["sheets"] as JArray ?? new JArray()).Select(s => new JObject { ["sheetNumber"] = s["number"], ["sheetName"] = s["name"] })));
+                            break;
+
+                        case "rename_revit_sheets":
+                            result = ExecuteRenameSheetsSync(doc, args["mappings"]);
+                            break;
+
+                        case "update_sheet_descs":
+                            result = ExecuteUpdateSheetDescsSync(doc, args["mappings"]);
+                            break;
+
+                        case "get_sheet_contents":
+                            // Sin número de plano: las vistas colocadas en cada plano.
+                            result = JsonConvert.SerializeObject(new
+                            {
+                                status = "success",
+                                sheets = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().OrderBy(s => s.SheetNumber)
+                                    .Select(s => new { number = s.SheetNumber, name = s.Name, views = JObject.Parse(ExecuteGetSheetContentsSync(doc, s.SheetNumber))["views"] }).ToList()
+                            });
+                            break;
+
+                        case "get_revit_furniture":
+                            result = ExecuteGetFurnitureDataSync(doc);
+                            break;
+
+                        case "update_revit_furniture_descriptions":
+                            result = ExecuteUpdateFurnitureDescriptionsSync(doc, args["mappings"]);
+                            break;
+
+                        case "load_level_cads":
+                            result = ExecuteLinkCadFromLevelsSync(app, args["cadFolder"]?.ToString() ?? DefaultCadFolder);
+                            break;
+
+                        case "separate_revit_pipe_fittings":
+                            result = ExecuteSeparatePipeFittingsSync(app, args["scheduleName"]?.ToString(), args["itemize"]?.Value<bool?>());
+                            break;
+
+                        case "create_beam_sections":
+                            result = new RevitMcpAddin.Commands.CreateBeamSectionsCommand().Execute(app, args.ToString());
+                            break;
+
+                        case "modify_garage":
+                            result = ExecuteModifyGarageSync(doc);
+                            break;
+
                         default:
                             result = JsonConvert.SerializeObject(new
                             {
@@ -346,25 +431,10 @@ namespace RevitMcpAddin
                             break;
                     }
 
-                    // Runs before SetResult, so the notification goes out before the waiting
-                    // caller resumes.
+                    // Runs before the result is returned, so the notification goes out before the
+                    // waiting caller resumes.
                     NotifyActivity("MCP Runner", $"Herramienta ejecutada: {toolName}", false);
-                    tcs.SetResult(result);
-                }
-                catch (Exception ex)
-                {
-                    NotifyActivity("MCP Runner", $"Error en herramienta {toolName}: {ex.Message}", isError: true);
-                    // Any exception still produces a JSON error string, so the waiting caller
-                    // always gets an answer. That includes exceptions from reading args when args
-                    // is null.
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
-                }
-            });
-
-            // Blocks the calling thread until the callback passed to RunOnRevitThread sets the
-            // result. Every path in that callback must call SetResult exactly once, or this wait
-            // never ends.
-            return tcs.Task.GetAwaiter().GetResult();
+                    return result;
         }
     }
 }

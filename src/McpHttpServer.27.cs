@@ -30,9 +30,14 @@ namespace RevitMcpAddin
         /// </summary>
         private string CreateWallsFromPdf(UIApplication app, dynamic walls, dynamic options)
         {
+            return ExecuteCreateWallsSync(app.ActiveUIDocument?.Document, walls);
+        }
+
+        /// <summary>Crea los muros (metros) en el hilo de Revit; doc puede ser null.</summary>
+        public static string ExecuteCreateWallsSync(Document doc, dynamic walls)
+        {
             try
             {
-                var doc = app.ActiveUIDocument?.Document;
                 if (doc == null)
                 {
                     return JsonConvert.SerializeObject(new { status = "error", message = "No active document." });

@@ -18,12 +18,19 @@ namespace RevitMcpAddin
             var tcs = new TaskCompletionSource<string>();
             // The returned task completes only when the queued action runs and sets a result;
             // every path inside it sets exactly one.
-            m_requestQueue.Enqueue((app) => {
+            m_requestQueue.Enqueue((app) => tcs.SetResult(ExecuteCreateStructureSync(app.ActiveUIDocument?.Document, columns, beams)));
+            return tcs.Task;
+        }
+
+        // Alias de RunOnRevitThread (ver _bridge en .25): encola y eleva el evento.
+        private RevitThreadAlias m_requestQueue => _bridge;
+
+        /// <summary>Crea columnas y vigas (metros) en el hilo de Revit; cualquiera de los dos arreglos puede ser null.</summary>
+        public static string ExecuteCreateStructureSync(Document doc, dynamic columns, dynamic beams)
+        {
                 try {
-                    Document doc = app.ActiveUIDocument?.Document;
                     if (doc == null) {
-                        tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." }));
-                        return;
+                        return JsonConvert.SerializeObject(new { status = "error", message = "No active document." });
                     }
                     // Revit stores lengths in feet, and 1 m = 1/0.3048 ft, so 5 m becomes 16.404
                     // ft.
@@ -141,14 +148,12 @@ namespace RevitMcpAddin
                     }
                     // The counts include only placed elements, so skipped items are not reported
                     // separately.
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", message = $"Estructura creada: {colCount} columnas y {beamCount} vigas.", columnsCreated = colCount, beamsCreated = beamCount }));
+                    return JsonConvert.SerializeObject(new { status = "success", message = $"Estructura creada: {colCount} columnas y {beamCount} vigas.", columnsCreated = colCount, beamsCreated = beamCount });
                 } catch (Exception ex) {
                     // An exception here leaves the transaction uncommitted, so disposing it rolls
                     // back every column and beam created so far, and the reported counts are lost.
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                    return JsonConvert.SerializeObject(new { status = "error", message = ex.Message });
                 }
-            });
-            return tcs.Task;
         }
     }
 }

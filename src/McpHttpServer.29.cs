@@ -83,13 +83,18 @@ namespace RevitMcpAddin
 
             internal void Execute(UIApplication app)
             {
+                tcs.SetResult(ExecuteCreateMaterialsMasterFormatSync(app.ActiveUIDocument?.Document, materials));
+            }
+        }
+
+        /// <summary>Crea o actualiza materiales MasterFormat en una transacción y devuelve el JSON del resultado.</summary>
+        public static string ExecuteCreateMaterialsMasterFormatSync(Document doc, dynamic materials)
+        {
                 try
                 {
-                    Document doc = app.ActiveUIDocument?.Document;
                     if (doc == null)
                     {
-                        tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." }));
-                        return;
+                        return JsonConvert.SerializeObject(new { status = "error", message = "No active document." });
                     }
                     int createdCount = 0;
                     int updatedCount = 0;
@@ -169,15 +174,14 @@ namespace RevitMcpAddin
                         }
                         t.Commit();
                     }
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", message = $"Materiales procesados: {createdCount} creados, {updatedCount} actualizados.", createdCount, updatedCount }));
+                    return JsonConvert.SerializeObject(new { status = "success", message = $"Materiales procesados: {createdCount} creados, {updatedCount} actualizados.", createdCount, updatedCount });
                 }
                 catch (Exception ex)
                 {
                     // The transaction was never committed, so no materials from this call are
                     // kept.
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                    return JsonConvert.SerializeObject(new { status = "error", message = ex.Message });
                 }
-            }
         }
 
         private class MaterialNameFilter

@@ -106,6 +106,7 @@ namespace RevitMcpAddin
 {
     var tcs = new TaskCompletionSource<string>();
     _requestHandler.TaskQueue.Enqueue(uiApp => {
+      try {
         Document doc = uiApp.ActiveUIDocument?.Document;
         if (doc == null)
         {
@@ -123,6 +124,9 @@ namespace RevitMcpAddin
         }
 
         tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", message = "Los CADs fueron organizados por tipología y worksets correctamente." }));
+      } catch (Exception ex) {
+        tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+      }
     });
     _externalEvent.Raise();
     var result = await tcs.Task;
@@ -132,10 +136,17 @@ namespace RevitMcpAddin
         private async Task HandleCreateMasterFormatTakeoff(HttpListenerRequest request, HttpListenerResponse response)
         {
             var tcs = new TaskCompletionSource<string>();
-            _requestHandler.TaskQueue.Enqueue(uiApp => {
+            _requestHandler.TaskQueue.Enqueue(uiApp => tcs.SetResult(ExecuteCreateMasterFormatTakeoffSync(uiApp)));
+            _externalEvent.Raise();
+            var result = await tcs.Task;
+            await WriteResponseRaw(response, result);
+        }
+
+        public static string ExecuteCreateMasterFormatTakeoffSync(UIApplication uiApp)
+        {
                 try {
                     Document doc = uiApp.ActiveUIDocument?.Document;
-                    if (doc == null) { tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." })); return; }
+                    if (doc == null) { return JsonConvert.SerializeObject(new { status = "error", message = "No active document." }); }
                     
                     using (Transaction t = new Transaction(doc, "Create MasterFormat Schedule")) {
                         t.Start();
@@ -254,14 +265,10 @@ namespace RevitMcpAddin
 
                         t.Commit();
                     }
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", message = "Schedule and parameter created successfully." }));
+                    return JsonConvert.SerializeObject(new { status = "success", message = "Schedule and parameter created successfully." });
                 } catch (Exception ex) {
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                    return JsonConvert.SerializeObject(new { status = "error", message = ex.Message });
                 }
-            });
-            _externalEvent.Raise();
-            var result = await tcs.Task;
-            await WriteResponseRaw(response, result);
         }
 
         private async Task HandleQuantifyMaterials(HttpListenerRequest request, HttpListenerResponse response)
@@ -420,10 +427,18 @@ namespace RevitMcpAddin
                 }
 
                 var tcs = new TaskCompletionSource<string>();
-                _requestHandler.TaskQueue.Enqueue(uiApp => {
+                _requestHandler.TaskQueue.Enqueue(uiApp => tcs.SetResult((string)ExecuteUpdateFurnitureDescriptionsSync(uiApp.ActiveUIDocument?.Document, mappings)));
+                
+                _externalEvent.Raise();
+                var result = await tcs.Task;
+                await WriteResponseRaw(response, result);
+            }
+        }
+
+        public static string ExecuteUpdateFurnitureDescriptionsSync(Document doc, dynamic mappings)
+        {
                     try {
-                        Document doc = uiApp.ActiveUIDocument?.Document;
-                        if (doc == null) { tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." })); return; }
+                        if (doc == null) { return JsonConvert.SerializeObject(new { status = "error", message = "No active document." }); }
                         
                         // The using disposes an uncommitted transaction, which rolls it back. Any
                         // exception, such as a mapping id that is neither a UniqueId nor a number,
@@ -507,16 +522,10 @@ namespace RevitMcpAddin
                         
                         trans.Commit();
                         
-                        tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", updatedCount = successCount }));
+                        return JsonConvert.SerializeObject(new { status = "success", updatedCount = successCount });
                     } catch (Exception ex) {
-                        tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                        return JsonConvert.SerializeObject(new { status = "error", message = ex.Message });
                     }
-                });
-                
-                _externalEvent.Raise();
-                var result = await tcs.Task;
-                await WriteResponseRaw(response, result);
-            }
         }
 
         private async Task HandleGetTakeoffs(HttpListenerRequest request, HttpListenerResponse response)
@@ -772,9 +781,7 @@ namespace RevitMcpAddin
                 }
 
                 // Match English built-in names, custom names, or Spanish translations
-                if (pName.Equals(name, StringComparison.OrdinalIgnoreCase) || 
-                    pName.Equals("Volumen", StringComparison.OrdinalIgnoreCase) || 
-                    pName.Equals("Volume", StringComparison.OrdinalIgnoreCase))
+                if (pName.Equals(name, StringComparison.OrdinalIgnoreCase))
                 {
                     var val = sub.GetParameterValue(pId) as DoubleParameterValue;
                     if (val != null) return val.Value;

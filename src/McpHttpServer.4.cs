@@ -66,15 +66,25 @@ namespace RevitMcpAddin
 
                 var tcs = new TaskCompletionSource<string>();
 
-                _requestHandler.TaskQueue.Enqueue((UIApplication app) =>
-                {
+                _requestHandler.TaskQueue.Enqueue((UIApplication app) => tcs.SetResult(ExecuteCreateTemplateSync(app, templateName)));
+
+                // Raise only signals Revit. The queued lambda runs later on Revit's thread, and
+                // this await resumes once it has set the result.
+                _externalEvent.Raise();
+                string resultJson = await tcs.Task;
+                await WriteResponseRaw(response, resultJson);
+            }
+        }
+
+        public static string ExecuteCreateTemplateSync(UIApplication app, string templateName)
+        {
                     try
                     {
                         Document? doc = app.ActiveUIDocument?.Document;
-                        if (doc == null) { tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." })); return; }
+                        if (doc == null) { return JsonConvert.SerializeObject(new { status = "error", message = "No active document." }); }
                         
                         View? currentView = app.ActiveUIDocument?.ActiveGraphicalView;
-                        if (currentView == null) { tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active graphical view." })); return; }
+                        if (currentView == null) { return JsonConvert.SerializeObject(new { status = "error", message = "No active graphical view." }); }
                         
                         // If the rename throws on a duplicate name, the transaction is disposed
                         // without Commit and rolls back, so no unnamed template is left behind.
@@ -85,17 +95,9 @@ namespace RevitMcpAddin
                             newTemplate.Name = templateName!;
                             trans.Commit();
                         }
-                        tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", message = $"Template '{templateName}' created successfully." }));
+                        return JsonConvert.SerializeObject(new { status = "success", message = $"Template '{templateName}' created successfully." });
                     }
-                    catch (Exception ex) { tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message })); }
-                });
-
-                // Raise only signals Revit. The queued lambda runs later on Revit's thread, and
-                // this await resumes once it has set the result.
-                _externalEvent.Raise();
-                string resultJson = await tcs.Task;
-                await WriteResponseRaw(response, resultJson);
-            }
+                    catch (Exception ex) { return JsonConvert.SerializeObject(new { status = "error", message = ex.Message }); }
         }
         
         // --- KEYNOTES ---
@@ -264,12 +266,19 @@ namespace RevitMcpAddin
                 if (mappings == null) { response.StatusCode = 400; await WriteResponse(response, new { status = "error", message = "Missing 'mappings' array." }); return; }
 
                 var tcs = new TaskCompletionSource<string>();
-                _requestHandler.TaskQueue.Enqueue((UIApplication app) =>
-                {
+                _requestHandler.TaskQueue.Enqueue((UIApplication app) => tcs.SetResult(ExecuteRenameMaterialsSync(app.ActiveUIDocument?.Document, mappings)));
+                
+                _externalEvent.Raise();
+                string json = await tcs.Task;
+                await WriteResponseRaw(response, json);
+            }
+        }
+
+        public static string ExecuteRenameMaterialsSync(Document? doc, dynamic mappings)
+        {
                     try
                     {
-                        Document? doc = app.ActiveUIDocument?.Document;
-                        if (doc == null) { tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." })); return; }
+                        if (doc == null) { return JsonConvert.SerializeObject(new { status = "error", message = "No active document." }); }
                         
                         int count = 0;
                         using (Transaction trans = new Transaction(doc, "Rename Materials"))
@@ -305,15 +314,9 @@ namespace RevitMcpAddin
                             }
                             trans.Commit();
                         }
-                        tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", message = $"Successfully renamed {count} materials." }));
+                        return JsonConvert.SerializeObject(new { status = "success", message = $"Successfully renamed {count} materials." });
                     }
-                    catch (Exception ex) { tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message })); }
-                });
-                
-                _externalEvent.Raise();
-                string json = await tcs.Task;
-                await WriteResponseRaw(response, json);
-            }
+                    catch (Exception ex) { return JsonConvert.SerializeObject(new { status = "error", message = ex.Message }); }
         }
     }
 }

@@ -31,14 +31,25 @@ namespace RevitMcpAddin
             // would otherwise never complete.
             var tcs = new TaskCompletionSource<string>();
 
-            _requestHandler.TaskQueue.Enqueue((UIApplication app) => {
+            _requestHandler.TaskQueue.Enqueue(app => tcs.SetResult(ExecuteCreateMaterialTakeoffSync(app.ActiveUIDocument?.Document, scheduleName)));
+
+            // Raise only after enqueuing, so the handler finds the work item when the event fires.
+            _externalEvent.Raise();
+
+            // Wait for result
+            string jsonResponse = await tcs.Task;
+            // The body is already serialized JSON. Errors produced inside the event loop arrive
+            // here with the default status code and only the body marks them.
+            await WriteResponseRaw(response, jsonResponse);
+        }
+
+        public static string ExecuteCreateMaterialTakeoffSync(Document doc, string scheduleName)
+        {
                 try
                 {
-                    Document doc = app.ActiveUIDocument?.Document;
                     if (doc == null)
                     {
-                        tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." }));
-                        return;
+                        return JsonConvert.SerializeObject(new { status = "error", message = "No active document." });
                     }
 
                     using (Transaction t = new Transaction(doc, "Create Material Takeoff"))
@@ -70,22 +81,12 @@ namespace RevitMcpAddin
                     }
 
                     var result = new { status = "success", message = $"Material takeoff '{scheduleName}' created successfully." };
-                    tcs.SetResult(JsonConvert.SerializeObject(result));
+                    return JsonConvert.SerializeObject(result);
                 }
                 catch (Exception ex)
                 {
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                    return JsonConvert.SerializeObject(new { status = "error", message = ex.Message });
                 }
-            });
-
-            // Raise only after enqueuing, so the handler finds the work item when the event fires.
-            _externalEvent.Raise();
-
-            // Wait for result
-            string jsonResponse = await tcs.Task;
-            // The body is already serialized JSON. Errors produced inside the event loop arrive
-            // here with the default status code and only the body marks them.
-            await WriteResponseRaw(response, jsonResponse);
         }
 
         private async Task HandleSplitWalls(HttpListenerRequest request, HttpListenerResponse response)
@@ -136,11 +137,18 @@ namespace RevitMcpAddin
 
             var tcs = new TaskCompletionSource<string>();
 
-            _requestHandler.TaskQueue.Enqueue(app => {
+            _requestHandler.TaskQueue.Enqueue(app => tcs.SetResult((string)ExecuteCreateSheetsSync(app.ActiveUIDocument?.Document, sheets)));
+
+            _externalEvent.Raise();
+            string jsonResponse = await tcs.Task;
+            await WriteResponseRaw(response, jsonResponse);
+        }
+
+        public static string ExecuteCreateSheetsSync(Document doc, dynamic sheets)
+        {
                 try
                 {
-                    Document doc = app.ActiveUIDocument?.Document;
-                    if (doc == null) { tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." })); return; }
+                    if (doc == null) { return JsonConvert.SerializeObject(new { status = "error", message = "No active document." }); }
 
                     int createdCount = 0;
                     int updatedCount = 0;
@@ -160,8 +168,7 @@ namespace RevitMcpAddin
                         if (titleBlockId == null || titleBlockId == ElementId.InvalidElementId)
                         {
                             t.RollBack();
-                            tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No TitleBlock loaded in the project." }));
-                            return;
+                            return JsonConvert.SerializeObject(new { status = "error", message = "No TitleBlock loaded in the project." });
                         }
 
                         var existingSheets = new FilteredElementCollector(doc)
@@ -208,17 +215,12 @@ namespace RevitMcpAddin
                         t.Commit();
                     }
 
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", message = $"Successfully created {createdCount} sheets and updated {updatedCount} sheets." }));
+                    return JsonConvert.SerializeObject(new { status = "success", message = $"Successfully created {createdCount} sheets and updated {updatedCount} sheets." });
                 }
                 catch (Exception ex)
                 {
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                    return JsonConvert.SerializeObject(new { status = "error", message = ex.Message });
                 }
-            });
-
-            _externalEvent.Raise();
-            string jsonResponse = await tcs.Task;
-            await WriteResponseRaw(response, jsonResponse);
         }
 
         private async Task HandleCreateLevels(HttpListenerRequest request, HttpListenerResponse response)

@@ -21,7 +21,7 @@ namespace RevitMcpAddin
     /// </summary>
     public partial class McpHttpServer
     {
-        private string GetLevelDisplayName(Level level)
+        internal static string GetLevelDisplayName(Level level)
         {
             if (level == null)
                 return "General";

@@ -7,9 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RevitMcpAddin.Core;
 using RevitMcpAddin.Tools.Scripting;
-using RevitMcpAddin.Models;
-using RevitMcpAddin.Legacy.GoogleInteg;
-using RevitMcpAddin.Legacy.Finishes;
 using RevitMcpAddin.Spatial;
 using RevitMcpAddin.Belnelin;
 using Autodesk.Revit.UI;
@@ -253,9 +250,13 @@ namespace RevitMcpAddin
             var result = await tcs.Task;
             await WriteResponseRaw(response, result);
         }
+
+        // Carpeta de DWG por nivel cuando la petición no indica cadFolder.
+        private const string DefaultCadFolder = @"W:\Proyectos\PRY - Torre Ejemplo\02. PROYECTO EJECUTIVO\01. EJECUTIVO DE OBRA\02. EJECUTIVO DE OBRA (CAD)\S. ESTRUCTURAL\PLANTAS NIVELES";
+
 private async Task HandleLoadLevelCads(HttpListenerRequest request, HttpListenerResponse response)
         {
-            string cadFolder = @"W:\Proyectos\PRY - Torre Ejemplo\02. PROYECTO EJECUTIVO\01. EJECUTIVO DE OBRA\02. EJECUTIVO DE OBRA (CAD)\S. ESTRUCTURAL\PLANTAS NIVELES";
+            string cadFolder = DefaultCadFolder;
 
             if (request.HasEntityBody)
             {
@@ -301,7 +302,7 @@ private async Task HandleLoadLevelCads(HttpListenerRequest request, HttpListener
 
                     var allProps = AppDomain.CurrentDomain.GetAssemblies()
                         .SelectMany(a => {
-                            try { return a.GetTypes(); } catch { return new Type[0]; }
+                            try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null).ToArray(); } catch { return new Type[0]; }
                         })
                         .Where(t => typeof(RevitMcpAddin.Core.ICommand).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract)
                         .Select(t => {

@@ -11,7 +11,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Selection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RevitMcpAddin.Managers;
+using RevitMcpAddin.Tools.Scripting;
 
 namespace RevitMcpAddin
 {
@@ -475,6 +475,10 @@ namespace RevitMcpAddin
                     .Take(200)
                     .ToList();
                     int aplicados = 0;
+                    // Los reemplazos gráficos cambian la vista, así que van en una transacción.
+                    using (Transaction t = new Transaction(doc, "Color Disciplinas"))
+                    {
+                    t.Start();
                     foreach (var el in tuberias)
                     {
                         // Simple color by speciality via name checks
@@ -497,6 +501,8 @@ namespace RevitMcpAddin
                         ogs.SetProjectionLineColor(color);
                         view.SetElementOverrides(el.Id, ogs);
                         aplicados++;
+                    }
+                    t.Commit();
                     }
 
                     payload = $"PlantColorized: {aplicados} elements (limit 200 plants HVAC crash recovery)";

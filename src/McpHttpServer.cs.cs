@@ -27,11 +27,17 @@ public partial class McpHttpServer
         // Revit API calls are only valid on Revit's own thread, so the work is queued and runs
         // when the external event fires. Every path inside must set tcs, or the await below never
         // finishes.
-        _requestHandler.TaskQueue.Enqueue(app =>
-        {
+        _requestHandler.TaskQueue.Enqueue(app => tcs.SetResult((string)ExecuteRenameSheetsSync(app.ActiveUIDocument?.Document, rewrites)));
+
+        _externalEvent.Raise();
+        string res = await tcs.Task;
+        await WriteResponseRaw(response, res);
+    }
+
+    public static string ExecuteRenameSheetsSync(Document doc, dynamic rewrites)
+    {
             try
             {
-                Document doc = app.ActiveUIDocument?.Document;
                 int count = 0;
 
                 // An exception before Commit leaves the transaction uncommitted, and disposing it
@@ -75,17 +81,12 @@ public partial class McpHttpServer
                     tx.Commit();
                 }
 
-                tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", message = $"Renamed {count} sheets" }));
+                return JsonConvert.SerializeObject(new { status = "success", message = $"Renamed {count} sheets" });
             }
             catch (Exception ex)
             {
-                tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                return JsonConvert.SerializeObject(new { status = "error", message = ex.Message });
             }
-        });
-
-        _externalEvent.Raise();
-        string res = await tcs.Task;
-        await WriteResponseRaw(response, res);
     }
 
     private async Task HandleUpdateSheetDescs(HttpListenerRequest request, HttpListenerResponse response)
@@ -97,11 +98,17 @@ public partial class McpHttpServer
 
         var tcs = new TaskCompletionSource<string>();
 
-        _requestHandler.TaskQueue.Enqueue(app =>
-        {
+        _requestHandler.TaskQueue.Enqueue(app => tcs.SetResult((string)ExecuteUpdateSheetDescsSync(app.ActiveUIDocument?.Document, updates)));
+
+        _externalEvent.Raise();
+        string res = await tcs.Task;
+        await WriteResponseRaw(response, res);
+    }
+
+    public static string ExecuteUpdateSheetDescsSync(Document doc, dynamic updates)
+    {
             try
             {
-                Document doc = app.ActiveUIDocument?.Document;
                 int count = 0;
 
                 using (Transaction tx = new Transaction(doc, "Update Sheet Descriptions"))
@@ -167,17 +174,12 @@ public partial class McpHttpServer
                     tx.Commit();
                 }
 
-                tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", message = $"Updated {count} sheets descriptions" }));
+                return JsonConvert.SerializeObject(new { status = "success", message = $"Updated {count} sheets descriptions" });
             }
             catch (Exception ex)
             {
-                tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                return JsonConvert.SerializeObject(new { status = "error", message = ex.Message });
             }
-        });
-
-        _externalEvent.Raise();
-        string res = await tcs.Task;
-        await WriteResponseRaw(response, res);
     }
 
     private async Task HandleGetSheetContents(HttpListenerRequest request, HttpListenerResponse response)
@@ -186,11 +188,17 @@ public partial class McpHttpServer
         string sheetNumber = request.QueryString["number"];
         var tcs = new TaskCompletionSource<string>();
 
-        _requestHandler.TaskQueue.Enqueue(app =>
-        {
+        _requestHandler.TaskQueue.Enqueue(app => tcs.SetResult(ExecuteGetSheetContentsSync(app.ActiveUIDocument?.Document, sheetNumber)));
+
+        _externalEvent.Raise();
+        string res = await tcs.Task;
+        await WriteResponseRaw(response, res);
+    }
+
+    public static string ExecuteGetSheetContentsSync(Document doc, string sheetNumber)
+    {
             try
             {
-                Document doc = app.ActiveUIDocument?.Document;
                 var sheet = new FilteredElementCollector(doc)
                     .OfCategory(BuiltInCategory.OST_Sheets)
                     .OfClass(typeof(ViewSheet))
@@ -199,8 +207,7 @@ public partial class McpHttpServer
 
                 if (sheet == null)
                 {
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "Sheet not found" }));
-                    return;
+                    return JsonConvert.SerializeObject(new { status = "error", message = "Sheet not found" });
                 }
 
                 var views = new List<object>();
@@ -215,32 +222,32 @@ public partial class McpHttpServer
                     }
                 }
 
-                tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", views = views }));
+                return JsonConvert.SerializeObject(new { status = "success", views = views });
             }
             catch (Exception ex)
             {
-                tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                return JsonConvert.SerializeObject(new { status = "error", message = ex.Message });
             }
-        });
-
-        _externalEvent.Raise();
-        string res = await tcs.Task;
-        await WriteResponseRaw(response, res);
     }
 
     private async Task HandleModifyGarage(HttpListenerRequest request, HttpListenerResponse response)
     {
         var tcs = new TaskCompletionSource<string>();
 
-        _requestHandler.TaskQueue.Enqueue(app =>
-        {
+        _requestHandler.TaskQueue.Enqueue(app => tcs.SetResult(ExecuteModifyGarageSync(app.ActiveUIDocument?.Document)));
+
+        _externalEvent.Raise();
+        string res = await tcs.Task;
+        await WriteResponseRaw(response, res);
+    }
+
+    public static string ExecuteModifyGarageSync(Document doc)
+    {
             try
             {
-                Document doc = app.ActiveUIDocument?.Document;
                 if (doc == null)
                 {
-                    tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document." }));
-                    return;
+                    return JsonConvert.SerializeObject(new { status = "error", message = "No active document." });
                 }
 
                 var levels = new FilteredElementCollector(doc)
@@ -388,17 +395,12 @@ public partial class McpHttpServer
                     tx.Commit();
                 }
 
-                tcs.SetResult(JsonConvert.SerializeObject(new { status = "success", message = "Modificaciones de Garaje RENDAREN aplicadas con éxito." }));
+                return JsonConvert.SerializeObject(new { status = "success", message = "Modificaciones de Garaje RENDAREN aplicadas con éxito." });
             }
             catch (Exception ex)
             {
-                tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
+                return JsonConvert.SerializeObject(new { status = "error", message = ex.Message });
             }
-        });
-
-        _externalEvent.Raise();
-        string res = await tcs.Task;
-        await WriteResponseRaw(response, res);
     }
 
     private async Task HandleDebugGarage(HttpListenerRequest request, HttpListenerResponse response)

@@ -21,16 +21,24 @@ namespace RevitMcpAddin.Belnelin
     /// </summary>
     public sealed class BelnelinCloudClient
     {
-        public const string WebBaseUrl = "https://portal.example";
+        // Portal y Firestore se leen de BELNELIN_WEB_URL / BELNELIN_FIRESTORE_URL (sin "/" final);
+        // sin variable quedan los valores de producción.
+        public static readonly string WebBaseUrl = UrlFromEnv("BELNELIN_WEB_URL", "https://portal.example");
         public const string LocalServerBaseUrl = "http://127.0.0.1:8028";
-        private const string FirestoreBase =
-            "https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/cde_agents";
-        private const string PresenceDocUrl =
+        private static readonly string FirestoreBase = UrlFromEnv("BELNELIN_FIRESTORE_URL",
+            "https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/cde_agents");
+        private static readonly string PresenceDocUrl =
             FirestoreBase + "/TES_PRESENCE";
-        private const string IncidentsDocUrl =
+        private static readonly string IncidentsDocUrl =
             FirestoreBase + "/TES_INCIDENCIAS";
-        private const string ChangeFeedDocUrl =
+        private static readonly string ChangeFeedDocUrl =
             FirestoreBase + "/TES_CHANGE_FEED";
+
+        private static string UrlFromEnv(string name, string fallback)
+        {
+            var v = Environment.GetEnvironmentVariable(name);
+            return (string.IsNullOrWhiteSpace(v) ? fallback : v.Trim()).TrimEnd('/');
+        }
 
         /// <summary>
         /// Cliente compartido PRODUCCIÓN: SocketsHttpHandler explícito y timeout total 5 s.
@@ -346,7 +354,7 @@ namespace RevitMcpAddin.Belnelin
             // Quitar extensión .rvt (case-insensitive)
             s = Regex.Replace(s, @"\.rvt$", "", RegexOptions.IgnoreCase);
             // Quitar revisión tipo _R01 / _rev2 / _v6 al final
-            s = Regex.Replace(s, @"_[a-zA-Z0-9._-]+$", "");
+            s = Regex.Replace(s, @"_(?:R|rev|v)\d+$", "", RegexOptions.IgnoreCase);
             return s.Trim();
         }
 
@@ -671,7 +679,7 @@ namespace RevitMcpAddin.Belnelin
                         }
                     };
 
-                    var url = $"{FirestoreBase.Replace("/cde_agents", "/cde_agents/TES_INCIDENCIAS")}?updateMask.fieldPaths={Uri.EscapeDataString(pKey)}&updateMask.fieldPaths=rev&updateMask.fieldPaths=updatedAt";
+                    var url = $"{IncidentsDocUrl}?updateMask.fieldPaths={Uri.EscapeDataString(pKey)}&updateMask.fieldPaths=rev&updateMask.fieldPaths=updatedAt";
                     using (var patchReq = new HttpRequestMessage(HttpMethod.Patch, url))
                     {
                         patchReq.Content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json");
@@ -761,7 +769,7 @@ namespace RevitMcpAddin.Belnelin
                         ["reloadTarget"] = "model",
                         ["summary"] = cleanSummary,
                     };
-                    using (var req = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:8028/api/change-feed"))
+                    using (var req = new HttpRequestMessage(HttpMethod.Post, LocalServerBaseUrl + "/api/change-feed"))
                     {
                         req.Content = new StringContent(localObj.ToString(Formatting.None), Encoding.UTF8, "application/json");
                         req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", session.Token);

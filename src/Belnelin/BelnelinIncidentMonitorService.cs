@@ -41,6 +41,7 @@ namespace RevitMcpAddin.Belnelin
         private string _cloudModelRevCode = "";
         private string _cloudModelPhase = "";
         private string _cloudModelProjectId = "";
+        private long _lastOrderLocalRev = 1;
         private DateTime _lastHeartbeatUtc = DateTime.MinValue;
         private DateTime _lastRemotePollUtc = DateTime.MinValue;
         private bool _usingLocalServer = false;
@@ -94,6 +95,16 @@ namespace RevitMcpAddin.Belnelin
             // With no dispatcher passed, the calling thread's dispatcher is used, so call this
             // from the UI thread.
             _uiDispatcher = uiDispatcher ?? Dispatcher.CurrentDispatcher;
+            StartBackgroundLoop();
+        }
+
+        /// <summary>
+        /// Arranca solo el bucle de sondeo y presencia, sin dispatcher: para un anfitrión sin WPF,
+        /// donde Start(Dispatcher) no puede ni llamarse. Las ventanas siguen pasando por DispatchUi.
+        /// </summary>
+        public void StartBackgroundLoop()
+        {
+            if (_bgLoopTask != null) return;
             _cts = new CancellationTokenSource();
             _bgLoopTask = Task.Run(() => BackgroundLoopAsync(_cts.Token));
         }
@@ -213,6 +224,40 @@ namespace RevitMcpAddin.Belnelin
             {
                 _ = Task.Run(() => Cloud.PublishPresenceAsync(sess, prev.BelnelinProject, prev.Title, false, CancellationToken.None));
             }
+        }
+
+        /// <summary>
+        /// Al guardar o sincronizar con el central un documento de Belnelin (con sesión), publica
+        /// una orden de cambio "ready" con el resumen de los ids cambiados desde la orden anterior.
+        /// </summary>
+        public void NotifyDocumentSaved(Document doc)
+        {
+            if (doc == null || doc.IsFamilyDocument) return;
+            string title = "";
+            try { title = doc.Title ?? ""; } catch { }
+            var sess = Session.CurrentSession;
+            var cur = CurrentDoc;
+            if (sess == null || !sess.IsValid || !cur.IsInBelnelin || !string.Equals(cur.Title, title, StringComparison.OrdinalIgnoreCase)) return;
+
+            // El historial se lee aquí, en el hilo de Revit que guarda. La revisión local 1 es la
+            // apertura; una anterior mayor que la actual es de otro documento.
+            long since, rev = ModelChangeTracker.CurrentRevision;
+            lock (_stateLock) { since = _lastOrderLocalRev > rev ? 1 : _lastOrderLocalRev; _lastOrderLocalRev = rev; }
+            string summary;
+            if (ModelChangeTracker.CanProvideDelta(since, out var deltas))
+            {
+                var (added, updated, deleted) = ModelChangeTracker.AggregateDeltas(deltas);
+                var a = added.ToList(); var u = updated.ToList();
+                var ids = a.Concat(u).Concat(deleted).Take(8).ToList();
+                summary = $"Modelo guardado: {a.Count} nuevos, {u.Count} modificados, {deleted.Count} eliminados" +
+                          (ids.Count > 0 ? " (ids " + string.Join(", ", ids) + (a.Count + u.Count + deleted.Count > ids.Count ? ", …)" : ")") : "");
+            }
+            else
+            {
+                summary = $"Modelo guardado: cambios hasta la revisión local {rev}";
+            }
+            var project = cur.BelnelinProject;
+            _ = Task.Run(() => Cloud.PublishModelChangeOrderAsync(project.ProjectId, summary, "ready", sess, true, "", CancellationToken.None));
         }
 
         private void OnSessionChanged(BelnelinSession newSession)
@@ -349,9 +394,9 @@ namespace RevitMcpAddin.Belnelin
                 {
                     ApplyModelRevisionSnapshot(activePid, activeCode, localRev, localCode, localSummary, localPhase, localAuthor, localAuthorEmail, myEmail);
                 }
-                if (localRest.incidents != null)
+                if (localRest != null)
                 {
-                    ApplyIncidentsList(localRest.incidents);
+                    ApplyIncidentsList(localRest);
                 }
                 return;
             }
@@ -480,16 +525,20 @@ namespace RevitMcpAddin.Belnelin
         private void DispatchUi(Action action)
         {
             if (action == null) return;
-            try
-            {
-                var dispatcher = _uiDispatcher ?? global::System.Windows.Application.Current?.Dispatcher;
-                // Runs inline when already on the UI thread or when no dispatcher exists.
-                if (dispatcher != null && !dispatcher.CheckAccess())
-                    dispatcher.BeginInvoke(action, DispatcherPriority.Background);
-                else
-                    action();
-            }
+            // Un anfitrión sin WPF falla ya al compilar DispatchToUiThread: ese fallo también se
+            // descarta aquí, como cualquier otro del envío a la UI.
+            try { DispatchToUiThread(action); }
             catch { }
+        }
+
+        private void DispatchToUiThread(Action action)
+        {
+            var dispatcher = _uiDispatcher ?? global::System.Windows.Application.Current?.Dispatcher;
+            // Runs inline when already on the UI thread or when no dispatcher exists.
+            if (dispatcher != null && !dispatcher.CheckAccess())
+                dispatcher.BeginInvoke(action, DispatcherPriority.Background);
+            else
+                action();
         }
 
         private void LoadSeenFingerprints()

@@ -15,6 +15,10 @@ if (model == null || !File.Exists(model))
     return 1;
 }
 
+// El add-in compila contra System.Drawing.Common 8.0.0.0 (paquete de escritorio); aquí corre la 6.0.0 con libgdiplus.
+System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += (ctx, n) =>
+    n.Name == "System.Drawing.Common" && n.Version?.Major > 6 ? ctx.LoadFromAssemblyName(new System.Reflection.AssemblyName(n.Name)) : null;
+
 var uiApp = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
 var uiCtrl = new UIControlledApplication(uiApp);
 McpHttpServer.OnLog += Console.WriteLine;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -24,6 +25,10 @@ namespace RevitMcpAddin.Tests
     {
         public UIApplication UiApp { get; private set; }
         public Document Doc { get; private set; }
+
+        // Nombre propio de cada prueba (el modelo es compartido) y elementos de una clase.
+        public static string Tag() => Guid.NewGuid().ToString("N").Substring(0, 8);
+        public T[] All<T>() where T : Element => new FilteredElementCollector(Doc).OfClass(typeof(T)).Cast<T>().ToArray();
         public string BaseUrl { get; private set; }
 
         private readonly App _app = new App();

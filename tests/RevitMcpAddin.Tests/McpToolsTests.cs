@@ -14,14 +14,12 @@ namespace RevitMcpAddin.Tests
         private readonly AddinFixture f;
         public McpToolsTests(AddinFixture fixture) { f = fixture; }
 
-        private static string Tag() => Guid.NewGuid().ToString("N").Substring(0, 8);
-        private T[] All<T>() where T : Element => new FilteredElementCollector(f.Doc).OfClass(typeof(T)).Cast<T>().ToArray();
         private async Task<JToken> Sheet(string number) => (await f.CallTool("get_revit_sheets", null))["sheets"].FirstOrDefault(s => (string)s["number"] == number);
 
         [Fact]
         public async Task CreateRevitSheets_ThenGetRevitSheetsListsThem()
         {
-            string a = "MCP-" + Tag(), b = "MCP-" + Tag();
+            string a = "MCP-" + AddinFixture.Tag(), b = "MCP-" + AddinFixture.Tag();
             var r = await f.CallTool("create_revit_sheets", new { sheets = new[] { new { number = a, name = "Uno" }, new { number = b, name = "Dos" } } });
             Assert.Contains("created 2 sheets", (string)r["message"]);
             Assert.Equal("Uno", (string)(await Sheet(a))["name"]);
@@ -31,12 +29,12 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task RenameRevitSheetsAndUpdateSheetDescs_ReadMappings()
         {
-            string number = "MCP-" + Tag(), renamed = number + "-R", desc = "Desc " + Tag();
+            string number = "MCP-" + AddinFixture.Tag(), renamed = number + "-R", desc = "Desc " + AddinFixture.Tag();
             await f.CallTool("create_revit_sheets", new { sheets = new[] { new { number, name = "Antes" } } });
             Assert.Equal("Renamed 1 sheets", (string)(await f.CallTool("rename_revit_sheets", new { mappings = new[] { new { oldNumber = number, newNumber = renamed, newName = "Después" } } }))["message"]);
             Assert.Equal("Después", (string)(await Sheet(renamed))["name"]);
             Assert.Equal("Updated 1 sheets descriptions", (string)(await f.CallTool("update_sheet_descs", new { mappings = new[] { new { sheetNumber = renamed, description = desc } } }))["message"]);
-            var sheet = All<ViewSheet>().Single(s => s.SheetNumber == renamed);
+            var sheet = f.All<ViewSheet>().Single(s => s.SheetNumber == renamed);
             Assert.Equal(desc, sheet.LookupParameter("Descripción").AsString());
         }
 
@@ -45,8 +43,8 @@ namespace RevitMcpAddin.Tests
         {
             var r = await f.CallTool("get_sheet_contents", null);
             var sheets = (JArray)r["sheets"];
-            Assert.Equal(All<ViewSheet>().Length, sheets.Count);
-            var placed = All<ViewSheet>().First(s => s.GetAllPlacedViews().Count > 0);
+            Assert.Equal(f.All<ViewSheet>().Length, sheets.Count);
+            var placed = f.All<ViewSheet>().First(s => s.GetAllPlacedViews().Count > 0);
             Assert.Equal(placed.GetAllPlacedViews().Count, ((JArray)sheets.Single(s => (string)s["number"] == placed.SheetNumber)["views"]).Count);
         }
 
@@ -70,8 +68,8 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task UpdateRevitMaterialDescriptionsAndCosts_WriteByMaterialName()
         {
-            var mat = All<Material>().OrderBy(m => m.Id.Value).First(m => !m.Name.StartsWith("H2b"));
-            string desc = "Desc " + Tag();
+            var mat = f.All<Material>().OrderBy(m => m.Id.Value).First(m => !m.Name.StartsWith("H2b"));
+            string desc = "Desc " + AddinFixture.Tag();
             var r = await f.CallTool("update_revit_material_descriptions", new { mappings = new[] { new { materialName = mat.Name.ToUpper(), description = desc } } });
             Assert.Contains("updated 1 materials", (string)r["message"]);
             Assert.Equal(desc, mat.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION).AsString());
@@ -83,9 +81,9 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task CreateMaterialTakeoff_ReadsScheduleName()
         {
-            string name = "Cómputo MCP " + Tag();
+            string name = "Cómputo MCP " + AddinFixture.Tag();
             Assert.Equal("success", (string)(await f.CallTool("create_material_takeoff", new { scheduleName = name }))["status"]);
-            Assert.Single(All<ViewSchedule>(), s => s.Name == name);
+            Assert.Single(f.All<ViewSchedule>(), s => s.Name == name);
         }
 
         [Fact]
@@ -100,7 +98,7 @@ namespace RevitMcpAddin.Tests
         public async Task ColorDisciplinesInView_NeedsA3dView()
         {
             Assert.Equal("La vista activa debe ser una vista 3D.", (string)(await f.CallTool("color_disciplines_in_view", null))["message"]);
-            var view3d = All<View3D>().First(v => !v.IsTemplate);
+            var view3d = f.All<View3D>().First(v => !v.IsTemplate);
             View before = null;
             await f.RunOnRevitThread(app => { before = app.ActiveUIDocument.ActiveView; app.ActiveUIDocument.ActiveView = view3d; });
             try { Assert.Equal("success", (string)(await f.CallTool("color_disciplines_in_view", null))["status"]); }
@@ -111,7 +109,7 @@ namespace RevitMcpAddin.Tests
         public async Task ElementTools_InfoMoveRotateSetParameterDelete()
         {
             // Las herramientas del panel de control: cada una tiene su propio código en ExecuteTaskTool.
-            var item = All<FamilyInstance>().OrderBy(e => e.Id.Value).Last(e => e.Category?.BuiltInCategory == BuiltInCategory.OST_Furniture && e.Location is LocationPoint);
+            var item = f.All<FamilyInstance>().OrderBy(e => e.Id.Value).Last(e => e.Category?.BuiltInCategory == BuiltInCategory.OST_Furniture && e.Location is LocationPoint);
             var p = ((LocationPoint)item.Location).Point;
             var info = await f.CallTool("get_element_info", new { elementId = item.Id.Value });
             Assert.Equal("success", (string)info["status"]);
@@ -122,14 +120,14 @@ namespace RevitMcpAddin.Tests
             Assert.Equal(p.X - 1, ((LocationPoint)item.Location).Point.X, 6);
             await f.CallTool("move_elements", new { elementId = item.Id.Value, dx = 304.8 });
 
-            var wall = All<Wall>().OrderBy(w => w.Id.Value).First(w => w.LookupParameter("Comentarios") != null);
-            string text = "MCP " + Tag();
+            var wall = f.All<Wall>().OrderBy(w => w.Id.Value).First(w => w.LookupParameter("Comentarios") != null);
+            string text = "MCP " + AddinFixture.Tag();
             Assert.Equal("success", (string)(await f.CallTool("set_parameter", new { elementId = wall.Id.Value, parameterName = "Comentarios", value = text }))["status"]);
             Assert.Equal(text, wall.LookupParameter("Comentarios").AsString());
 
-            string number = "MCP-" + Tag();
+            string number = "MCP-" + AddinFixture.Tag();
             await f.CallTool("create_revit_sheets", new { sheets = new[] { new { number, name = "Borrar" } } });
-            long id = All<ViewSheet>().Single(s => s.SheetNumber == number).Id.Value;
+            long id = f.All<ViewSheet>().Single(s => s.SheetNumber == number).Id.Value;
             Assert.Equal(1, (int)(await f.CallTool("delete_elements", new { elementId = id }))["deleted"]);
             Assert.Null(await Sheet(number));
             Assert.Equal("error", (string)(await f.CallTool("get_element_info", new { elementId = id }))["status"]);
@@ -138,22 +136,22 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task CreateSlabIsometrics_OneViewPerFloor()
         {
-            string prefix = "MCP Losa " + Tag() + " ";
+            string prefix = "MCP Losa " + AddinFixture.Tag() + " ";
             var r = await f.CallTool("create_slab_isometrics", new { prefix });
             int floors = new FilteredElementCollector(f.Doc).OfCategory(BuiltInCategory.OST_Floors).WhereElementIsNotElementType().Count();
             Assert.EndsWith("Vistas 3D creadas: " + floors, (string)r["text"]);
-            Assert.Equal(floors, All<View3D>().Count(v => v.Name.StartsWith(prefix)));
+            Assert.Equal(floors, f.All<View3D>().Count(v => v.Name.StartsWith(prefix)));
         }
 
         [Fact]
         public async Task CreateBeamSheets_OneSheetPerBeamLevel()
         {
-            string prefix = "MCPB-" + Tag() + "-";
+            string prefix = "MCPB-" + AddinFixture.Tag() + "-";
             var r = await f.CallTool("create_beam_sheets", new { sheetPrefix = prefix, startNumber = 7 });
             int levels = new FilteredElementCollector(f.Doc).OfCategory(BuiltInCategory.OST_StructuralFraming).WhereElementIsNotElementType().Select(b => b.LevelId.Value).Distinct().Count();
             Assert.EndsWith("Planos de vigas creados: " + levels, (string)r["text"]);
             Assert.NotNull(await Sheet(prefix + "7"));
-            Assert.Equal(levels, All<ViewSheet>().Count(s => s.SheetNumber.StartsWith(prefix)));
+            Assert.Equal(levels, f.All<ViewSheet>().Count(s => s.SheetNumber.StartsWith(prefix)));
         }
 
         [Fact]
@@ -161,7 +159,7 @@ namespace RevitMcpAddin.Tests
         {
             var r = await f.CallTool("organize_revit_cads", null);
             Assert.Contains("'00 CAD'", (string)r["text"]);
-            var cads = All<ImportInstance>();
+            var cads = f.All<ImportInstance>();
             Assert.NotEmpty(cads);
             Assert.All(cads, c => Assert.Equal("00 CAD", f.Doc.GetWorksetTable().GetWorkset(c.WorksetId).Name));
         }
@@ -169,7 +167,7 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task LoadLevelCads_ImportsTheLevelDrawingOnce()
         {
-            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h2b-cads-" + Tag());
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h2b-cads-" + AddinFixture.Tag());
             System.IO.Directory.CreateDirectory(folder);
             System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "Planta Baja.dwg"), "0\nSECTION\n0\nEOF\n");
             var first = await f.CallTool("load_level_cads", new { cadFolder = folder });

@@ -14,19 +14,17 @@ namespace RevitMcpAddin.Tests
         private readonly AddinFixture f;
         public RestRoutesTests(AddinFixture fixture) { f = fixture; }
 
-        private static string Tag() => Guid.NewGuid().ToString("N").Substring(0, 8);
-        private T[] All<T>() where T : Element => new FilteredElementCollector(f.Doc).OfClass(typeof(T)).Cast<T>().ToArray();
         private async Task<JObject> Info(long id) => (JObject)(await f.Get("/get_element_info?elementId=" + id))["element"];
         private static string Param(JObject info, string value) => info["parameters"].Select(p => (string)p["value"]).FirstOrDefault(v => v == value);
         private async Task<JToken> Sheet(string number) => (await f.Get("/get_sheets"))["sheets"].FirstOrDefault(s => (string)s["number"] == number);
-        private Material SampleMaterial() => All<Material>().OrderBy(m => m.Id.Value).First(m => !m.Name.StartsWith("H2b"));
-        private Wall SampleWall() => All<Wall>().OrderBy(w => w.Id.Value).First(w => w.LookupParameter("Comentarios") != null);
-        private FamilyInstance Furniture() => All<FamilyInstance>().OrderBy(e => e.Id.Value).First(e => e.Category?.BuiltInCategory == BuiltInCategory.OST_Furniture && e.Location is LocationPoint);
+        private Material SampleMaterial() => f.All<Material>().OrderBy(m => m.Id.Value).First(m => !m.Name.StartsWith("H2b"));
+        private Wall SampleWall() => f.All<Wall>().OrderBy(w => w.Id.Value).First(w => w.LookupParameter("Comentarios") != null);
+        private FamilyInstance Furniture() => f.All<FamilyInstance>().OrderBy(e => e.Id.Value).First(e => e.Category?.BuiltInCategory == BuiltInCategory.OST_Furniture && e.Location is LocationPoint);
 
         [Fact]
         public async Task CreateLevels_CreatesThenMovesLevel()
         {
-            string name = "H2b Nivel " + Tag();
+            string name = "H2b Nivel " + AddinFixture.Tag();
             Assert.Contains("created 1 levels", (string)(await f.Post("/create_levels", new { levels = new[] { new { name, elevation = 41.5 } } }))["message"]);
             Assert.Contains("updated 1 levels", (string)(await f.Post("/create_levels", new { levels = new[] { new { name, elevation = 42.0 } } }))["message"]);
             var level = (await f.Get("/get_levels"))["levels"].Single(l => (string)l["name"] == name);
@@ -36,7 +34,7 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task CreateSheets_ThenGetSheetsListsIt()
         {
-            string number = "H2B-" + Tag();
+            string number = "H2B-" + AddinFixture.Tag();
             var r = await f.Post("/create_sheets", new { sheets = new[] { new { sheetNumber = number, sheetName = "Planta H2b" } } });
             Assert.Contains("created 1 sheets", (string)r["message"]);
             Assert.Equal("Planta H2b", (string)(await Sheet(number))["name"]);
@@ -45,7 +43,7 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task RenameSheets_ChangesNumberAndName()
         {
-            string number = "H2B-" + Tag(), renamed = number + "-R";
+            string number = "H2B-" + AddinFixture.Tag(), renamed = number + "-R";
             await f.Post("/create_sheets", new { sheets = new[] { new { sheetNumber = number, sheetName = "Antes" } } });
             var r = await f.Post("/rename_sheets", new { rewrites = new[] { new { oldNumber = number, newNumber = renamed, newName = "Después" } } });
             Assert.Equal("Renamed 1 sheets", (string)r["message"]);
@@ -56,7 +54,7 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task UpdateSheetDescs_WritesDescription()
         {
-            string number = "H2B-" + Tag(), desc = "Descripción " + Tag();
+            string number = "H2B-" + AddinFixture.Tag(), desc = "Descripción " + AddinFixture.Tag();
             await f.Post("/create_sheets", new { sheets = new[] { new { sheetNumber = number, sheetName = "Con descripción" } } });
             var r = await f.Post("/update_sheet_descs", new { updates = new[] { new { sheetNumber = number, description = desc } } });
             Assert.Equal("Updated 1 sheets descriptions", (string)r["message"]);
@@ -66,7 +64,7 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task GetSheetContents_ListsPlacedViews()
         {
-            var sheet = All<ViewSheet>().First(s => s.GetAllPlacedViews().Count > 0);
+            var sheet = f.All<ViewSheet>().First(s => s.GetAllPlacedViews().Count > 0);
             var r = await f.Get("/get_sheet_contents?number=" + Uri.EscapeDataString(sheet.SheetNumber));
             Assert.Equal(sheet.GetAllPlacedViews().Count, ((JArray)r["views"]).Count);
         }
@@ -82,7 +80,7 @@ namespace RevitMcpAddin.Tests
         public async Task UpdateFurnitureDescriptions_ThenGetFurnitureShowsIt()
         {
             var item = (await f.Get("/get_furniture"))["data"].First();
-            string desc = "Mueble " + Tag();
+            string desc = "Mueble " + AddinFixture.Tag();
             var r = await f.Post("/update_furniture_descriptions", new { mappings = new[] { new { id = (string)item["elementId"], description = desc } } });
             Assert.Equal(1, (int)r["updatedCount"]);
             var again = (await f.Get("/get_furniture"))["data"].Single(d => (string)d["elementId"] == (string)item["elementId"]);
@@ -113,7 +111,7 @@ namespace RevitMcpAddin.Tests
         public async Task UpdateMaterialDescriptions_WritesDescription()
         {
             var mat = SampleMaterial();
-            string desc = "Material " + Tag();
+            string desc = "Material " + AddinFixture.Tag();
             Assert.Equal("success", (string)(await f.Post("/update_material_descriptions", new { mappings = new[] { new { name = mat.Name, description = desc } } }))["status"]);
             Assert.Equal(desc, Param(await Info(mat.Id.Value), desc));
         }
@@ -130,7 +128,7 @@ namespace RevitMcpAddin.Tests
         public async Task RenameMaterials_RenamesAndBack()
         {
             var mat = SampleMaterial();
-            string old = mat.Name, renamed = "H2b " + Tag();
+            string old = mat.Name, renamed = "H2b " + AddinFixture.Tag();
             try
             {
                 Assert.Equal("Successfully renamed 1 materials.", (string)(await f.Post("/rename_materials", new { mappings = new[] { new { oldName = old, newName = renamed } } }))["message"]);
@@ -143,7 +141,7 @@ namespace RevitMcpAddin.Tests
         public async Task ApplyKeynotes_WritesKeynoteOrMark()
         {
             var wall = SampleWall();
-            string key = "K-" + Tag();
+            string key = "K-" + AddinFixture.Tag();
             Assert.Equal("success", (string)(await f.Post("/apply_keynotes", new { mappings = new[] { new { element_id = wall.Id.Value, keynote = key } } }))["status"]);
             Assert.Equal(key, Param(await Info(wall.Id.Value), key));
         }
@@ -151,18 +149,18 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task CreateTemplate_SecondWithSameNameFails()
         {
-            string name = "Plantilla H2b " + Tag();
+            string name = "Plantilla H2b " + AddinFixture.Tag();
             Assert.Equal("success", (string)(await f.Post("/create_template", new { name }))["status"]);
-            Assert.Contains(All<View>(), v => v.IsTemplate && v.Name == name);
+            Assert.Contains(f.All<View>(), v => v.IsTemplate && v.Name == name);
             Assert.Equal("error", (string)(await f.Post("/create_template", new { name }))["status"]);
         }
 
         [Fact]
         public async Task CreateMaterialTakeoff_SecondWithSameNameFails()
         {
-            string name = "Cómputo H2b " + Tag();
+            string name = "Cómputo H2b " + AddinFixture.Tag();
             Assert.Equal("success", (string)(await f.Post("/create_material_takeoff", new { name }))["status"]);
-            var schedule = All<ViewSchedule>().Single(s => s.Name == name);
+            var schedule = f.All<ViewSchedule>().Single(s => s.Name == name);
             Assert.Equal(2, schedule.Definition.GetFieldCount());
             Assert.Equal("error", (string)(await f.Post("/create_material_takeoff", new { name }))["status"]);
         }
@@ -173,13 +171,13 @@ namespace RevitMcpAddin.Tests
             Assert.Equal("success", (string)(await f.Post("/create_masterformat_takeoff", new { }))["status"]);
             var info = await Info(SampleMaterial().Id.Value);
             Assert.Contains(info["parameters"], p => (string)p["name"] == "Clave MasterFormat");
-            Assert.Equal(4, All<ViewSchedule>().Single(s => s.Name == "Cuantificación de Materiales de Muro").Definition.GetFieldCount());
+            Assert.Equal(4, f.All<ViewSchedule>().Single(s => s.Name == "Cuantificación de Materiales de Muro").Definition.GetFieldCount());
         }
 
         [Fact]
         public async Task SeparatePipeFittings_ThenScheduleInfoShowsGrouping()
         {
-            var schedule = All<ViewSchedule>().First(s => s.Definition.CategoryId == new ElementId(BuiltInCategory.OST_PipeFitting));
+            var schedule = f.All<ViewSchedule>().First(s => s.Definition.CategoryId == new ElementId(BuiltInCategory.OST_PipeFitting));
             View before = null;
             await f.RunOnRevitThread(app => { before = app.ActiveUIDocument.ActiveView; app.ActiveUIDocument.ActiveView = schedule; });
             try
@@ -240,7 +238,7 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task CreateGrids_SecondCallFindsItExisting()
         {
-            var body = new { grids = new[] { new { name = "H2b-" + Tag(), start = new { x = 0.0, y = 70.0 }, end = new { x = 12.0, y = 70.0 } } } };
+            var body = new { grids = new[] { new { name = "H2b-" + AddinFixture.Tag(), start = new { x = 0.0, y = 70.0 }, end = new { x = 12.0, y = 70.0 } } } };
             Assert.Equal(1, (int)(await f.Post("/create_grids", body))["createdCount"]);
             Assert.Equal(1, (int)(await f.Post("/create_grids", body))["existingCount"]);
         }
@@ -281,7 +279,7 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task DeleteElements_RemovesSheet()
         {
-            string number = "H2B-" + Tag();
+            string number = "H2B-" + AddinFixture.Tag();
             await f.Post("/create_sheets", new { sheets = new[] { new { sheetNumber = number, sheetName = "Borrar" } } });
             long id = (long)(await Sheet(number))["id"];
             Assert.Equal(1, (int)(await f.Post("/delete_elements", new { elementIds = new[] { id } }))["deleted"]);
@@ -292,7 +290,7 @@ namespace RevitMcpAddin.Tests
         public async Task SetParameter_WritesComment()
         {
             var wall = SampleWall();
-            string text = "Comentario " + Tag();
+            string text = "Comentario " + AddinFixture.Tag();
             Assert.Equal("success", (string)(await f.Post("/set_parameter", new { elementId = wall.Id.Value, parameterName = "Comentarios", value = text }))["status"]);
             Assert.Equal(text, Param(await Info(wall.Id.Value), text));
         }
@@ -319,11 +317,11 @@ namespace RevitMcpAddin.Tests
             var readOnly = wall.Parameters.Cast<Parameter>().First(p => p.IsReadOnly);
             var r = await f.Post("/set_parameter", new { elementId = wall.Id.Value, parameterName = readOnly.Definition.Name, value = "1" });
             Assert.Contains("solo lectura", (string)r["message"]);
-            Assert.Equal("error", (string)(await f.Post("/set_parameter", new { elementId = wall.Id.Value, parameterName = "NoExiste" + Tag(), value = "1" }))["status"]);
+            Assert.Equal("error", (string)(await f.Post("/set_parameter", new { elementId = wall.Id.Value, parameterName = "NoExiste" + AddinFixture.Tag(), value = "1" }))["status"]);
 
             // Sin tabla de planificación activa, o con un nombre que no existe.
             Assert.Equal("La vista activa no es una tabla de planificación.", (string)(await f.Get("/get_schedule_info"))["message"]);
-            Assert.Equal("error", (string)(await f.Post("/separate_pipe_fittings", new { scheduleName = "No existe " + Tag() }))["status"]);
+            Assert.Equal("error", (string)(await f.Post("/separate_pipe_fittings", new { scheduleName = "No existe " + AddinFixture.Tag() }))["status"]);
         }
     }
 }

@@ -36,8 +36,8 @@ namespace RevitMcpAddin.Compat
 
     public static class print_logs
     {
-        /// <summary>Escribe en la bitácora de actividad (Trace) con hora.</summary>
-        public static void LogInformation(string message) => System.Diagnostics.Trace.WriteLine($"[{DateTime.Now:HH:mm:ss}] [BeamSheets] {message}");
+        /// <summary>Escribe en la bitácora de actividad del add-in (McpHttpServer.NotifyActivity).</summary>
+        public static void LogInformation(string message) => McpHttpServer.NotifyActivity("BeamSheets", message);
     }
 
     public static class view_manager

@@ -15,8 +15,9 @@ namespace RevitMcpAddin.Core
     }
 
     /// <summary>
-    /// Resumen del armazón estructural: "structuralAnalysis" (totales por nivel) y "beams" (trayectorias
-    /// en metros), que es la entrada de Legacy.StructuralDxfService.GenerateStructuralDxf.
+    /// Resumen del armazón estructural: totales (también por nivel, "byLevel") y "beams" (trayectorias
+    /// en metros), que es la entrada de Legacy.StructuralDxfService.GenerateStructuralDxf. load_level_cads
+    /// lo guarda bajo "structuralAnalysis".
     /// </summary>
     public class FramingSummaryCommand : ICommand
     {
@@ -56,14 +57,11 @@ namespace RevitMcpAddin.Core
                 byLevel[g.Key] = new JObject { ["beams"] = g.Count(), ["lengthM"] = Math.Round(g.Sum(b => (double)b["lengthM"]), 3), ["volumeM3"] = Math.Round(g.Sum(b => (double)b["volumeM3"]), 3) };
             return new JObject
             {
-                ["structuralAnalysis"] = new JObject
-                {
-                    ["beamCount"] = beams.Count,
-                    ["columnCount"] = columns,
-                    ["totalBeamLengthM"] = Math.Round(beams.Sum(b => (double)b["lengthM"]), 3),
-                    ["totalBeamVolumeM3"] = Math.Round(beams.Sum(b => (double)b["volumeM3"]), 3),
-                    ["byLevel"] = byLevel
-                },
+                ["beamCount"] = beams.Count,
+                ["columnCount"] = columns,
+                ["totalBeamLengthM"] = Math.Round(beams.Sum(b => (double)b["lengthM"]), 3),
+                ["totalBeamVolumeM3"] = Math.Round(beams.Sum(b => (double)b["volumeM3"]), 3),
+                ["byLevel"] = byLevel,
                 ["beams"] = beams
             };
         }

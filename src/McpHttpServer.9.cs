@@ -241,6 +241,7 @@ namespace RevitMcpAddin
             if (vtype == null) return "No se encontró un tipo de vista 3D en el proyecto.";
 
             var floors = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Floors).WhereElementIsNotElementType().ToElements();
+            var views3d = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().Where(v => !v.IsTemplate).ToList();
             int created = 0;
 
             using (Transaction tx = new Transaction(doc, "Generar Isométricos de Losas"))
@@ -257,9 +258,15 @@ namespace RevitMcpAddin
                     // Adding the element id keeps names unique across floors on the same level.
                     string viewName = $"{prefix}{levelName} - {floor.Id.Value}";
 
+                    // A floor whose view already exists is skipped, unless forceRegenerate deletes
+                    // that view so it is made again.
+                    View3D existing = views3d.FirstOrDefault(v => v.Name == viewName);
+                    if (existing != null && !forceRegenerate) continue;
+                    View3D newView = null;
                     try
                     {
-                        View3D newView = View3D.CreateIsometric(doc, vtype.Id);
+                        if (existing != null) doc.Delete(existing.Id);
+                        newView = View3D.CreateIsometric(doc, vtype.Id);
                         newView.Name = viewName;
 
                         // Bounding boxes are in feet. The box adds 1 ft on each side in plan, 0.5
@@ -272,10 +279,10 @@ namespace RevitMcpAddin
                         newView.IsSectionBoxActive = true;
 
                         // A floor is counted only when every step succeeds. A floor whose steps
-                        // throw is skipped.
+                        // throw is skipped, and the view made for it is deleted.
                         created++;
                     }
-                    catch { }
+                    catch { if (newView != null && newView.IsValidObject) doc.Delete(newView.Id); }
                 }
                 tx.Commit();
             }

@@ -48,6 +48,7 @@ namespace RevitMcpAddin.Commands
             var views = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().ToList();
             int created = 0, skipped = 0, deleted = 0;
             var sections = new List<object>();
+            var usedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             using (var tx = new Transaction(doc, "Crear cortes de vigas"))
             {
                 tx.Start();
@@ -71,6 +72,8 @@ namespace RevitMcpAddin.Commands
                     XYZ center = new XYZ(mid.X, mid.Y, bb != null ? (bb.Min.Z + bb.Max.Z) / 2 : mid.Z);
                     string key = beam.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
                     if (string.IsNullOrWhiteSpace(key)) key = beam.Id.Value.ToString();
+                    // Marca repetida en esta llamada (habitual en plantas tipo): la clave lleva además el Id de la viga.
+                    if (!usedKeys.Add(key)) key = $"{key}-{beam.Id.Value}";
 
                     // Longitudinal: mira perpendicular a la viga. Transversal: mira a lo largo de la viga, en su punto medio.
                     var longBox = Box(center, dir, new XYZ(dir.Y, -dir.X, 0), lenXY / 2 + offset, depth / 2 + offset, halfWidth + offset, halfWidth + offset);

@@ -197,17 +197,12 @@ namespace RevitMcpAddin.UI
 
         private void BtnImportImage_Click(object sender, RoutedEventArgs e)
         {
-            // The using declaration disposes the WinForms dialog when the handler ends. Only the
-            // path string is kept past it.
-            using var dlg = new System.Windows.Forms.OpenFileDialog
-            {
-                Title  = "Seleccionar imagen para insertar en Revit",
-                Filter = "Imágenes|*.png;*.jpg;*.jpeg;*.bmp;*.tiff;*.tif|Todos los archivos|*.*",
-                Multiselect = false
-            };
+            // The dialog picks the image, the target view, the width and the position in mm.
+            var dlg = new ImportImageDialog(_uiApp?.ActiveUIDocument?.Document) { Owner = this };
+            dlg.ShowDialog();
             // Cancel ends the handler before anything is logged or queued.
-            if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
-            string imagePath = dlg.FileName;
+            if (!dlg.Confirmed) return;
+            string imagePath = dlg.ImagePath;
 
             AppendLog($"[{DateTime.Now:HH:mm:ss}] 🖼️ Insertando imagen: {Path.GetFileName(imagePath)}...");
 
@@ -220,7 +215,7 @@ namespace RevitMcpAddin.UI
             _requestHandler.TaskQueue.Enqueue(app =>
             {
                 var doc     = app.ActiveUIDocument?.Document;
-                var payload = new JObject { ["imagePath"] = imagePath };
+                var payload = new JObject { ["imagePath"] = imagePath, ["viewName"] = dlg.ViewName, ["x"] = dlg.XMm, ["y"] = dlg.YMm, ["widthMm"] = dlg.WidthMm };
                 string res  = McpHttpServer.ExecuteImportImageSync(app, doc, payload);
                 tcs.SetResult(res);
             });

@@ -141,6 +141,18 @@ namespace RevitMcpAddin.Tests
             int floors = new FilteredElementCollector(f.Doc).OfCategory(BuiltInCategory.OST_Floors).WhereElementIsNotElementType().Count();
             Assert.EndsWith("Vistas 3D creadas: " + floors, (string)r["text"]);
             Assert.Equal(floors, f.All<View3D>().Count(v => v.Name.StartsWith(prefix)));
+
+            // Otra vez: se conservan las vistas; con forceRegenerate se rehacen. No queda ninguna vista de más.
+            long[] Ids() => f.All<View3D>().Where(v => v.Name.StartsWith(prefix)).Select(v => v.Id.Value).ToArray();
+            var ids = Ids();
+            int total = f.All<View3D>().Length;
+            Assert.EndsWith("Vistas 3D creadas: 0", (string)(await f.CallTool("create_slab_isometrics", new { prefix }))["text"]);
+            Assert.Equal(ids, Ids());
+            Assert.Equal(total, f.All<View3D>().Length);
+            Assert.EndsWith("Vistas 3D creadas: " + floors, (string)(await f.CallTool("create_slab_isometrics", new { prefix, forceRegenerate = true }))["text"]);
+            Assert.Equal(floors, Ids().Length);
+            Assert.Empty(Ids().Intersect(ids));
+            Assert.Equal(total, f.All<View3D>().Length);
         }
 
         [Fact]

@@ -77,10 +77,14 @@ namespace RevitMcpAddin.Tests
         public async Task BeamSections_CreatesCrossAndLongitudinalPerBeam()
         {
             var beams = Beams();
-            Assert.NotEmpty(beams);
+            Assert.True(beams.Length > 1);
+            // Dos vigas con la misma marca, como en una planta tipo.
+            string mark = beams[0].get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString();
+            Assert.Equal("success", (string)(await f.Post("/set_parameter", new { elementId = beams[1].Id.Value, parameterName = "Marca", value = mark }))["status"]);
             var r = await f.Post("/create_beam_sections", new { prefix = "H3B-", offsetMeters = 0.2 });
             Assert.True((bool)r["success"], (string)r["message"]);
             Assert.Equal(2 * beams.Length, (int)r["created"]);
+            Assert.Equal(beams.Length, r["sections"].Select(s => (string)s["key"]).Distinct().Count());
             var names = new FilteredElementCollector(f.Doc).OfClass(typeof(ViewSection)).ToElements().Select(v => v.Name).ToList();
             foreach (JObject s in r["sections"])
             {
@@ -93,6 +97,9 @@ namespace RevitMcpAddin.Tests
                 Assert.Equal(1, Cos("crossViewId"), 6);
                 Assert.Equal(0, Cos("longitudinalViewId"), 6);
             }
+            var again = await f.Post("/create_beam_sections", new { prefix = "H3B-", offsetMeters = 0.2, deleteExisting = true });
+            Assert.Equal(2 * beams.Length, (int)again["deleted"]);
+            Assert.Equal(2 * beams.Length, f.All<ViewSection>().Count(v => v.Name.StartsWith("H3B-")));
         }
 
         [Fact]
@@ -146,7 +153,7 @@ namespace RevitMcpAddin.Tests
             var r = await f.Post("/load_level_cads", new { cadFolder = "/tmp/CAD/PLANTAS NIVEL 01" });
             Assert.Equal("success", (string)r["status"]);
             Assert.NotEmpty(r["modelInfo"]["levels"]);
-            Assert.Equal(beams.Length, (int)r["structuralAnalysis"]["structuralAnalysis"]["beamCount"]);
+            Assert.Equal(beams.Length, (int)r["structuralAnalysis"]["beamCount"]);
             int n01 = beams.Count(b => CadLevelMapper.ParseLevelFromSuffix(LevelOf(b, BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM)) == "N01");
             Assert.True(n01 > 0);
             Assert.Equal(n01, Lines((string)r["trajectoriesDxfFeed"]));

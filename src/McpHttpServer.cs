@@ -117,16 +117,31 @@ namespace RevitMcpAddin
             }
         }
 
+        private static bool IsTrustedOrigin(string origin) =>
+            Uri.TryCreate(origin, UriKind.Absolute, out var uri) && (uri.IsLoopback ||
+            string.Equals(uri.GetLeftPart(UriPartial.Authority), new Uri(Belnelin.BelnelinCloudClient.WebBaseUrl).GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase));
+
         private async Task ProcessRequest(HttpListenerContext context)
         {
             var request = context.Request;
             var response = context.Response;
 
-            // CORS — permitir peticiones desde navegadores en red local
-            response.Headers.Add("Access-Control-Allow-Origin", "*");
-            response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS, PUT, DELETE");
-            response.Headers.Add("Access-Control-Allow-Headers", "Content-Type, Authorization, Accept, X-Requested-With, Cache-Control");
-            response.Headers.Add("Access-Control-Allow-Private-Network", "true");
+            // CORS — solo páginas de esta máquina y del portal de Belnelin; otro origen no llega a ningún endpoint
+            var origin = request.Headers["Origin"];
+            if (origin != null)
+            {
+                if (!IsTrustedOrigin(origin))
+                {
+                    response.StatusCode = 403;
+                    await WriteResponse(response, new { status = "error", message = "Origen no permitido: " + origin });
+                    return;
+                }
+                response.Headers.Add("Access-Control-Allow-Origin", origin);
+                response.Headers.Add("Vary", "Origin");
+                response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS, PUT, DELETE");
+                response.Headers.Add("Access-Control-Allow-Headers", "Content-Type, Authorization, Accept, X-Requested-With, Cache-Control");
+                response.Headers.Add("Access-Control-Allow-Private-Network", "true");
+            }
 
             if (request.HttpMethod == "OPTIONS")
             {

@@ -48,6 +48,31 @@ namespace RevitMcpAddin.Tests
         }
 
         [Fact]
+        public async Task RestRoute_RunsOnlyForPagesOfThisMachineOrThePortal()
+        {
+            var marker = Path.Combine(Path.GetTempPath(), "h16_origin_" + System.Guid.NewGuid().ToString("N"));
+            string body = Newtonsoft.Json.JsonConvert.SerializeObject(new { code = "System.IO.File.WriteAllText(@\"" + marker + "\", \"x\"); return doc.Title;" });
+            using var http = new System.Net.Http.HttpClient();
+            async Task<System.Net.Http.HttpResponseMessage> PostFrom(string origin)
+            {
+                var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, _f.BaseUrl + "execute_csharp") { Content = new System.Net.Http.StringContent(body) };
+                req.Headers.Add("Origin", origin);
+                return await http.SendAsync(req);
+            }
+
+            var foreign = await PostFrom("https://pagina-ajena.example");
+            Assert.Equal(403, (int)foreign.StatusCode);
+            Assert.False(foreign.Headers.Contains("Access-Control-Allow-Origin"));
+            Assert.False(File.Exists(marker));
+
+            var local = await PostFrom("http://localhost:5173");
+            Assert.Equal(200, (int)local.StatusCode);
+            Assert.Equal("http://localhost:5173", string.Join(",", local.Headers.GetValues("Access-Control-Allow-Origin")));
+            Assert.True(File.Exists(marker));
+            File.Delete(marker);
+        }
+
+        [Fact]
         public async Task ToolsCall_SyntaxErrorReportsLineAndColumn()
         {
             var r = await _f.CallTool("execute_csharp", new { code = "int a = 1;\nreturn a +;" });

@@ -118,9 +118,6 @@ namespace RevitMcpAddin.UI
         {
             try
             {
-                // Assigned before decoding, so ImagePath holds this path even when the load below
-                // throws.
-                ImagePath = path;
                 var bmp   = new BitmapImage();
                 bmp.BeginInit();
                 bmp.UriSource  = new Uri(path);
@@ -131,6 +128,8 @@ namespace RevitMcpAddin.UI
                 // computed below follows the image's proportion.
                 bmp.DecodePixelWidth = 220; // thumbnail grande
                 bmp.EndInit();
+                // Assigned only after the decode succeeds, so a failed file keeps the previous path.
+                ImagePath = path;
 
                 ImgPreview.Source     = bmp;
                 ImgPreview.Visibility = Visibility.Visible;
@@ -140,7 +139,13 @@ namespace RevitMcpAddin.UI
                 _nativeAspect = (double)bmp.PixelWidth / bmp.PixelHeight;
 
                 TxtFileName.Text  = Path.GetFileName(path);
-                TxtImageSize.Text = $"{bmp.PixelWidth} × {bmp.PixelHeight} px";
+                // The thumbnail is always 220 px wide, so the real size is read from the file's
+                // first frame.
+                using (var fs = File.OpenRead(path))
+                {
+                    var frame = BitmapDecoder.Create(fs, BitmapCreateOptions.None, BitmapCacheOption.None).Frames[0];
+                    TxtImageSize.Text = $"{frame.PixelWidth} × {frame.PixelHeight} px";
+                }
 
                 // Si no hay dimensiones, poner defaults proporcionales
                 _suppressEvents = true;

@@ -31,8 +31,8 @@ namespace RevitMcpAddin.UI
         {
             if (incidents == null || incidents.Count == 0) return;
 
-            // Only a loaded window is reused. Otherwise a new one replaces the reference.
-            if (_instance != null && _instance.IsLoaded)
+            // The live window is reused even before it has loaded. Closed clears the reference.
+            if (_instance != null)
             {
                 _instance.BindAlerts(incidents);
             }
@@ -69,7 +69,7 @@ namespace RevitMcpAddin.UI
                 }
             };
 
-            if (_instance != null && _instance.IsLoaded)
+            if (_instance != null)
             {
                 _instance.BindRevision(revCode, projectCode, author, summary);
             }

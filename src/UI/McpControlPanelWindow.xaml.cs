@@ -966,6 +966,14 @@ namespace RevitMcpAddin.UI
         private void BtnDeleteElement_Click(object sender, RoutedEventArgs e)
         {
             string idText = TxtElementId.Text?.Trim();
+            long elId = 0;
+            // Text that is not a positive ID is refused, so the selection is used only when the
+            // box is empty.
+            if (!string.IsNullOrEmpty(idText) && (!long.TryParse(idText, out elId) || elId <= 0))
+            {
+                MessageBox.Show("Escribe un Element ID válido.", "MCP", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             string target = string.IsNullOrEmpty(idText) ? "los elementos seleccionados en Revit" : "el elemento ID " + idText;
 
             // Only Yes proceeds. The prompt names either the typed text or the Revit selection.
@@ -973,7 +981,7 @@ namespace RevitMcpAddin.UI
                 return;
 
             var args = new JObject();
-            if (long.TryParse(idText, out long elId) && elId > 0)
+            if (elId > 0)
                 args["elementId"] = elId;
 
             AppendLog($"[{DateTime.Now:HH:mm:ss}] 🗑️ Eliminando {target}...");

@@ -19,7 +19,7 @@ namespace RevitMcpAddin
             {
                 // Half-pixel slack keeps crossings rounding pushed just outside, then clamps them
                 // onto the edge.
-                if (x >= -0.5 && x < w + 0.5 && y >= -0.5 && y < h + 0.5)
+                if (x >= -0.5 && x < w - 0.5 && y >= -0.5 && y < h - 0.5)
                     points.Add((Math.Max(0, Math.Min(w - 1, x)), Math.Max(0, Math.Min(h - 1, y))));
             }
             if (Math.Abs(a) > 1e-6)

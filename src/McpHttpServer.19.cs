@@ -226,17 +226,9 @@ namespace RevitMcpAddin
                 List<VectorSegment> cleaned = PruneDeadEndSpurs(SplitAllOrthogonalIntersections(PruneOrphanedTicks(kept, 10f, 3.5f)), 35f, 4f);
                 SnapOrthogonalCorners(cleaned, 3.5f);
 
-                var inRegion = new List<VectorSegment>();
-                foreach (VectorSegment s in cleaned)
-                {
-                    float midX = (s.P1.X + s.P2.X) / 2f;
-                    float midY = (s.P1.Y + s.P2.Y) / 2f;
-                    if (midY < 28f || midX < 62f || midX > 216f || midY > 321f) continue;
-                    if (midX > 90f && midX < 188f && midY > 215f && midY < 308f) continue;
-                    inRegion.Add(s);
-                }
-                // Second merge with a tight 4 px gap only joins pieces left adjacent after region
-                // filtering.
+                var inRegion = new List<VectorSegment>(cleaned);
+                // Second merge with a tight 4 px gap only joins pieces left adjacent after the
+                // cleanup above.
                 MergeCollinearSegments(inRegion, 4f, 4f);
 
                 var finalSegments = new List<VectorSegment>();
@@ -255,13 +247,14 @@ namespace RevitMcpAddin
                     trans.Start();
                     try
                     {
-                        // Existing detail curves and images in the target view are removed, so
-                        // each run replaces rather than adds to the previous trace. Any failure
-                        // here is ignored and drawing continues.
+                        // Existing detail curves and images in the detail view are removed, so
+                        // each run replaces rather than adds to the previous trace. Another
+                        // target view keeps its own work. Any failure here is ignored and drawing
+                        // continues.
                         ICollection<ElementId> oldCurves = new FilteredElementCollector(doc, targetView.Id).OfClass(typeof(CurveElement)).ToElementIds();
-                        if (oldCurves.Count > 0) doc.Delete(oldCurves);
+                        if (createLegend && oldCurves.Count > 0) doc.Delete(oldCurves);
                         ICollection<ElementId> oldImages = new FilteredElementCollector(doc, targetView.Id).OfClass(typeof(ImageInstance)).ToElementIds();
-                        if (oldImages.Count > 0) doc.Delete(oldImages);
+                        if (createLegend && oldImages.Count > 0) doc.Delete(oldImages);
                     }
                     catch { }
 

@@ -117,8 +117,8 @@ namespace RevitMcpAddin
                                                       .Select(d => d.Id).ToList();
                             if (toDelete.Count > 0)
                             {
-                                doc.Delete(toDelete);
                                 dsInstances.RemoveAll(d => toDelete.Contains(d.Id));
+                                doc.Delete(toDelete);
                             }
                         }
 
@@ -132,8 +132,8 @@ namespace RevitMcpAddin
                         Material refMat = FindOrCreateRefMaterial(doc, glassName, rateM2, ref allMats);
                         ElementId matId = (refMat != null) ? refMat.Id : ElementId.InvalidElementId;
 
-                        // Crear/Buscar DirectShapeType
-                        string typeName = $"MCO Subcontrato - {systemName} ({Math.Round(widthMm)}x{Math.Round(heightMm)} mm)";
+                        // Crear/Buscar DirectShapeType: el nombre lleva todo lo que fija su forma, costo y descripción
+                        string typeName = $"MCO Subcontrato - {systemName} ({Math.Round(widthMm)}x{Math.Round(heightMm)}x{Math.Round(depthMm)} mm, Mod. {Math.Round(moduleWidthMm)} mm, {transomsCount} trav., {glassName}, {finishName}, {rateM2:0.##} MXN-m2, {subName})";
                         DirectShapeType dst = dsTypes.FirstOrDefault(dt => dt.Name.Equals(typeName, StringComparison.OrdinalIgnoreCase));
                         if (dst == null)
                         {

@@ -134,6 +134,8 @@ namespace RevitMcpAddin
                     foreach (var map in mappings)
                     {
                         string matName = map.materialName;
+                        // An entry without a cost writes nothing.
+                        if (map.cost == null) continue;
                         // Converted before the name check, so a non-numeric cost fails the whole
                         // call even on an entry with an empty name. The transaction is then rolled
                         // back.

@@ -80,10 +80,9 @@ namespace RevitMcpAddin
                         Level level = null;
                         if (!string.IsNullOrEmpty(levelName))
                         {
-                            // Exact and substring matches are tested together, so the first level
-                            // in collector order wins. For example, "1" can pick "Level 10" over
-                            // "1".
-                            level = levels.FirstOrDefault(l => l.Name.Equals(levelName, StringComparison.OrdinalIgnoreCase) || l.Name.IndexOf(levelName, StringComparison.OrdinalIgnoreCase) >= 0);
+                            // An exact match wins; otherwise the first level in collector order
+                            // whose name contains the text.
+                            level = levels.FirstOrDefault(l => l.Name.Equals(levelName, StringComparison.OrdinalIgnoreCase)) ?? levels.FirstOrDefault(l => l.Name.IndexOf(levelName, StringComparison.OrdinalIgnoreCase) >= 0);
                         }
                         if (level == null) level = defLevel;
 

@@ -101,8 +101,8 @@ namespace RevitMcpAddin
                     using (Transaction t = new Transaction(doc, "Create MasterFormat Materials"))
                     {
                         t.Start();
-                        // Read once before the loop, so a material created here is not found by a
-                        // later entry with the same name.
+                        // Read once before the loop; each material created here is added, so a
+                        // later entry with the same name updates it.
                         List<Material> allMats = new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>().ToList();
                         foreach (dynamic mat in materials)
                         {
@@ -126,6 +126,7 @@ namespace RevitMcpAddin
                             {
                                 ElementId id = Material.Create(doc, text);
                                 material = doc.GetElement(id) as Material;
+                                if (material != null) allMats.Add(material);
                                 createdCount++;
                             }
                             else

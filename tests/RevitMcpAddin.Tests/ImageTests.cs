@@ -61,7 +61,7 @@ namespace RevitMcpAddin.Tests
         [Fact]
         public async Task TraceImage_DrawsDetailLinesOverImageInDraftingView_AndRerunReplaces()
         {
-            // Recinto con un muro que lo parte y otro que llega a él en T (dentro de la región que la traza conserva).
+            // Recinto con un muro que lo parte y otro que llega a él en T.
             string path = Png("h5_trace", 240, 340, (g, p) =>
             {
                 g.DrawRectangle(p, 70, 40, 130, 160);
@@ -86,6 +86,24 @@ namespace RevitMcpAddin.Tests
                 Assert.Equal("Vista de Diseño (existente)", (string)r["viewType"]);
                 Assert.Equal(6, All<CurveElement>(view.Id).Count);
                 Assert.Single(All<ImageInstance>(view.Id));
+
+                // Sin leyenda ni viewName se traza en la vista activa: un dibujo lejos de la esquina
+                // superior izquierda también se traza, y las líneas que ya tenía la vista se quedan.
+                string far = Png("h5_trace_far", 600, 400, (g, p) => g.DrawRectangle(p, 320, 150, 220, 180));
+                View own = null;
+                await _f.RunOnRevitThread(app =>
+                {
+                    var doc = app.ActiveUIDocument.Document;
+                    using var t = new Transaction(doc, "H5 vista propia");
+                    t.Start();
+                    own = ViewDrafting.Create(doc, All<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.Drafting).Id);
+                    doc.Create.NewDetailCurve(own, Line.CreateBound(XYZ.Zero, new XYZ(1, 0, 0)));
+                    t.Commit();
+                    app.ActiveUIDocument.ActiveView = own;
+                });
+                r = await _f.Post("/trace_image", new { imagePath = far, widthMm = 150 });
+                Assert.Equal(4, (int)r["strokes"]);
+                Assert.Equal(5, All<CurveElement>(own.Id).Count);
             }
             finally { if (before != null) await _f.RunOnRevitThread(app => app.ActiveUIDocument.ActiveView = before); }
         }

@@ -25,6 +25,20 @@ namespace RevitMcpAddin.Tests
             Assert.Equal("success", (string)r["status"]);
             var wall = f.All<Wall>().Single(w => w.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() == comment);
             Assert.Equal(4.0 / 0.3048, ((LocationCurve)wall.Location).Curve.Length, 3);
+
+            // Un nivel cuyo nombre contiene el pedido y va antes no le gana al nombre exacto.
+            string lv = "H3a N" + AddinFixture.Tag();
+            ElementId exact = null;
+            await f.RunOnRevitThread(app =>
+            {
+                using var t = new Transaction(app.ActiveUIDocument.Document, "H3a niveles");
+                t.Start();
+                Level.Create(app.ActiveUIDocument.Document, 900).Name = lv + "0";
+                var l = Level.Create(app.ActiveUIDocument.Document, 910); l.Name = lv; exact = l.Id;
+                t.Commit();
+            });
+            await f.Post("/create_walls", new { walls = new[] { new { start = new { x = 100.0, y = 210.0 }, end = new { x = 104.0, y = 210.0 }, levelName = lv, comments = comment + "-N" } } });
+            Assert.Equal(exact, f.All<Wall>().Single(w => w.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() == comment + "-N").LevelId);
         }
 
         [Fact]
@@ -52,6 +66,12 @@ namespace RevitMcpAddin.Tests
             var mat = f.All<Material>().Single(m => m.Name == name);
             Assert.Equal((byte)20, mat.Color.Green);
             Assert.Equal("Concreto H3a", mat.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION).AsString());
+
+            // El mismo nombre nuevo dos veces en un lote: se crea una vez y la segunda lo actualiza.
+            string twice = "H3a Material " + AddinFixture.Tag();
+            r = await f.Post("/create_materials_masterformat", new { materials = new[] { new { name = twice, description = "Uno" }, new { name = twice, description = "Dos" } } });
+            Assert.Equal((1, 1), ((int)r["createdCount"], (int)r["updatedCount"]));
+            Assert.Equal("Dos", f.All<Material>().Single(m => m.Name == twice).get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION).AsString());
         }
 
         [Fact]
@@ -111,6 +131,13 @@ namespace RevitMcpAddin.Tests
             Assert.Contains(mark + "-02", marks);
             Assert.Single(f.All<Material>(), m => m.Name == glass);
             Assert.Contains(f.All<ViewSchedule>(), s => s.Name == "SUBCONTRATO - MUROS CORTINA (WEB)");
+
+            // Dos ítems del mismo sistema y tamaño con otro módulo y precio no comparten tipo: el primero conserva su costo.
+            string m1 = "H3A-" + AddinFixture.Tag(), m2 = "H3A-" + AddinFixture.Tag();
+            await f.Post("/import_curtain_wall_subcontract", new { items = new[] { new { mark = m1, moduleWidthMm = 1300.0, rateM2Mxn = 5000.0 }, new { mark = m2, moduleWidthMm = 650.0, rateM2Mxn = 6000.0 } } });
+            Func<string, Element> typeOf = m => f.Doc.GetElement(f.All<DirectShape>().Single(s => s.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() == m).GetTypeId());
+            Assert.Equal(Math.Round(2.6 * 2.97, 3) * 5000.0, typeOf(m1).get_Parameter(BuiltInParameter.ALL_MODEL_COST).AsDouble(), 2);
+            Assert.NotEqual(typeOf(m1).Id, typeOf(m2).Id);
         }
 
         [Fact]

@@ -76,6 +76,9 @@ namespace RevitMcpAddin.Tests
             r = await f.CallTool("update_revit_material_costs", new { mappings = new[] { new { materialName = mat.Name, cost = 77.5 } } });
             Assert.Contains("updated 1 materials", (string)r["message"]);
             Assert.Equal(77.5, mat.get_Parameter(BuiltInParameter.MATERIAL_COST).AsDouble(), 6);
+            // Una entrada sin costo no pone el costo a 0.
+            await f.CallTool("update_revit_material_costs", new { mappings = new[] { new { materialName = mat.Name } } });
+            Assert.Equal(77.5, mat.get_Parameter(BuiltInParameter.MATERIAL_COST).AsDouble(), 6);
         }
 
         [Fact]

@@ -591,7 +591,7 @@ namespace RevitMcpAddin
                                 unconnectedConnectors.Add(new
                                 {
                                     domain = c.Domain.ToString(),
-                                    diameter = c.Radius * 2.0 * 304.8, // convert to mm
+                                    diameter = c.Shape == ConnectorProfileType.Round ? c.Radius * 2.0 * 304.8 : (double?)null, // convert to mm; Radius throws on non-round connectors
                                     x = c.Origin.X * 304.8,
                                     y = c.Origin.Y * 304.8,
                                     z = c.Origin.Z * 304.8

@@ -98,8 +98,7 @@ namespace RevitMcpAddin
                     {
                         try
                         {
-                            // If parsing or a cast fails, the values read before the failure stay
-                            // and the rest keep their defaults.
+                            // If parsing or a cast fails, the request answers an error and nothing runs.
                             dynamic d = JsonConvert.DeserializeObject(body);
                             if (d != null)
                             {
@@ -110,7 +109,7 @@ namespace RevitMcpAddin
                                 if (d.deleteExisting != null) deleteExisting = (bool)d.deleteExisting;
                             }
                         }
-                        catch { }
+                        catch (Exception ex) { response.StatusCode = 400; await WriteResponse(response, new { status = "error", message = ex.Message }); return; }
                     }
                 }
             }

@@ -74,9 +74,8 @@ namespace RevitMcpAddin
                     {
                         try
                         {
-                            // Malformed JSON or a value of the wrong type ends parsing silently.
-                            // Values assigned before the failure are kept and the rest stay at
-                            // their defaults.
+                            // Malformed JSON or a value of the wrong type answers an error and
+                            // nothing runs.
                             dynamic json = JsonConvert.DeserializeObject(bodyString);
                             if (json.sheetNumberPrefix != null)
                                 sheetNumberPrefix = (string)json.sheetNumberPrefix;
@@ -85,7 +84,7 @@ namespace RevitMcpAddin
                             if (json.levelFilter != null) levelFilter = (string)json.levelFilter;
                             if (json.gridFilter != null) gridFilter = (string)json.gridFilter;
                         }
-                        catch { }
+                        catch (Exception ex) { response.StatusCode = 400; await WriteResponse(response, new { status = "error", message = ex.Message }); return; }
                     }
                 }
             }
@@ -105,7 +104,7 @@ namespace RevitMcpAddin
                         .OfCategory(BuiltInCategory.OST_StructuralFraming)
                         .Cast<FamilySymbol>()
                         // [AI-EXCELLENCE] HU-05: Filter structural families to beams/columns ONLY
-                        .Where(fs => fs.Family?.FamilyPlacementType == FamilyPlacementType.OneLevelBasedHosted || fs.Category?.Id?.Value == (long)BuiltInCategory.OST_StructuralColumns)
+                        .Where(fs => fs.Family?.FamilyPlacementType == FamilyPlacementType.CurveDrivenStructural || fs.Category?.Id?.Value == (long)BuiltInCategory.OST_StructuralColumns)
                         .ToList();
                     // With no matching symbols the request returns NoFamilies before any family is
                     // loaded or any transaction is opened.
@@ -328,7 +327,7 @@ namespace RevitMcpAddin
                                     // [HU-02] Reusar cachedAreaTag en lugar de llamar a area.EnsureAreaTag
                                     var centerFamInst = view3D.GetAllElements()
                                         .OfType<FamilyInstance>()
-                                        .FirstOrDefault(fi => (fi.Symbol?.Family?.Name ?? string.Empty).Contains("feo")) // look for eFEO
+                                        .FirstOrDefault(fi => (fi.Symbol?.Family?.Name ?? string.Empty).Contains("feo", StringComparison.OrdinalIgnoreCase)) // look for eFEO
                                         ?? view3D.GetAllElements().OfType<FamilyInstance>().FirstOrDefault();
 
                                     if (cachedAreaTag != null)
@@ -413,10 +412,10 @@ namespace RevitMcpAddin
 
                                     // The sheet number comes from the view's zone. Zone "ZA12"
                                     // gives acronym ZA, prefixNum ZA-12 and sheet number
-                                    // ESTR-ZA-12. An empty zone gives ESTR-EST-XXX. A digits-only
-                                    // zone "12" gives ESTR-EST-12.
+                                    // ESTR-ZA-12. An empty zone gives ESTR-EST-XXX and a digits-only
+                                    // zone "12" gives ESTR-EST-12, EST being sheetNumberPrefix.
                                     string acronym = new string((zoneTag ?? string.Empty).Where(char.IsLetter).ToArray());
-                                    string prefixBase = string.IsNullOrWhiteSpace(acronym) ? "EST" : acronym;
+                                    string prefixBase = string.IsNullOrWhiteSpace(acronym) ? sheetNumberPrefix : acronym;
                                     string prefixNum = string.IsNullOrWhiteSpace(zoneTag)
                                                         ? $"{prefixBase}-XXX"
                                                         : $"{prefixBase}-{new string(zoneTag.Where(char.IsDigit).ToArray())}";

@@ -44,7 +44,7 @@ namespace RevitMcpAddin
                                 if (data.materialName != null) targetMaterialName = (string)data.materialName;
                                 if (data.autoJoin != null) autoJoin = (bool)data.autoJoin;
                             }
-                        } catch {}
+                        } catch (Exception ex) { response.StatusCode = 400; await WriteResponse(response, new { status = "error", message = ex.Message }); return; }
                     }
                 }
             }

@@ -343,7 +343,7 @@ namespace Autodesk.Revit.DB
         public int Id => Index;
         public Element Owner => OwnerE;
         public XYZ Origin => OriginV;
-        public double Radius => RadiusV;
+        public double Radius => Shape == ConnectorProfileType.Round ? RadiusV : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connector's shape is not round.");
         public double Width => WidthV;
         public double Height => HeightV;
         public Domain Domain => DomainV;

@@ -144,6 +144,11 @@ namespace RevitMcpAddin.Tests
             var estr = sheets.Where(s => s.SheetNumber.StartsWith("ESTR-")).ToList();
             Assert.Equal(processed, estr.Select(s => s.SheetNumber).Distinct().Count());
             Assert.All(estr, s => Assert.Single(s.GetAllPlacedViews(), id => f.Doc.GetElement(id) is View3D));
+
+            string prefix = "P" + AddinFixture.Tag();
+            var withPrefix = await f.Post("/create_beam_sheets", new { sheetNumberPrefix = prefix });
+            Assert.Equal(processed, (int)withPrefix["processed"]);
+            Assert.Equal(processed, f.All<ViewSheet>().Count(s => s.SheetNumber.StartsWith("ESTR-" + prefix + "-")));
         }
 
         [Fact]

@@ -213,6 +213,8 @@ namespace RevitMcpAddin.Tests
         {
             var details = (JArray)(await f.Get("/check_connections"))["details"];
             Assert.Contains(details, d => ((JArray)d["unconnectedConnectors"]).Count > 0);
+            // Bandeja de cables: conectores rectangulares abiertos, sin diámetro.
+            Assert.Contains(details, d => (string)d["category"] == "Bandejas de cables" && d["unconnectedConnectors"][0]["diameter"].Type == JTokenType.Null);
         }
 
         [Fact]

@@ -806,9 +806,12 @@ namespace RevitMcpAddin.Belnelin
                         var doc = JObject.Parse(getJson);
                         var rawItems = doc["fields"]?["itemsJson"]?["stringValue"]?.ToString();
                         var rawRevs = doc["fields"]?["modelRevsJson"]?["stringValue"]?.ToString();
-                        if (!string.IsNullOrWhiteSpace(rawItems)) { try { items = JArray.Parse(rawItems); } catch { } }
-                        if (!string.IsNullOrWhiteSpace(rawRevs)) { try { modelRevs = JObject.Parse(rawRevs); } catch { } }
+                        // Un feed ilegible no se pisa con solo la orden nueva (se perderían historial y revisiones).
+                        if (!string.IsNullOrWhiteSpace(rawItems)) { try { items = JArray.Parse(rawItems); } catch { return (localOk, 0, ""); } }
+                        if (!string.IsNullOrWhiteSpace(rawRevs)) { try { modelRevs = JObject.Parse(rawRevs); } catch { return (localOk, 0, ""); } }
                     }
+                    // Solo un documento inexistente (404) empieza vacío; otro fallo de lectura no publica.
+                    else if (getResp.StatusCode != System.Net.HttpStatusCode.NotFound) return (localOk, 0, "");
 
                     // ---- Rev incremental e idempotente ─────────────────────
                     // El rev SOLO se incrementa cuando bumpRev = true. Cualquier otra llamada

@@ -220,7 +220,8 @@ namespace RevitMcpAddin.Belnelin
             DocumentContextChanged?.Invoke();
 
             var sess = Session.CurrentSession;
-            if (sess != null && sess.IsValid && prev != null && prev.IsInBelnelin)
+            // Offline only for the tracked document; a different one closing leaves presence open.
+            if (sess != null && sess.IsValid && prev != null && prev.IsInBelnelin && string.Equals(prev.Title, title, StringComparison.OrdinalIgnoreCase))
             {
                 _ = Task.Run(() => Cloud.PublishPresenceAsync(sess, prev.BelnelinProject, prev.Title, false, CancellationToken.None));
             }

@@ -335,6 +335,16 @@ namespace RevitMcpAddin.Tests
             // El monitor lee la revisión del change-feed local.
             await Svc.PollIncidentsNowAsync(true);
             Assert.Equal((long)local["modelRevs"][Pid]["rev"], Svc.CloudModelRev);
+
+            // Un itemsJson ilegible en la nube no se sustituye por solo la orden nueva.
+            var items = (await GetDoc("TES_CHANGE_FEED"))["fields"]["itemsJson"];
+            await PatchFields("TES_CHANGE_FEED", new JObject { ["itemsJson"] = Str("[{roto") });
+            try
+            {
+                await Svc.Cloud.PublishModelChangeOrderAsync(Pid, "Orden sobre un feed roto", "ready", Svc.Session.CurrentSession);
+                Assert.Equal("[{roto", (string)(await GetDoc("TES_CHANGE_FEED"))["fields"]["itemsJson"]["stringValue"]);
+            }
+            finally { await PatchFields("TES_CHANGE_FEED", new JObject { ["itemsJson"] = items }); }
         }
 
         [Fact]

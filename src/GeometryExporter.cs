@@ -995,9 +995,10 @@ namespace RevitMcpAddin
             if (targetLevel == null)
                 throw new Exception("No se encontró el nivel objetivo en el modelo.");
 
-            // The elevation stays in feet. Every tolerance below is written in metres and divided
+            // The elevation stays in feet and is taken from the internal origin, like the bounding
+            // boxes it is compared with. Every tolerance below is written in metres and divided
             // by FtToM so the comparison happens in feet.
-            double zLevel = targetLevel.Elevation;
+            double zLevel = targetLevel.ProjectElevation;
 
             // Función para extraer malla triangulada de un elemento (optimizada)
             Func<Element, object> extractMesh = delegate(Element elem)
@@ -1288,7 +1289,7 @@ namespace RevitMcpAddin
             {
                 status = "success",
                 project = doc.Title,
-                level = new { id = (long)targetLevel.Id.Value, name = targetLevel.Name, elevationM = Math.Round(zLevel * FtToM, 3) },
+                level = new { id = (long)targetLevel.Id.Value, name = targetLevel.Name, elevationM = Math.Round(targetLevel.Elevation * FtToM, 3) },
                 counts = new {
                     grids = gridsOut.Count,
                     floors = floorsOut.Count,

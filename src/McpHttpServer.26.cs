@@ -425,8 +425,8 @@ namespace RevitMcpAddin
                         default:
                             result = JsonConvert.SerializeObject(new
                             {
-                                status = "success",
-                                message = $"Herramienta '{toolName}' procesada en Revit con éxito."
+                                status = "error",
+                                message = $"Herramienta '{toolName}' no reconocida."
                             });
                             break;
                     }

@@ -314,17 +314,18 @@ namespace RevitMcpAddin
                     Level level = doc.GetElement(group.Key) as Level;
                     string levelName = level != null ? level.Name : "General";
 
+                    ViewSheet sheet = null;
                     try
                     {
-                        ViewSheet sheet = ViewSheet.Create(doc, titleBlockId);
+                        sheet = ViewSheet.Create(doc, titleBlockId);
                         // Numbers run on from startNumber. With prefix "E-" and start 101, the
                         // sheets are E-101, E-102 and so on. The number is used up even if
-                        // assigning it throws.
+                        // assigning it throws; the sheet made for it is then deleted.
                         sheet.SheetNumber = $"{sheetPrefix}{currentNum++}";
                         sheet.Name = $"Detalle de Vigas y Trabes - {levelName}";
                         created++;
                     }
-                    catch { }
+                    catch { if (sheet != null && sheet.IsValidObject) doc.Delete(sheet.Id); }
                 }
                 tx.Commit();
             }

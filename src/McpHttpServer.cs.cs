@@ -121,8 +121,7 @@ public partial class McpHttpServer
                     {
                         foreach (var update in updates)
                         {
-                            // The sheets are searched again for every update, so a sheet
-                            // renumbered by an earlier update is found only under its new number.
+                            // The sheets are searched again for every update.
                             string sheetNumber = (string)update.sheetNumber;
                             string desc = (string)update.description;
 
@@ -143,8 +142,8 @@ public partial class McpHttpServer
                                                       sheetElem.LookupParameter("Descripción de la Hoja");
 
                                 // The ?? chain stops at the first parameter that exists, even if
-                                // it is read-only or not text. In that case the sheet-number
-                                // branch below runs instead of the remaining names being tried.
+                                // it is read-only or not text. In that case the sheet's built-in
+                                // description below is tried instead of the remaining names.
                                 if (descParam != null && !descParam.IsReadOnly && descParam.StorageType == StorageType.String)
                                 {
                                     descParam.Set(desc);
@@ -152,18 +151,12 @@ public partial class McpHttpServer
                                 }
                                 else
                                 {
-                                    // Fall back to making sure we map UI hints
-                                    // Drawing # -> hoja
-                                    Parameter generalParam = sheetElem.LookupParameter("Drawing Number") ?? 
-                                                             sheetElem.LookupParameter("Número de plano") ?? 
-                                                             sheetElem.LookupParameter("Hoja Number") ??
-                                                             sheetElem.get_Parameter(BuiltInParameter.ALL_MODEL_SHEET_NUMBER);
+                                    // Fall back to the sheet's own description; the sheet number
+                                    // is never written, and a sheet with neither is not counted.
+                                    Parameter generalParam = sheetElem.get_Parameter(BuiltInParameter.SHEET_DESCRIPTION);
                                     if (generalParam != null && !generalParam.IsReadOnly && generalParam.StorageType == StorageType.String)
                                     {
-                                        // Sheet A101 with description "Plan" becomes "A101 Plan",
-                                        // so a later update in the same request that names A101 no
-                                        // longer finds it.
-                                        generalParam.Set(sheetNumber + " " + desc);
+                                        generalParam.Set(desc);
                                         count++;
                                     }
                                 }

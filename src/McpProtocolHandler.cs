@@ -32,7 +32,7 @@ namespace RevitMcpAddin
                             if (resp != null) responses.Add(resp);
                         }
                     }
-                    return JsonConvert.SerializeObject(responses, Formatting.Indented);
+                    return responses.Count > 0 ? JsonConvert.SerializeObject(responses, Formatting.Indented) : "";
                 }
                 else if (token is JObject obj)
                 {
@@ -138,7 +138,7 @@ namespace RevitMcpAddin
                     return CreateSuccessObject(id, new { prompts = new object[] { } });
 
                 default:
-                    return CreateErrorObject(id, -32601, "Method not found: " + method);
+                    return id != null ? CreateErrorObject(id, -32601, "Method not found: " + method) : null;
             }
         }
 

@@ -164,6 +164,11 @@ namespace RevitMcpAddin.Tests
             Assert.EndsWith("Planos de vigas creados: " + levels, (string)r["text"]);
             Assert.NotNull(await Sheet(prefix + "7"));
             Assert.Equal(levels, f.All<ViewSheet>().Count(s => s.SheetNumber.StartsWith(prefix)));
+
+            // Otra vez con los mismos números: no se crea ninguno y no queda ningún plano de más.
+            int total = f.All<ViewSheet>().Length;
+            Assert.EndsWith("Planos de vigas creados: 0", (string)(await f.CallTool("create_beam_sheets", new { sheetPrefix = prefix, startNumber = 7 }))["text"]);
+            Assert.Equal(total, f.All<ViewSheet>().Length);
         }
 
         [Fact]
@@ -211,6 +216,7 @@ namespace RevitMcpAddin.Tests
             Assert.Equal(-32602, await Code("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{}}"));
             var failing = await f.CallTool("set_parameter", new { elementId = 987654321, parameterName = "x" });
             Assert.True((bool)failing["isError"]);
+            Assert.True((bool)(await f.CallTool("herramienta_inexistente", null))["isError"]);
         }
 
         [Fact]
@@ -225,7 +231,7 @@ namespace RevitMcpAddin.Tests
             Assert.Empty((JArray)answers[1]["result"]["resources"]);
             Assert.Empty((JArray)answers[2]["result"]["prompts"]);
             Assert.Contains("ELBEVEX", (string)answers[3]["result"]["content"][0]["text"]);
-            Assert.Equal("[]", (await f.Send("POST", "/", "[{\"jsonrpc\":\"2.0\",\"method\":\"initialized\"}]")).Body);
+            Assert.Equal("", (await f.Send("POST", "/", "[{\"jsonrpc\":\"2.0\",\"method\":\"initialized\"}]")).Body);
             Assert.Equal(33, ((JArray)(await f.Get("/mcp/tools"))["tools"]).Count);
         }
     }

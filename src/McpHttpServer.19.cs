@@ -226,13 +226,12 @@ namespace RevitMcpAddin
                 List<VectorSegment> cleaned = PruneDeadEndSpurs(SplitAllOrthogonalIntersections(PruneOrphanedTicks(kept, 10f, 3.5f)), 35f, 4f);
                 SnapOrthogonalCorners(cleaned, 3.5f);
 
-                var inRegion = new List<VectorSegment>(cleaned);
                 // Second merge with a tight 4 px gap only joins pieces left adjacent after the
                 // cleanup above.
-                MergeCollinearSegments(inRegion, 4f, 4f);
+                MergeCollinearSegments(cleaned, 4f, 4f);
 
                 var finalSegments = new List<VectorSegment>();
-                foreach (VectorSegment s in inRegion)
+                foreach (VectorSegment s in cleaned)
                 {
                     if (s.Merged || s.Length < 4f) continue;
                     s.SnapOrthogonal();

@@ -8,7 +8,7 @@ using Autodesk.Revit.DB;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-// Auxiliares de HandleCreateBeamSheets (src/McpHttpServer.7.cs): familias, bitácora, vistas, niveles, símbolos,
+// Auxiliares de HandleCreateBeamSheets (src/McpHttpServer.BeamSheets.cs): familias, bitácora, vistas, niveles, símbolos,
 // usuario y campos del cuadro de rótulo.
 namespace RevitMcpAddin.Compat
 {

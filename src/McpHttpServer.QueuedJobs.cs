@@ -20,19 +20,6 @@ namespace RevitMcpAddin
     public partial class McpHttpServer
     {
         /// <summary>
-        /// Asignar EventExecutionMethod encola el trabajo en la cola del manejador; quien asigna
-        /// levanta _externalEvent.
-        /// </summary>
-        private RevitQueueEntry _externalEventHandler => new RevitQueueEntry(_requestHandler);
-
-        private sealed class RevitQueueEntry
-        {
-            private readonly McpRequestHandler _handler;
-            public RevitQueueEntry(McpRequestHandler handler) { _handler = handler; }
-            public Action<UIApplication> EventExecutionMethod { set { _handler.TaskQueue.Enqueue(value); } }
-        }
-
-        /// <summary>
         /// Runs the scan inside the external event handler and blocks until it reports back. The
         /// reply always has a status and counts every reducer, but lists details for only the first
         /// 50.
@@ -41,10 +28,10 @@ namespace RevitMcpAddin
         {
             var tcs = new TaskCompletionSource<string>();
 
-            // Each assignment queues one more piece of work; it runs once _externalEvent is raised.
+            // Each Enqueue adds one more piece of work; it runs once _externalEvent is raised.
             // Every path below must call SetResult, or the caller blocks at GetResult
             // indefinitely.
-            _externalEventHandler.EventExecutionMethod = (app) =>
+            _requestHandler.TaskQueue.Enqueue((app) =>
             {
                 try
                 {
@@ -198,7 +185,7 @@ namespace RevitMcpAddin
                 {
                     tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
                 }
-            };
+            });
 
             _externalEvent.Raise();
             // Blocks the calling thread until the handler runs on Revit's main thread. Calling
@@ -214,7 +201,7 @@ namespace RevitMcpAddin
         {
             var tcs = new TaskCompletionSource<string>();
 
-            _externalEventHandler.EventExecutionMethod = (app) =>
+            _requestHandler.TaskQueue.Enqueue((app) =>
             {
                 try
                 {
@@ -313,7 +300,7 @@ namespace RevitMcpAddin
                 {
                     tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
                 }
-            };
+            });
 
             _externalEvent.Raise();
             return tcs.Task.GetAwaiter().GetResult();
@@ -327,7 +314,7 @@ namespace RevitMcpAddin
         {
             var tcs = new TaskCompletionSource<string>();
 
-            _externalEventHandler.EventExecutionMethod = (app) => tcs.SetResult(ExecuteGetFurnitureDataSync(app.ActiveUIDocument?.Document));
+            _requestHandler.TaskQueue.Enqueue((app) => tcs.SetResult(ExecuteGetFurnitureDataSync(app.ActiveUIDocument?.Document)));
 
             _externalEvent.Raise();
             return tcs.Task.GetAwaiter().GetResult();
@@ -491,7 +478,7 @@ namespace RevitMcpAddin
         {
             var tcs = new TaskCompletionSource<string>();
 
-            _externalEventHandler.EventExecutionMethod = (app) =>
+            _requestHandler.TaskQueue.Enqueue((app) =>
             {
                 try
                 {
@@ -557,7 +544,7 @@ namespace RevitMcpAddin
                 {
                     tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
                 }
-            };
+            });
 
             _externalEvent.Raise();
             return tcs.Task.GetAwaiter().GetResult();
@@ -571,7 +558,7 @@ namespace RevitMcpAddin
         {
             var tcs = new TaskCompletionSource<string>();
 
-            _externalEventHandler.EventExecutionMethod = (app) =>
+            _requestHandler.TaskQueue.Enqueue((app) =>
             {
                 try
                 {
@@ -622,7 +609,7 @@ namespace RevitMcpAddin
                 {
                     tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = ex.Message }));
                 }
-            };
+            });
 
             _externalEvent.Raise();
             return tcs.Task.GetAwaiter().GetResult();

@@ -27,16 +27,8 @@ namespace RevitMcpAddin
             // Every path inside the delegate, including the catch, must call SetResult. Otherwise
             // the returned task never completes.
             var tcs = new TaskCompletionSource<string>();
-            _bridge.PendingTool(app => tcs.SetResult(TSNEConcreteEvent.ExecuteAssignment(app.ActiveUIDocument?.Document, targetMaterialName, autoJoin)));
+            RunOnRevitThread(app => tcs.SetResult(TSNEConcreteEvent.ExecuteAssignment(app.ActiveUIDocument?.Document, targetMaterialName, autoJoin)));
             return tcs.Task;
-        }
-
-        // Alias de "ejecutar en el hilo de Revit" (_bridge.PendingTool aquí, m_requestQueue.Enqueue en .28): encolan y elevan el evento.
-        private RevitThreadAlias _bridge => new RevitThreadAlias(RunOnRevitThread);
-        private sealed record RevitThreadAlias(Action<Action<UIApplication>> Run)
-        {
-            public void PendingTool(Action<UIApplication> action) => Run(action);
-            public void Enqueue(Action<UIApplication> action) => Run(action);
         }
     }
 
@@ -232,7 +224,7 @@ namespace RevitMcpAddin
         private Task<string> RunLinkCadFromLevelsAsync(string cadFolder)
         {
             var tcs = new TaskCompletionSource<string>();
-            _bridge.PendingTool(app => tcs.SetResult(ExecuteLinkCadFromLevelsSync(app, cadFolder)));
+            RunOnRevitThread(app => tcs.SetResult(ExecuteLinkCadFromLevelsSync(app, cadFolder)));
             return tcs.Task;
         }
 

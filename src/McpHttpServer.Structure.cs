@@ -18,12 +18,9 @@ namespace RevitMcpAddin
             var tcs = new TaskCompletionSource<string>();
             // The returned task completes only when the queued action runs and sets a result;
             // every path inside it sets exactly one.
-            m_requestQueue.Enqueue((app) => tcs.SetResult(ExecuteCreateStructureSync(app.ActiveUIDocument?.Document, columns, beams)));
+            RunOnRevitThread((app) => tcs.SetResult(ExecuteCreateStructureSync(app.ActiveUIDocument?.Document, columns, beams)));
             return tcs.Task;
         }
-
-        // Alias de RunOnRevitThread (ver _bridge en .25): encola y eleva el evento.
-        private RevitThreadAlias m_requestQueue => _bridge;
 
         /// <summary>Crea columnas y vigas (metros) en el hilo de Revit; cualquiera de los dos arreglos puede ser null.</summary>
         public static string ExecuteCreateStructureSync(Document doc, dynamic columns, dynamic beams)

@@ -27,13 +27,13 @@ namespace RevitMcpAddin
             // Every path inside the delegate, including the catch, must call SetResult. Otherwise
             // the returned task never completes.
             var tcs = new TaskCompletionSource<string>();
-            RunOnRevitThread(app => tcs.SetResult(TSNEConcreteEvent.ExecuteAssignment(app.ActiveUIDocument?.Document, targetMaterialName, autoJoin)));
+            RunOnRevitThread(app => tcs.SetResult(ConcreteMaterialAssignment.ExecuteAssignment(app.ActiveUIDocument?.Document, targetMaterialName, autoJoin)));
             return tcs.Task;
         }
     }
 
     /// <summary>sed-10: Asignación del material Concreto a vigas y columnas, en el hilo de Revit y con transacción propia.</summary>
-    public static class TSNEConcreteEvent
+    public static class ConcreteMaterialAssignment
     {
         public static string ExecuteAssignment(Document doc, string targetMaterialName, bool autoJoin)
         {

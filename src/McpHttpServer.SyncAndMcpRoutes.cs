@@ -61,7 +61,7 @@ namespace RevitMcpAddin
                         return;
                     }
 
-                    string resultJson = TSNEConcreteEvent.ExecuteAssignment(doc, targetMaterialName, autoJoin);
+                    string resultJson = ConcreteMaterialAssignment.ExecuteAssignment(doc, targetMaterialName, autoJoin);
                     tcs.SetResult(resultJson);
                 }
                 catch (Exception ex)

@@ -91,7 +91,7 @@ namespace RevitMcpAddin
                             break;
 
                         case "assign_concrete_material":
-                            result = TSNEConcreteEvent.ExecuteAssignment(doc, "concreto en estructuras f'c 250", true);
+                            result = ConcreteMaterialAssignment.ExecuteAssignment(doc, "concreto en estructuras f'c 250", true);
                             break;
 
                         case "split_walls":

@@ -19,9 +19,9 @@ namespace RevitMcpAddin
     public partial class McpHttpServer
     {
         // =====================================================================
-        // sed-10: Tarea 2 — Materiales Revit
+        // Materiales Revit
 
-        /// <summary>sed-10: Crea/duplica un material Concreto y lo asigna a vigas y columnas.</summary>
+        /// <summary>Crea/duplica un material Concreto y lo asigna a vigas y columnas.</summary>
         private Task<string> RunAssignConcretoMaterialAsync(string targetMaterialName, bool autoJoin)
         {
             // Every path inside the delegate, including the catch, must call SetResult. Otherwise
@@ -32,7 +32,7 @@ namespace RevitMcpAddin
         }
     }
 
-    /// <summary>sed-10: Asignación del material Concreto a vigas y columnas, en el hilo de Revit y con transacción propia.</summary>
+    /// <summary>Asignación del material Concreto a vigas y columnas, en el hilo de Revit y con transacción propia.</summary>
     public static class ConcreteMaterialAssignment
     {
         public static string ExecuteAssignment(Document doc, string targetMaterialName, bool autoJoin)
@@ -220,7 +220,7 @@ namespace RevitMcpAddin
 
     public partial class McpHttpServer
     {
-        /// <summary>sed-10: Verifica las vistas de planta existentes y carga el CAD correspondiente.</summary>
+        /// <summary>Verifica las vistas de planta existentes y carga el CAD correspondiente.</summary>
         private Task<string> RunLinkCadFromLevelsAsync(string cadFolder)
         {
             var tcs = new TaskCompletionSource<string>();

@@ -84,7 +84,7 @@ namespace RevitMcpAddin
                                     }
                                 }
 
-                                // --- M9.2: Asignar clave MasterFormat si se proporciona ---
+                                // --- Asignar clave MasterFormat si se proporciona ---
                                 string clave = (string)col.masterformatCode;
                                 if (!string.IsNullOrEmpty(clave)) {
                                     // A parameter named "Clave MasterFormat" is preferred, falling
@@ -131,7 +131,7 @@ namespace RevitMcpAddin
                                 Line line = Line.CreateBound(start, end);
                                 FamilyInstance newBeam = doc.Create.NewFamilyInstance(line, symbol, lvl, StructuralType.Beam);
 
-                                // --- M9.2: Asignar clave MasterFormat si se proporciona ---
+                                // --- Asignar clave MasterFormat si se proporciona ---
                                 string clave = (string)beam.masterformatCode;
                                 if (!string.IsNullOrEmpty(clave)) {
                                     Parameter cp = newBeam.LookupParameter("Clave MasterFormat") ?? newBeam.get_Parameter(BuiltInParameter.UNIFORMAT_CODE);

@@ -44,9 +44,9 @@ namespace RevitMcpAddin
                     // An existing material whose trimmed name matches the target, ignoring case,
                     // is reused. If none matches, a material named "CONCRETO" is taken and renamed
                     // further down.
-                    Material newMaterial = materials.FirstOrDefault((Material m) => ((Element)(object)m).Name.Trim().Equals(targetMaterialName, StringComparison.OrdinalIgnoreCase));
+                    Material newMaterial = materials.FirstOrDefault((Material m) => m.Name.Trim().Equals(targetMaterialName, StringComparison.OrdinalIgnoreCase));
                     if (newMaterial == null)
-                        newMaterial = materials.FirstOrDefault((Material m) => ((Element)(object)m).Name.Trim().Equals("CONCRETO", StringComparison.OrdinalIgnoreCase));
+                        newMaterial = materials.FirstOrDefault((Material m) => m.Name.Trim().Equals("CONCRETO", StringComparison.OrdinalIgnoreCase));
 
                     Material templateMaterial = null;
                     // The template is the first framing instance whose own material parameter, or
@@ -55,13 +55,13 @@ namespace RevitMcpAddin
                     List<FamilyInstance> structuralElements = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralFraming).WhereElementIsNotElementType().Cast<FamilyInstance>().ToList();
                     foreach (var elem in structuralElements)
                     {
-                        Parameter mParam = ((Element)(object)elem).get_Parameter((BuiltInParameter)(-1005500));
+                        Parameter mParam = elem.get_Parameter((BuiltInParameter)(-1005500));
                         if (mParam != null && mParam.AsElementId() != ElementId.InvalidElementId)
                         {
                             Material m = doc.GetElement(mParam.AsElementId()) as Material;
                             if (m != null) { templateMaterial = m; break; }
                         }
-                        Element sym = doc.GetElement(((Element)(object)elem).GetTypeId());
+                        Element sym = doc.GetElement(elem.GetTypeId());
                         if (sym != null)
                         {
                             Parameter sMParam = sym.get_Parameter((BuiltInParameter)(-1005500));
@@ -75,9 +75,9 @@ namespace RevitMcpAddin
                     // Name-based fallbacks, tried in this order. The last one takes any name
                     // containing "Concrete" but not "Sof".
                     if (templateMaterial == null)
-                        templateMaterial = materials.FirstOrDefault((Material m) => ((Element)(object)m).Name.Trim().Equals("CONCRETE-CAST-IN-PLACE CONCRETE - SHEAR WALL", StringComparison.OrdinalIgnoreCase));
+                        templateMaterial = materials.FirstOrDefault((Material m) => m.Name.Trim().Equals("CONCRETE-CAST-IN-PLACE CONCRETE - SHEAR WALL", StringComparison.OrdinalIgnoreCase));
                     if (templateMaterial == null)
-                        templateMaterial = materials.FirstOrDefault((Material m) => ((Element)(object)m).Name.IndexOf("Concrete", StringComparison.OrdinalIgnoreCase) >= 0 && ((Element)(object)m).Name.IndexOf("Sof", StringComparison.OrdinalIgnoreCase) < 0);
+                        templateMaterial = materials.FirstOrDefault((Material m) => m.Name.IndexOf("Concrete", StringComparison.OrdinalIgnoreCase) >= 0 && m.Name.IndexOf("Sof", StringComparison.OrdinalIgnoreCase) < 0);
 
                     // The type sets make each type get written once. A type id is added even when
                     // none of its parameters could be written, so the type counts mean types seen,
@@ -97,16 +97,16 @@ namespace RevitMcpAddin
                             if (templateMaterial != null) newMaterial = templateMaterial.Duplicate(targetMaterialName);
                             else { ElementId nId = Material.Create(doc, targetMaterialName); newMaterial = doc.GetElement(nId) as Material; }
                         }
-                        else if (!((Element)(object)newMaterial).Name.Equals(targetMaterialName, StringComparison.OrdinalIgnoreCase))
+                        else if (!newMaterial.Name.Equals(targetMaterialName, StringComparison.OrdinalIgnoreCase))
                         {
                             // A failed rename is ignored. The material keeps its current name, and
                             // that name is what the result reports.
-                            try { ((Element)(object)newMaterial).Name = targetMaterialName; } catch { }
+                            try { newMaterial.Name = targetMaterialName; } catch { }
                         }
 
                         // When the reused material is the template itself, nothing is copied. The
                         // appearance asset is copied only if the template has one.
-                        if (templateMaterial != null && ((Element)(object)newMaterial).Id != ((Element)(object)templateMaterial).Id)
+                        if (templateMaterial != null && newMaterial.Id != templateMaterial.Id)
                         {
                             if (templateMaterial.AppearanceAssetId != ElementId.InvalidElementId) newMaterial.AppearanceAssetId = templateMaterial.AppearanceAssetId;
                             newMaterial.Color = templateMaterial.Color; newMaterial.Transparency = templateMaterial.Transparency; newMaterial.Smoothness = templateMaterial.Smoothness;
@@ -121,35 +121,35 @@ namespace RevitMcpAddin
                         // contains "Conc" is used, in dark grey (80,80,80).
                         if (newMaterial.CutForegroundPatternId == ElementId.InvalidElementId)
                         {
-                            FillPatternElement concPat = new FilteredElementCollector(doc).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>().FirstOrDefault((FillPatternElement p) => ((Element)(object)p).Name.IndexOf("Conc", StringComparison.OrdinalIgnoreCase) >= 0);
-                            if (concPat != null) { newMaterial.CutForegroundPatternId = ((Element)(object)concPat).Id; newMaterial.CutForegroundPatternColor = new Color((byte)80, (byte)80, (byte)80); }
+                            FillPatternElement concPat = new FilteredElementCollector(doc).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>().FirstOrDefault((FillPatternElement p) => p.Name.IndexOf("Conc", StringComparison.OrdinalIgnoreCase) >= 0);
+                            if (concPat != null) { newMaterial.CutForegroundPatternId = concPat.Id; newMaterial.CutForegroundPatternColor = new Color(80, 80, 80); }
                         }
 
                         foreach (var beam in structuralElements)
                         {
-                            Parameter mParam = ((Element)(object)beam).get_Parameter((BuiltInParameter)(-1005500));
+                            Parameter mParam = beam.get_Parameter((BuiltInParameter)(-1005500));
                             // The built-in parameter is tried first, then named parameters in
                             // order. An instance counts at most once because of the break.
-                            if (mParam != null && !((APIObject)(object)mParam).IsReadOnly) { mParam.Set(((Element)(object)newMaterial).Id); assignedBeams++; }
+                            if (mParam != null && !mParam.IsReadOnly) { mParam.Set(newMaterial.Id); assignedBeams++; }
                             else
                             {
                                 foreach (string pName in new string[] { "Material estructural", "Material", "Structural Material" })
                                 {
-                                    Parameter p = ((Element)(object)beam).LookupParameter(pName);
-                                    if (p != null && !((APIObject)(object)p).IsReadOnly && p.StorageType == StorageType.ElementId) { p.Set(((Element)(object)newMaterial).Id); assignedBeams++; break; }
+                                    Parameter p = beam.LookupParameter(pName);
+                                    if (p != null && !p.IsReadOnly && p.StorageType == StorageType.ElementId) { p.Set(newMaterial.Id); assignedBeams++; break; }
                                 }
                             }
                             // Each type is visited only on its first instance, so later instances
                             // of the same type don't rewrite it.
-                            ElementId tid = ((Element)(object)beam).GetTypeId();
+                            ElementId tid = beam.GetTypeId();
                             if (tid != ElementId.InvalidElementId && !uniqueBTypes.Contains(tid))
                             {
                                 Element sym = doc.GetElement(tid);
                                 if (sym != null)
                                 {
                                     Parameter sP = sym.get_Parameter((BuiltInParameter)(-1005500));
-                                    if (sP != null && !((APIObject)(object)sP).IsReadOnly) sP.Set(((Element)(object)newMaterial).Id);
-                                    else { foreach (string pName2 in new string[] { "Material estructural", "Material", "Structural Material" }) { Parameter sA = sym.LookupParameter(pName2); if (sA != null && !((APIObject)(object)sA).IsReadOnly && sA.StorageType == StorageType.ElementId) { sA.Set(((Element)(object)newMaterial).Id); break; } } }
+                                    if (sP != null && !sP.IsReadOnly) sP.Set(newMaterial.Id);
+                                    else { foreach (string pName2 in new string[] { "Material estructural", "Material", "Structural Material" }) { Parameter sA = sym.LookupParameter(pName2); if (sA != null && !sA.IsReadOnly && sA.StorageType == StorageType.ElementId) { sA.Set(newMaterial.Id); break; } } }
                                 }
                                 uniqueBTypes.Add(tid);
                             }
@@ -157,26 +157,26 @@ namespace RevitMcpAddin
 
                         // Covers both structural and architectural column categories. The cast
                         // assumes every such element is a FamilyInstance.
-                        LogicalOrFilter strcFilt = new LogicalOrFilter((ElementFilter)new ElementCategoryFilter(BuiltInCategory.OST_StructuralColumns), (ElementFilter)new ElementCategoryFilter(BuiltInCategory.OST_Columns));
-                        List<FamilyInstance> columns = new FilteredElementCollector(doc).WherePasses((ElementFilter)strcFilt).WhereElementIsNotElementType().Cast<FamilyInstance>().ToList();
+                        LogicalOrFilter strcFilt = new LogicalOrFilter(new ElementCategoryFilter(BuiltInCategory.OST_StructuralColumns), new ElementCategoryFilter(BuiltInCategory.OST_Columns));
+                        List<FamilyInstance> columns = new FilteredElementCollector(doc).WherePasses(strcFilt).WhereElementIsNotElementType().Cast<FamilyInstance>().ToList();
                         foreach (var column in columns)
                         {
                             bool ok = false;
                             // Two built-in parameters are tried in order, and the first writable
                             // one wins.
                             foreach (BuiltInParameter bp in new BuiltInParameter[] { (BuiltInParameter)(-1005500), (BuiltInParameter)(-1002107) })
-                            { Parameter p = ((Element)(object)column).get_Parameter(bp); if (p != null && !((APIObject)(object)p).IsReadOnly) { p.Set(((Element)(object)newMaterial).Id); ok = true; break; } }
-                            if (!ok) { foreach (string pName in new string[] { "Material estructural", "Material", "Material de columna", "Structural Material" }) { Parameter p = ((Element)(object)column).LookupParameter(pName); if (p != null && !((APIObject)(object)p).IsReadOnly && p.StorageType == StorageType.ElementId) { p.Set(((Element)(object)newMaterial).Id); ok = true; break; } } }
+                            { Parameter p = column.get_Parameter(bp); if (p != null && !p.IsReadOnly) { p.Set(newMaterial.Id); ok = true; break; } }
+                            if (!ok) { foreach (string pName in new string[] { "Material estructural", "Material", "Material de columna", "Structural Material" }) { Parameter p = column.LookupParameter(pName); if (p != null && !p.IsReadOnly && p.StorageType == StorageType.ElementId) { p.Set(newMaterial.Id); ok = true; break; } } }
                             // Only instances where a parameter was actually set are counted.
                             if (ok) assignedCols++;
-                            ElementId ctid = ((Element)(object)column).GetTypeId();
+                            ElementId ctid = column.GetTypeId();
                             if (ctid != ElementId.InvalidElementId && !uniqueCTypes.Contains(ctid))
                             {
                                 Element sym = doc.GetElement(ctid);
                                 if (sym != null)
                                 {
-                                    bool sOk = false; foreach (BuiltInParameter bp2 in new BuiltInParameter[] { (BuiltInParameter)(-1005500), (BuiltInParameter)(-1002107) }) { Parameter sP = sym.get_Parameter(bp2); if (sP != null && !((APIObject)(object)sP).IsReadOnly) { sP.Set(((Element)(object)newMaterial).Id); sOk = true; break; } }
-                                    if (!sOk) { foreach (string pName2 in new string[] { "Material estructural", "Material", "Material de columna", "Structural Material" }) { Parameter sA = sym.LookupParameter(pName2); if (sA != null && !((APIObject)(object)sA).IsReadOnly && sA.StorageType == StorageType.ElementId) { sA.Set(((Element)(object)newMaterial).Id); break; } } }
+                                    bool sOk = false; foreach (BuiltInParameter bp2 in new BuiltInParameter[] { (BuiltInParameter)(-1005500), (BuiltInParameter)(-1002107) }) { Parameter sP = sym.get_Parameter(bp2); if (sP != null && !sP.IsReadOnly) { sP.Set(newMaterial.Id); sOk = true; break; } }
+                                    if (!sOk) { foreach (string pName2 in new string[] { "Material estructural", "Material", "Material de columna", "Structural Material" }) { Parameter sA = sym.LookupParameter(pName2); if (sA != null && !sA.IsReadOnly && sA.StorageType == StorageType.ElementId) { sA.Set(newMaterial.Id); break; } } }
                                 }
                                 uniqueCTypes.Add(ctid);
                             }
@@ -190,18 +190,18 @@ namespace RevitMcpAddin
                             {
                                 // A null view gives the model bounding box. Beams without geometry
                                 // return null and are skipped.
-                                BoundingBoxXYZ bb = ((Element)(object)beam).get_BoundingBox((Autodesk.Revit.DB.View)null);
+                                BoundingBoxXYZ bb = beam.get_BoundingBox(null);
                                 if (bb != null)
                                 {
                                     BoundingBoxIntersectsFilter filter = new BoundingBoxIntersectsFilter(new Outline(bb.Min, bb.Max));
                                     // Only structural columns are joined, not the architectural
                                     // column category assigned above.
-                                    List<Element> nearby = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns).WhereElementIsNotElementType().WherePasses((ElementFilter)filter).ToElements().ToList();
+                                    List<Element> nearby = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns).WhereElementIsNotElementType().WherePasses(filter).ToElements().ToList();
                                     foreach (var col in nearby)
                                     {
                                         // Already joined pairs are skipped. An exception on one
                                         // pair is swallowed, so the remaining pairs still run.
-                                        try { if (!JoinGeometryUtils.AreElementsJoined(doc, (Element)beam, col)) { JoinGeometryUtils.JoinGeometry(doc, (Element)beam, col); joinsCount++; } } catch { }
+                                        try { if (!JoinGeometryUtils.AreElementsJoined(doc, beam, col)) { JoinGeometryUtils.JoinGeometry(doc, beam, col); joinsCount++; } } catch { }
                                     }
                                 }
                             }
@@ -209,7 +209,7 @@ namespace RevitMcpAddin
                         trans.Commit();
                     }
                     // appearanceAssetId holds the invalid id value when the material has no asset.
-                    return JsonConvert.SerializeObject(new { status = "success", message = $"Material '{((Element)(object)newMaterial).Name}' asignado a {assignedBeams} vigas ({uniqueBTypes.Count} tipos) y {assignedCols} columnas ({uniqueCTypes.Count} tipos). Se unificaron {joinsCount} juntas de geometría.", materialName = ((Element)(object)newMaterial).Name, materialId = ((Element)(object)newMaterial).Id.Value, appearanceAssetId = newMaterial.AppearanceAssetId.Value, beamInstancesUpdated = assignedBeams, beamTypesUpdated = uniqueBTypes.Count, columnInstancesUpdated = assignedCols, columnTypesUpdated = uniqueCTypes.Count, geometryJoinsExecuted = joinsCount });
+                    return JsonConvert.SerializeObject(new { status = "success", message = $"Material '{newMaterial.Name}' asignado a {assignedBeams} vigas ({uniqueBTypes.Count} tipos) y {assignedCols} columnas ({uniqueCTypes.Count} tipos). Se unificaron {joinsCount} juntas de geometría.", materialName = newMaterial.Name, materialId = newMaterial.Id.Value, appearanceAssetId = newMaterial.AppearanceAssetId.Value, beamInstancesUpdated = assignedBeams, beamTypesUpdated = uniqueBTypes.Count, columnInstancesUpdated = assignedCols, columnTypesUpdated = uniqueCTypes.Count, geometryJoinsExecuted = joinsCount });
                 }
                 catch (Exception ex)
                 {
@@ -244,9 +244,9 @@ namespace RevitMcpAddin
                         // The workset is found by name, ignoring case. When missing, it is created
                         // in its own transaction, which commits before the import transaction
                         // starts.
-                        string wn = "00 CAD"; Workset tgt = new FilteredWorksetCollector(doc).OfKind((WorksetKind)4).FirstOrDefault((Workset w) => ((WorksetPreview)(object)w).Name.Equals(wn, StringComparison.OrdinalIgnoreCase));
+                        string wn = "00 CAD"; Workset tgt = new FilteredWorksetCollector(doc).OfKind((WorksetKind)4).FirstOrDefault((Workset w) => w.Name.Equals(wn, StringComparison.OrdinalIgnoreCase));
                         if (tgt == null) { using Transaction tw = new Transaction(doc, "Crear Subproyecto 00 CAD"); tw.Start(); tgt = Workset.Create(doc, wn); tw.Commit(); }
-                        if (tgt != null) cadWorksetId = ((WorksetPreview)(object)tgt).Id;
+                        if (tgt != null) cadWorksetId = tgt.Id;
                     }
 
                     // The exact file names are tried first, then wildcard patterns, most specific
@@ -267,7 +267,7 @@ namespace RevitMcpAddin
 
                     // Templates and views without a level are excluded. totalViewsChecked is the
                     // size of this list.
-                    List<ViewPlan> plans = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().Where((ViewPlan v) => !((Autodesk.Revit.DB.View)(object)v).IsTemplate && ((Autodesk.Revit.DB.View)(object)v).GenLevel != null).ToList();
+                    List<ViewPlan> plans = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().Where((ViewPlan v) => !v.IsTemplate && v.GenLevel != null).ToList();
                     // Collected once before any import, so it only sees CADs that existed before
                     // this run.
                     List<ImportInstance> allCads = new FilteredElementCollector(doc).OfClass(typeof(ImportInstance)).WhereElementIsNotElementType().Cast<ImportInstance>().ToList();
@@ -278,7 +278,7 @@ namespace RevitMcpAddin
                         trans.Start();
                         foreach (var view in plans)
                         {
-                            string lName = ((Element)(object)((Autodesk.Revit.DB.View)(object)view).GenLevel)?.Name?.Trim() ?? "";
+                            string lName = view.GenLevel?.Name?.Trim() ?? "";
                             string mappedDwgPath = null;
                             // A key matches when either name contains the other, and the first
                             // match in enumeration order wins. A short level name such as "Sotano"
@@ -291,25 +291,25 @@ namespace RevitMcpAddin
                                 string fn = Path.GetFileName(mappedDwgPath);
                                 // Any import owned by the view blocks a new one, whatever file it
                                 // came from.
-                                if (allCads.Any((ImportInstance c) => ((Element)(object)c).OwnerViewId == ((Element)(object)view).Id)) { results.Add(new { viewName = ((Element)(object)view).Name, levelName = lName, cadFile = fn, status = "skipped", message = "Ya existe un CAD cargado en esta vista." }); skipped++; continue; }
+                                if (allCads.Any((ImportInstance c) => c.OwnerViewId == view.Id)) { results.Add(new { viewName = view.Name, levelName = lName, cadFile = fn, status = "skipped", message = "Ya existe un CAD cargado en esta vista." }); skipped++; continue; }
                                 try
                                 {
                                     // ThisViewOnly makes the import owned by this view. That is
                                     // what lets the OwnerViewId check above skip it on a later
                                     // run.
                                     DWGImportOptions opt = new DWGImportOptions { ColorMode = (ImportColorMode)0, Placement = (ImportPlacement)1, Unit = ImportUnit.Default, ThisViewOnly = true, VisibleLayersOnly = false, AutoCorrectAlmostVHLines = true };
-                                    if (doc.Import(mappedDwgPath, (DWGImportOptions)(object)opt, (Autodesk.Revit.DB.View)(object)view, out ElementId newCadId) && newCadId != ElementId.InvalidElementId)
+                                    if (doc.Import(mappedDwgPath, opt, view, out ElementId newCadId) && newCadId != ElementId.InvalidElementId)
                                     {
                                         Element createdCad = doc.GetElement(newCadId);
                                         // The workset is set through a parameter, using the
                                         // workset's integer value. Failures there, and in pinning,
                                         // are ignored, and the CAD is still reported as imported.
-                                        if (createdCad != null) { if (cadWorksetId != WorksetId.InvalidWorksetId) { Parameter wP = createdCad.get_Parameter((BuiltInParameter)(-1002053)); if (wP != null && !((APIObject)(object)wP).IsReadOnly) { try { wP.Set(cadWorksetId.IntegerValue); } catch { } } } try { createdCad.Pinned = true; } catch { } }
-                                        results.Add(new { viewName = ((Element)(object)view).Name, levelName = lName, cadFile = fn, elementId = newCadId.Value, status = "imported", message = "CAD cargado y vinculado con éxito." }); linked++;
+                                        if (createdCad != null) { if (cadWorksetId != WorksetId.InvalidWorksetId) { Parameter wP = createdCad.get_Parameter((BuiltInParameter)(-1002053)); if (wP != null && !wP.IsReadOnly) { try { wP.Set(cadWorksetId.IntegerValue); } catch { } } } try { createdCad.Pinned = true; } catch { } }
+                                        results.Add(new { viewName = view.Name, levelName = lName, cadFile = fn, elementId = newCadId.Value, status = "imported", message = "CAD cargado y vinculado con éxito." }); linked++;
                                     }
-                                    else { results.Add(new { viewName = ((Element)(object)view).Name, levelName = lName, cadFile = fn, status = "failed", message = "doc.Import no retornó un ElementId válido." }); failed++; }
+                                    else { results.Add(new { viewName = view.Name, levelName = lName, cadFile = fn, status = "failed", message = "doc.Import no retornó un ElementId válido." }); failed++; }
                                 }
-                                catch (Exception innerEx) { results.Add(new { viewName = ((Element)(object)view).Name, levelName = lName, cadFile = fn, status = "error", message = innerEx.Message }); failed++; }
+                                catch (Exception innerEx) { results.Add(new { viewName = view.Name, levelName = lName, cadFile = fn, status = "error", message = innerEx.Message }); failed++; }
                             }
                         }
                         // Per-view failures are only recorded, so successful imports are committed

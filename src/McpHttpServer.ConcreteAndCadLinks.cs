@@ -55,7 +55,7 @@ namespace RevitMcpAddin
                     List<FamilyInstance> structuralElements = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralFraming).WhereElementIsNotElementType().Cast<FamilyInstance>().ToList();
                     foreach (var elem in structuralElements)
                     {
-                        Parameter mParam = elem.get_Parameter((BuiltInParameter)(-1005500));
+                        Parameter mParam = elem.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
                         if (mParam != null && mParam.AsElementId() != ElementId.InvalidElementId)
                         {
                             Material m = doc.GetElement(mParam.AsElementId()) as Material;
@@ -64,7 +64,7 @@ namespace RevitMcpAddin
                         Element sym = doc.GetElement(elem.GetTypeId());
                         if (sym != null)
                         {
-                            Parameter sMParam = sym.get_Parameter((BuiltInParameter)(-1005500));
+                            Parameter sMParam = sym.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
                             if (sMParam != null && sMParam.AsElementId() != ElementId.InvalidElementId)
                             {
                                 Material sm = doc.GetElement(sMParam.AsElementId()) as Material;
@@ -127,7 +127,7 @@ namespace RevitMcpAddin
 
                         foreach (var beam in structuralElements)
                         {
-                            Parameter mParam = beam.get_Parameter((BuiltInParameter)(-1005500));
+                            Parameter mParam = beam.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
                             // The built-in parameter is tried first, then named parameters in
                             // order. An instance counts at most once because of the break.
                             if (mParam != null && !mParam.IsReadOnly) { mParam.Set(newMaterial.Id); assignedBeams++; }
@@ -147,7 +147,7 @@ namespace RevitMcpAddin
                                 Element sym = doc.GetElement(tid);
                                 if (sym != null)
                                 {
-                                    Parameter sP = sym.get_Parameter((BuiltInParameter)(-1005500));
+                                    Parameter sP = sym.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
                                     if (sP != null && !sP.IsReadOnly) sP.Set(newMaterial.Id);
                                     else { foreach (string pName2 in new string[] { "Material estructural", "Material", "Structural Material" }) { Parameter sA = sym.LookupParameter(pName2); if (sA != null && !sA.IsReadOnly && sA.StorageType == StorageType.ElementId) { sA.Set(newMaterial.Id); break; } } }
                                 }
@@ -164,7 +164,7 @@ namespace RevitMcpAddin
                             bool ok = false;
                             // Two built-in parameters are tried in order, and the first writable
                             // one wins.
-                            foreach (BuiltInParameter bp in new BuiltInParameter[] { (BuiltInParameter)(-1005500), (BuiltInParameter)(-1002107) })
+                            foreach (BuiltInParameter bp in new BuiltInParameter[] { BuiltInParameter.STRUCTURAL_MATERIAL_PARAM, BuiltInParameter.MATERIAL_ID_PARAM })
                             { Parameter p = column.get_Parameter(bp); if (p != null && !p.IsReadOnly) { p.Set(newMaterial.Id); ok = true; break; } }
                             if (!ok) { foreach (string pName in new string[] { "Material estructural", "Material", "Material de columna", "Structural Material" }) { Parameter p = column.LookupParameter(pName); if (p != null && !p.IsReadOnly && p.StorageType == StorageType.ElementId) { p.Set(newMaterial.Id); ok = true; break; } } }
                             // Only instances where a parameter was actually set are counted.
@@ -175,7 +175,7 @@ namespace RevitMcpAddin
                                 Element sym = doc.GetElement(ctid);
                                 if (sym != null)
                                 {
-                                    bool sOk = false; foreach (BuiltInParameter bp2 in new BuiltInParameter[] { (BuiltInParameter)(-1005500), (BuiltInParameter)(-1002107) }) { Parameter sP = sym.get_Parameter(bp2); if (sP != null && !sP.IsReadOnly) { sP.Set(newMaterial.Id); sOk = true; break; } }
+                                    bool sOk = false; foreach (BuiltInParameter bp2 in new BuiltInParameter[] { BuiltInParameter.STRUCTURAL_MATERIAL_PARAM, BuiltInParameter.MATERIAL_ID_PARAM }) { Parameter sP = sym.get_Parameter(bp2); if (sP != null && !sP.IsReadOnly) { sP.Set(newMaterial.Id); sOk = true; break; } }
                                     if (!sOk) { foreach (string pName2 in new string[] { "Material estructural", "Material", "Material de columna", "Structural Material" }) { Parameter sA = sym.LookupParameter(pName2); if (sA != null && !sA.IsReadOnly && sA.StorageType == StorageType.ElementId) { sA.Set(newMaterial.Id); break; } } }
                                 }
                                 uniqueCTypes.Add(ctid);
@@ -244,7 +244,7 @@ namespace RevitMcpAddin
                         // The workset is found by name, ignoring case. When missing, it is created
                         // in its own transaction, which commits before the import transaction
                         // starts.
-                        string wn = "00 CAD"; Workset tgt = new FilteredWorksetCollector(doc).OfKind((WorksetKind)4).FirstOrDefault((Workset w) => w.Name.Equals(wn, StringComparison.OrdinalIgnoreCase));
+                        string wn = "00 CAD"; Workset tgt = new FilteredWorksetCollector(doc).OfKind(WorksetKind.UserWorkset).FirstOrDefault((Workset w) => w.Name.Equals(wn, StringComparison.OrdinalIgnoreCase));
                         if (tgt == null) { using Transaction tw = new Transaction(doc, "Crear Subproyecto 00 CAD"); tw.Start(); tgt = Workset.Create(doc, wn); tw.Commit(); }
                         if (tgt != null) cadWorksetId = tgt.Id;
                     }
@@ -297,14 +297,14 @@ namespace RevitMcpAddin
                                     // ThisViewOnly makes the import owned by this view. That is
                                     // what lets the OwnerViewId check above skip it on a later
                                     // run.
-                                    DWGImportOptions opt = new DWGImportOptions { ColorMode = (ImportColorMode)0, Placement = (ImportPlacement)1, Unit = ImportUnit.Default, ThisViewOnly = true, VisibleLayersOnly = false, AutoCorrectAlmostVHLines = true };
+                                    DWGImportOptions opt = new DWGImportOptions { ColorMode = ImportColorMode.Preserved, Placement = ImportPlacement.Origin, Unit = ImportUnit.Default, ThisViewOnly = true, VisibleLayersOnly = false, AutoCorrectAlmostVHLines = true };
                                     if (doc.Import(mappedDwgPath, opt, view, out ElementId newCadId) && newCadId != ElementId.InvalidElementId)
                                     {
                                         Element createdCad = doc.GetElement(newCadId);
                                         // The workset is set through a parameter, using the
                                         // workset's integer value. Failures there, and in pinning,
                                         // are ignored, and the CAD is still reported as imported.
-                                        if (createdCad != null) { if (cadWorksetId != WorksetId.InvalidWorksetId) { Parameter wP = createdCad.get_Parameter((BuiltInParameter)(-1002053)); if (wP != null && !wP.IsReadOnly) { try { wP.Set(cadWorksetId.IntegerValue); } catch { } } } try { createdCad.Pinned = true; } catch { } }
+                                        if (createdCad != null) { if (cadWorksetId != WorksetId.InvalidWorksetId) { Parameter wP = createdCad.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM); if (wP != null && !wP.IsReadOnly) { try { wP.Set(cadWorksetId.IntegerValue); } catch { } } } try { createdCad.Pinned = true; } catch { } }
                                         results.Add(new { viewName = view.Name, levelName = lName, cadFile = fn, elementId = newCadId.Value, status = "imported", message = "CAD cargado y vinculado con éxito." }); linked++;
                                     }
                                     else { results.Add(new { viewName = view.Name, levelName = lName, cadFile = fn, status = "failed", message = "doc.Import no retornó un ElementId válido." }); failed++; }

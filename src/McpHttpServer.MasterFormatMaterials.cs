@@ -151,7 +151,7 @@ namespace RevitMcpAddin
                             {
                                 // Built-in parameter taken from a raw integer; written only when
                                 // present and writable.
-                                Parameter parameter = material.get_Parameter((BuiltInParameter)(-1140422));
+                                Parameter parameter = material.get_Parameter(BuiltInParameter.KEYNOTE_PARAM);
                                 if (parameter != null && !parameter.IsReadOnly)
                                 {
                                     parameter.Set(text2);

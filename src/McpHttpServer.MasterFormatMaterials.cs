@@ -106,25 +106,25 @@ namespace RevitMcpAddin
                         List<Material> allMats = new FilteredElementCollector(doc).OfClass(typeof(Material)).Cast<Material>().ToList();
                         foreach (dynamic mat in materials)
                         {
-                            string text = (string)mat.name;
-                            if (string.IsNullOrWhiteSpace(text))
+                            string name = (string)mat.name;
+                            if (string.IsNullOrWhiteSpace(name))
                             {
                                 continue;
                             }
-                            text = text.Trim();
-                            string text2 = (string)mat.masterformatCode;
-                            string s = (string)mat.description;
-                            string s2 = (string)mat.category;
+                            name = name.Trim();
+                            string masterformatCode = (string)mat.masterformatCode;
+                            string description = (string)mat.description;
+                            string category = (string)mat.category;
                             // A missing color or channel defaults to 180; the explicit cast keeps
                             // only the low 8 bits, so 300 becomes 44.
-                            byte item = (byte)(mat.color?.r ?? 180);
-                            byte item2 = (byte)(mat.color?.g ?? 180);
-                            byte item3 = (byte)(mat.color?.b ?? 180);
+                            byte red = (byte)(mat.color?.r ?? 180);
+                            byte green = (byte)(mat.color?.g ?? 180);
+                            byte blue = (byte)(mat.color?.b ?? 180);
                             // Match on the trimmed name, ignoring case.
-                            Material material = allMats.FirstOrDefault((Material em) => em.Name.Equals(text, StringComparison.OrdinalIgnoreCase));
+                            Material material = allMats.FirstOrDefault((Material em) => em.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
                             if (material == null)
                             {
-                                ElementId id = Material.Create(doc, text);
+                                ElementId id = Material.Create(doc, name);
                                 material = doc.GetElement(id) as Material;
                                 if (material != null) allMats.Add(material);
                                 createdCount++;
@@ -142,34 +142,34 @@ namespace RevitMcpAddin
                             }
                             // Always applied, so an existing material given no color is reset to
                             // 180,180,180.
-                            material.Color = new Autodesk.Revit.DB.Color(item, item2, item3);
-                            if (!string.IsNullOrEmpty(s2))
+                            material.Color = new Autodesk.Revit.DB.Color(red, green, blue);
+                            if (!string.IsNullOrEmpty(category))
                             {
-                                material.MaterialClass = s2;
+                                material.MaterialClass = category;
                             }
-                            if (!string.IsNullOrEmpty(text2))
+                            if (!string.IsNullOrEmpty(masterformatCode))
                             {
-                                // Built-in parameter taken from a raw integer; written only when
-                                // present and writable.
-                                Parameter parameter = material.get_Parameter(BuiltInParameter.KEYNOTE_PARAM);
-                                if (parameter != null && !parameter.IsReadOnly)
+                                // Built-in keynote parameter; written only when present and
+                                // writable.
+                                Parameter keynoteParam = material.get_Parameter(BuiltInParameter.KEYNOTE_PARAM);
+                                if (keynoteParam != null && !keynoteParam.IsReadOnly)
                                 {
-                                    parameter.Set(text2);
+                                    keynoteParam.Set(masterformatCode);
                                 }
                                 // Project parameter looked up by name; receives the same code as
                                 // the built-in one.
-                                Parameter parameter2 = material.LookupParameter("Clave MasterFormat");
-                                if (parameter2 != null && !parameter2.IsReadOnly)
+                                Parameter codeParam = material.LookupParameter("Clave MasterFormat");
+                                if (codeParam != null && !codeParam.IsReadOnly)
                                 {
-                                    parameter2.Set(text2);
+                                    codeParam.Set(masterformatCode);
                                 }
                             }
-                            if (!string.IsNullOrEmpty(s))
+                            if (!string.IsNullOrEmpty(description))
                             {
-                                Parameter parameter3 = material.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION);
-                                if (parameter3 != null && !parameter3.IsReadOnly)
+                                Parameter descParam = material.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION);
+                                if (descParam != null && !descParam.IsReadOnly)
                                 {
-                                    parameter3.Set(s);
+                                    descParam.Set(description);
                                 }
                             }
                         }

@@ -64,10 +64,10 @@ namespace RevitMcpAddin
                         Element sym = doc.GetElement(elem.GetTypeId());
                         if (sym != null)
                         {
-                            Parameter sMParam = sym.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
-                            if (sMParam != null && sMParam.AsElementId() != ElementId.InvalidElementId)
+                            Parameter typeMaterialParam = sym.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
+                            if (typeMaterialParam != null && typeMaterialParam.AsElementId() != ElementId.InvalidElementId)
                             {
-                                Material sm = doc.GetElement(sMParam.AsElementId()) as Material;
+                                Material sm = doc.GetElement(typeMaterialParam.AsElementId()) as Material;
                                 if (sm != null) { templateMaterial = sm; break; }
                             }
                         }

@@ -355,9 +355,9 @@ namespace RevitMcpAddin
         {
             byte[] buffer = Encoding.UTF8.GetBytes(json);
             response.ContentLength64 = buffer.Length;
-            using (var out1 = response.OutputStream)
+            using (var output = response.OutputStream)
             {
-                await out1.WriteAsync(buffer, 0, buffer.Length);
+                await output.WriteAsync(buffer, 0, buffer.Length);
             }
         }
     }

@@ -243,7 +243,7 @@ namespace RevitMcpAddin
                 {
                     await HandleUpdateFurnitureDescriptions(request, response);
                 }
-                // NUEVOS: AIA + Discipline Color + CAD Management + Pipe Fittings
+                // AIA + Discipline Color + CAD Management + Pipe Fittings
                 else if (request.HttpMethod == "POST" && request.Url!.AbsolutePath == "/create_masterformat_takeoff")
                 {
                     await HandleCreateMasterFormatTakeoff(request, response);
@@ -320,7 +320,7 @@ namespace RevitMcpAddin
                 {
                     await HandleLoadLevelCads(request, response);
                 }
-                // NUEVOS: creación de malla y muros desde JSON MCP (Fusión Fase 1)
+                // Creación de malla y muros desde JSON MCP
                 else if (request.HttpMethod == "POST" && request.Url!.AbsolutePath == "/create_grids")
                 {
                     await HandleCreateGrids(request, response);
@@ -338,7 +338,7 @@ namespace RevitMcpAddin
                 {
                     await HandleCreateMaterialsMasterFormat(request, response);
                 }
-                // Fase F: Social Canvas — dibujado de detalles 2D + import + manipulación
+                // Social Canvas — dibujado de detalles 2D + import + manipulación
                 else if (request.HttpMethod == "POST" && request.Url!.AbsolutePath == "/create_2d_detail")
                 {
                     await HandleCreate2dDetail(request, response);

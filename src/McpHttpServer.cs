@@ -65,9 +65,9 @@ namespace RevitMcpAddin
                 try { _listener?.Close(); } catch { }
 
                 // Intentar puertos alternativos 8082-8085
-                for (int g = 8082; g <= 8085 && !started; g++)
+                for (int port = 8082; port <= 8085 && !started; port++)
                 {
-                    string alt = $"http://localhost:{g}/";
+                    string alt = $"http://localhost:{port}/";
                     var listener = CreateListenerForPrefix(alt);
                     try
                     {
@@ -531,8 +531,8 @@ namespace RevitMcpAddin
             });
             _externalEvent.Raise();
 
-            string html = await tcs.Task;
-            await WriteResponseRaw(response, html);
+            string result = await tcs.Task;
+            await WriteResponseRaw(response, result);
         }
 
     }

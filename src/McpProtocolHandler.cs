@@ -100,7 +100,6 @@ namespace RevitMcpAddin
                         string executionResult = await toolExecutor(toolName, toolArgs);
                         
                         bool isError = false;
-                        string textContent = executionResult;
 
                         try
                         {
@@ -118,7 +117,7 @@ namespace RevitMcpAddin
 
                         return CreateSuccessObject(id, new
                         {
-                            content = new[] { new { type = "text", text = textContent } },
+                            content = new[] { new { type = "text", text = executionResult } },
                             isError = isError
                         });
                     }

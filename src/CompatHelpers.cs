@@ -120,7 +120,7 @@ namespace RevitMcpAddin.Compat
 
     public static class Jobs
     {
-        public static class W0UserEnv
+        public static class UserEnv
         {
             /// <summary>Nombre del usuario de la sesión (REVIT_MCP_USER o el usuario del sistema).</summary>
             public static string FullName() => Environment.GetEnvironmentVariable("REVIT_MCP_USER") ?? Environment.UserName;

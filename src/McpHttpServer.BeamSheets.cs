@@ -474,11 +474,11 @@ namespace RevitMcpAddin
                                             var descripcion = $"{nivel} {tipoArmado}";
                                             ApplyTitleblockFields(sheet, new TitleblockFieldSet
                                             {
-                                                DibujarPorLetra = Jobs.W0UserEnv.FullName(),
+                                                DibujarPorLetra = Jobs.UserEnv.FullName(),
                                                 Categoria = "ESTR",
                                                 Disc = "EJECUTIVO",
                                                 SheetNumber = sheetNumber,
-                                                FechaEmision = Jobs.W0UserEnv.Today(),
+                                                FechaEmision = Jobs.UserEnv.Today(),
                                                 Descripcion = descripcion,
                                                 // [AI-EXCELLENCE] HU-10 — explicit revision/clave injection
                                                 DiscRev = parsedRev,

@@ -65,9 +65,9 @@ namespace RevitMcpAddin
                 try { _listener?.Close(); } catch { }
 
                 // Intentar puertos alternativos 8082-8085
-                for (int g = 8082; g <= 8085 && !started; g++)
+                for (int port = 8082; port <= 8085 && !started; port++)
                 {
-                    string alt = $"http://localhost:{g}/";
+                    string alt = $"http://localhost:{port}/";
                     var listener = CreateListenerForPrefix(alt);
                     try
                     {
@@ -243,7 +243,7 @@ namespace RevitMcpAddin
                 {
                     await HandleUpdateFurnitureDescriptions(request, response);
                 }
-                // NUEVOS: AIA + Discipline Color + CAD Management + Pipe Fittings
+                // AIA + Discipline Color + CAD Management + Pipe Fittings
                 else if (request.HttpMethod == "POST" && request.Url!.AbsolutePath == "/create_masterformat_takeoff")
                 {
                     await HandleCreateMasterFormatTakeoff(request, response);
@@ -320,7 +320,7 @@ namespace RevitMcpAddin
                 {
                     await HandleLoadLevelCads(request, response);
                 }
-                // NUEVOS: creación de malla y muros desde JSON MCP (Fusión Fase 1)
+                // Creación de malla y muros desde JSON MCP
                 else if (request.HttpMethod == "POST" && request.Url!.AbsolutePath == "/create_grids")
                 {
                     await HandleCreateGrids(request, response);
@@ -338,7 +338,7 @@ namespace RevitMcpAddin
                 {
                     await HandleCreateMaterialsMasterFormat(request, response);
                 }
-                // Fase F: Social Canvas — dibujado de detalles 2D + import + manipulación
+                // Social Canvas — dibujado de detalles 2D + import + manipulación
                 else if (request.HttpMethod == "POST" && request.Url!.AbsolutePath == "/create_2d_detail")
                 {
                     await HandleCreate2dDetail(request, response);
@@ -531,8 +531,8 @@ namespace RevitMcpAddin
             });
             _externalEvent.Raise();
 
-            string html = await tcs.Task;
-            await WriteResponseRaw(response, html);
+            string result = await tcs.Task;
+            await WriteResponseRaw(response, result);
         }
 
     }

@@ -16,7 +16,7 @@ using System.Linq;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.IO.Compression;
-using RevitMcpAddin.Compat; // Phase 0
+using RevitMcpAddin.Compat;
 
 namespace RevitMcpAddin
 {
@@ -28,7 +28,7 @@ namespace RevitMcpAddin
 
     public partial class McpHttpServer
     {
-        // [MEJORA AI-EXCELLENCE V3] Helper para generar códigos cortos de nivel (ej. S01, N01, B1)
+        // Helper para generar códigos cortos de nivel (ej. S01, N01, B1)
         private string GetLevelCode(string lvlName)
         {
             // A null or empty name yields "GEN".
@@ -62,8 +62,8 @@ namespace RevitMcpAddin
         {
             string sheetNumberPrefix = "EST"; // default prefix
             double offsetMeters = 0.15; // default offsets between 150mm
-            string levelFilter = null; // [AI-EXCELLENCE] HU-11
-            string gridFilter = null;  // [AI-EXCELLENCE] HU-12
+            string levelFilter = null;
+            string gridFilter = null;
 
             if (request.HasEntityBody)
             {
@@ -103,7 +103,7 @@ namespace RevitMcpAddin
                         .OfClass(typeof(FamilySymbol))
                         .OfCategory(BuiltInCategory.OST_StructuralFraming)
                         .Cast<FamilySymbol>()
-                        // [AI-EXCELLENCE] HU-05: Filter structural families to beams/columns ONLY
+                        // Filter structural families to beams/columns ONLY
                         .Where(fs => fs.Family?.FamilyPlacementType == FamilyPlacementType.CurveDrivenStructural || fs.Category?.Id?.Value == (long)BuiltInCategory.OST_StructuralColumns)
                         .ToList();
                     // With no matching symbols the request returns NoFamilies before any family is
@@ -160,7 +160,7 @@ namespace RevitMcpAddin
 
                     int created = 0; int skipped = 0; var skippedList = new List<string>();
 
-                    // [HU-02] Cargar Tag generico UNA SOLA VEZ fuera del loop de vistas
+                    // Cargar Tag generico UNA SOLA VEZ fuera del loop de vistas
                     if (!new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Any(s => s.Family?.Name?.Equals("RevitMCP_AreaTag", StringComparison.OrdinalIgnoreCase) == true))
                         family_manager.LoadFamily(doc, "RevitMCP_AreaTag");
                     FamilySymbol cachedAreaTag = new FilteredElementCollector(doc)
@@ -180,13 +180,13 @@ namespace RevitMcpAddin
                         {
                             try
                             {
-                                // [AI-EXCELLENCE] HU-11: Filter by level from request
+                                // Filter by level from request
                                 if (!string.IsNullOrEmpty(levelFilter) && !symbol.Family.Name.Contains(levelFilter, StringComparison.OrdinalIgnoreCase))
                                 {
                                     skippedList.Add($"{symbol.Family.Name}_FilteredByLevel");
                                     skipped++; continue;
                                 }
-                                // [AI-EXCELLENCE] HU-12: Filter by grid from request
+                                // Filter by grid from request
                                 if (!string.IsNullOrEmpty(gridFilter) && !symbol.Family.Name.Contains(gridFilter, StringComparison.OrdinalIgnoreCase))
                                 {
                                     skippedList.Add($"{symbol.Family.Name}_FilteredByGrid");
@@ -199,7 +199,7 @@ namespace RevitMcpAddin
                                 string baseName = SanitizeName(famName) + "_1";
                                 if (IsDebugSymbol(baseName, famName)) { skippedList.Add($"{baseName}_Debug"); skipped++; continue; }
 
-                                // [AI-EXCELLENCE] HU-09: Skip views that already exist
+                                // Skip views that already exist
                                 var existingView = new FilteredElementCollector(doc)
                                     .OfClass(typeof(View3D))
                                     .Cast<View3D>()
@@ -222,7 +222,7 @@ namespace RevitMcpAddin
                                     double slopeDeg = slopeRad * 180.0 / Math.PI;
 
                                     var line = Line.CreateBound(p1, p2);
-                                    // [AI-EXCELLENCE] HU-06: Diagnostic context per symbol
+                                    // Diagnostic context per symbol
                                     Element placedInst = null;
                                     Element inst2 = null;
                                     Element inst3 = null;
@@ -282,7 +282,7 @@ namespace RevitMcpAddin
                                     // Construir el nombre único usando el ElementId real de la instancia previa
                                     string uniqueName = GetUniqueName(doc, SanitizeName(famName), targetItemId: inst?.Id);
 
-                                    // Vista iso estática con cameraPosition explícita (HU-07)
+                                    // Vista iso estática con cameraPosition explícita
                                     View3D view3D = view_manager.CreateStaticAssemblyView(doc, uniqueName);
                                     if (view3D == null)
                                     {
@@ -313,7 +313,7 @@ namespace RevitMcpAddin
                                     };
                                     view_manager.UpdateBeamViewSetting(view3D, setting);
 
-                                    // [HU-03] Sincronizar UniqueId tras aplicar campos registrados
+                                    // Sincronizar UniqueId tras aplicar campos registrados
                                     view_manager.SyncUniqueIdForView(doc, view3D);
 
                                     if (tagSymbol != null)
@@ -324,7 +324,7 @@ namespace RevitMcpAddin
                                         catch { }
                                     }
 
-                                    // [HU-02] Reusar cachedAreaTag en lugar de llamar a area.EnsureAreaTag
+                                    // Reusar cachedAreaTag en lugar de llamar a area.EnsureAreaTag
                                     var centerFamInst = view3D.GetAllElements()
                                         .OfType<FamilyInstance>()
                                         .FirstOrDefault(fi => (fi.Symbol?.Family?.Name ?? string.Empty).Contains("feo", StringComparison.OrdinalIgnoreCase)) // look for eFEO
@@ -433,7 +433,7 @@ namespace RevitMcpAddin
                                         t.Equals("Discontínuo", StringComparison.OrdinalIgnoreCase));
                                     if (string.IsNullOrWhiteSpace(tipoArmado)) tipoArmado = "N/A";
 
-                                    // [AI-EXCELLENCE] HU-10: Parse family name convention for revision/clave fields
+                                    // Parse family name convention for revision/clave fields
                                     // Format: ESTR_A16_N01_Contínuo_R01_AR01 -> Disc_Rev=R01, Clave_Pl=AR01
                                     string parsedRev = "R01";
                                     string parsedClave = "N/A";
@@ -442,7 +442,7 @@ namespace RevitMcpAddin
                                     // matching token wins for each.
                                     if (tokens.Length >= 5)
                                     {
-                                        // [HU-39] Tokens tipo AR/CM/AE + opcional número suelto o "Rev"+número
+                                        // Tokens tipo AR/CM/AE + opcional número suelto o "Rev"+número
                                         foreach (var t in tokens)
                                         {
                                             // A clave token is exactly two uppercase letters. In
@@ -458,7 +458,7 @@ namespace RevitMcpAddin
                                         }
                                     }
 
-                                    // [AI-EXCELLENCE] HU-09: Sheet nomenclature per IMCA: ESTR-PREFIX pipeline
+                                    // Sheet nomenclature per IMCA: ESTR-PREFIX pipeline
                                     string sheetNumber = $"ESTR-{prefixNum}";
 
                                     var sheetUniqueId = sheet?.UniqueId;
@@ -480,7 +480,7 @@ namespace RevitMcpAddin
                                                 SheetNumber = sheetNumber,
                                                 FechaEmision = Jobs.W0UserEnv.Today(),
                                                 Descripcion = descripcion,
-                                                // [AI-EXCELLENCE] HU-10 — explicit revision/clave injection
+                                                // explicit revision/clave injection
                                                 DiscRev = parsedRev,
                                                 ClavePl = parsedClave,
                                                 Ubicacion = "N/A" // se rellenará en pipeline vista y tag

@@ -300,7 +300,7 @@ private async Task HandleLoadLevelCads(HttpListenerRequest request, HttpListener
                     var summaryJObj = JsonConvert.DeserializeObject<JObject>(linkedSummaryJson);
                     JObject analysisJObj = new JObject();
 
-                    var allProps = AppDomain.CurrentDomain.GetAssemblies()
+                    var framingCommands = AppDomain.CurrentDomain.GetAssemblies()
                         .SelectMany(a => {
                             try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null).ToArray(); } catch { return new Type[0]; }
                         })
@@ -311,7 +311,7 @@ private async Task HandleLoadLevelCads(HttpListenerRequest request, HttpListener
                         .Where(c => c != null && c.CommandName == "get_framing_summary")
                         .Cast<RevitMcpAddin.Core.ICommand>();
 
-                    var framingCmd = allProps.FirstOrDefault();
+                    var framingCmd = framingCommands.FirstOrDefault();
 
                     if (framingCmd != null)
                     {

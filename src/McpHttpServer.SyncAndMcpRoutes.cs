@@ -308,8 +308,7 @@ private async Task HandleLoadLevelCads(HttpListenerRequest request, HttpListener
                         .Select(t => {
                             try { return (RevitMcpAddin.Core.ICommand)Activator.CreateInstance(t); } catch { return null; }
                         })
-                        .Where(c => c != null && c.CommandName == "get_framing_summary")
-                        .Cast<RevitMcpAddin.Core.ICommand>();
+                        .Where(c => c != null && c.CommandName == "get_framing_summary");
 
                     var framingCmd = framingCommands.FirstOrDefault();
 

@@ -80,8 +80,7 @@ namespace RevitMcpAddin
                         t.Commit();
                     }
 
-                    var result = new { status = "success", message = $"Material takeoff '{scheduleName}' created successfully." };
-                    return JsonConvert.SerializeObject(result);
+                    return JsonConvert.SerializeObject(new { status = "success", message = $"Material takeoff '{scheduleName}' created successfully." });
                 }
                 catch (Exception ex)
                 {

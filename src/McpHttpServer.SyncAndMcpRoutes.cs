@@ -61,8 +61,7 @@ namespace RevitMcpAddin
                         return;
                     }
 
-                    string resultJson = TSNEConcreteEvent.ExecuteAssignment(doc, targetMaterialName, autoJoin);
-                    tcs.SetResult(resultJson);
+                    tcs.SetResult(TSNEConcreteEvent.ExecuteAssignment(doc, targetMaterialName, autoJoin));
                 }
                 catch (Exception ex)
                 {
@@ -173,8 +172,7 @@ namespace RevitMcpAddin
                         tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document in Revit 2026." }));
                         return;
                     }
-                    string changesJson = GeometryExporter.ExportIncrementalChanges(doc, sinceRevision);
-                    tcs.SetResult(changesJson);
+                    tcs.SetResult(GeometryExporter.ExportIncrementalChanges(doc, sinceRevision));
                 }
                 catch (Exception ex)
                 {
@@ -206,8 +204,7 @@ namespace RevitMcpAddin
                         return;
                     }
 
-                    string geoJson = GeometryExporter.ExportLevelGeometry(doc, levelFilter);
-                    tcs.SetResult(geoJson);
+                    tcs.SetResult(GeometryExporter.ExportLevelGeometry(doc, levelFilter));
                 }
                 catch (Exception ex)
                 {
@@ -238,8 +235,7 @@ namespace RevitMcpAddin
                         return;
                     }
 
-                    string elecJson = GeometryExporter.ExportElectricalGeometry(doc, levelFilter);
-                    tcs.SetResult(elecJson);
+                    tcs.SetResult(GeometryExporter.ExportElectricalGeometry(doc, levelFilter));
                 }
                 catch (Exception ex)
                 {
@@ -428,8 +424,7 @@ private async Task HandleLoadLevelCads(HttpListenerRequest request, HttpListener
             {
                 try
                 {
-                    string result = ExecuteTaskTool(toolName, args, app);
-                    tcs.SetResult(result);
+                    tcs.SetResult(ExecuteTaskTool(toolName, args, app));
                 }
                 catch (Exception ex)
                 {

@@ -61,8 +61,7 @@ namespace RevitMcpAddin
                         return;
                     }
 
-                    string resultJson = ConcreteMaterialAssignment.ExecuteAssignment(doc, targetMaterialName, autoJoin);
-                    tcs.SetResult(resultJson);
+                    tcs.SetResult(ConcreteMaterialAssignment.ExecuteAssignment(doc, targetMaterialName, autoJoin));
                 }
                 catch (Exception ex)
                 {
@@ -173,8 +172,7 @@ namespace RevitMcpAddin
                         tcs.SetResult(JsonConvert.SerializeObject(new { status = "error", message = "No active document in Revit 2026." }));
                         return;
                     }
-                    string changesJson = GeometryExporter.ExportIncrementalChanges(doc, sinceRevision);
-                    tcs.SetResult(changesJson);
+                    tcs.SetResult(GeometryExporter.ExportIncrementalChanges(doc, sinceRevision));
                 }
                 catch (Exception ex)
                 {
@@ -206,8 +204,7 @@ namespace RevitMcpAddin
                         return;
                     }
 
-                    string geoJson = GeometryExporter.ExportLevelGeometry(doc, levelFilter);
-                    tcs.SetResult(geoJson);
+                    tcs.SetResult(GeometryExporter.ExportLevelGeometry(doc, levelFilter));
                 }
                 catch (Exception ex)
                 {
@@ -238,8 +235,7 @@ namespace RevitMcpAddin
                         return;
                     }
 
-                    string elecJson = GeometryExporter.ExportElectricalGeometry(doc, levelFilter);
-                    tcs.SetResult(elecJson);
+                    tcs.SetResult(GeometryExporter.ExportElectricalGeometry(doc, levelFilter));
                 }
                 catch (Exception ex)
                 {
@@ -300,7 +296,7 @@ private async Task HandleLoadLevelCads(HttpListenerRequest request, HttpListener
                     var summaryJObj = JsonConvert.DeserializeObject<JObject>(linkedSummaryJson);
                     JObject analysisJObj = new JObject();
 
-                    var allProps = AppDomain.CurrentDomain.GetAssemblies()
+                    var framingCommands = AppDomain.CurrentDomain.GetAssemblies()
                         .SelectMany(a => {
                             try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null).ToArray(); } catch { return new Type[0]; }
                         })
@@ -308,10 +304,9 @@ private async Task HandleLoadLevelCads(HttpListenerRequest request, HttpListener
                         .Select(t => {
                             try { return (RevitMcpAddin.Core.ICommand)Activator.CreateInstance(t); } catch { return null; }
                         })
-                        .Where(c => c != null && c.CommandName == "get_framing_summary")
-                        .Cast<RevitMcpAddin.Core.ICommand>();
+                        .Where(c => c != null && c.CommandName == "get_framing_summary");
 
-                    var framingCmd = allProps.FirstOrDefault();
+                    var framingCmd = framingCommands.FirstOrDefault();
 
                     if (framingCmd != null)
                     {
@@ -429,8 +424,7 @@ private async Task HandleLoadLevelCads(HttpListenerRequest request, HttpListener
             {
                 try
                 {
-                    string result = ExecuteTaskTool(toolName, args, app);
-                    tcs.SetResult(result);
+                    tcs.SetResult(ExecuteTaskTool(toolName, args, app));
                 }
                 catch (Exception ex)
                 {

@@ -632,7 +632,7 @@ namespace RevitMcpAddin
                                 if (sub != null)
                                 {
                                     // Structural connection plate
-                                    if (sub.Category != null && (int)sub.Category.Id.Value == -2009038)
+                                    if (sub.Category != null && sub.Category.Id.Value == (long)BuiltInCategory.OST_StructConnectionPlates)
                                     {
                                         double volFt3 = GetSubelementDoubleByName(sub, "Volumen", doc);
                                         if (volFt3 <= 0) volFt3 = GetSubelementDoubleByName(sub, "Volume", doc);
@@ -657,7 +657,7 @@ namespace RevitMcpAddin
                                         plateSubs.Add(new { elementId = sub.UniqueId, name = name, volume_m3 = volM3, weight_kg = massKg });
                                     }
                                     // Structural connection bolt / anchor
-                                    else if (sub.Category != null && (int)sub.Category.Id.Value == -2009041)
+                                    else if (sub.Category != null && sub.Category.Id.Value == (long)BuiltInCategory.OST_StructConnectionBolts)
                                     {
                                         // Get count (Standard parameter is often "Number of bolts" in Imperial, but can be "Cantidad" in Spanish or "Quantity" in English)
                                         int quantity = GetSubelementIntByName(sub, "Cantidad", doc);

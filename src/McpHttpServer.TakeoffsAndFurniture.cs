@@ -73,7 +73,7 @@ namespace RevitMcpAddin
                                     { 
                                         name = p.Definition.Name, 
                                         value = val,
-                                        bip = p.Definition is InternalDefinition id ? id.BuiltInParameter.ToString() : "custom"
+                                        bip = p.Definition is InternalDefinition def ? def.BuiltInParameter.ToString() : "custom"
                                     });
                                 }
                             }

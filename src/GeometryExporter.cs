@@ -62,7 +62,7 @@ namespace RevitMcpAddin
                 .OrderBy(l => l.Elevation)
                 .ToList()
                 .Select(lvl => new {
-                    id = (long)lvl.Id.Value,
+                    id = lvl.Id.Value,
                     name = lvl.Name,
                     elevationM = Math.Round(lvl.Elevation * FtToM, 3)
                 }).ToList();
@@ -149,7 +149,7 @@ namespace RevitMcpAddin
                     var p1 = l.GetEndPoint(0);
                     var p2 = l.GetEndPoint(1);
                     gridsOut.Add(new {
-                        id = (long)g.Id.Value, name = g.Name,
+                        id = g.Id.Value, name = g.Name,
                         start = new[] { Math.Round(p1.X * FtToM, 3), Math.Round(p1.Y * FtToM, 3) },
                         end = new[] { Math.Round(p2.X * FtToM, 3), Math.Round(p2.Y * FtToM, 3) }
                     });
@@ -169,9 +169,9 @@ namespace RevitMcpAddin
                     // levelId still carries the raw id value.
                     var lvl = doc.GetElement(f.LevelId) as Level;
                     floorsOut.Add(new {
-                        id = (long)f.Id.Value, revitElementId = (long)f.Id.Value, uniqueId = f.UniqueId,
+                        id = f.Id.Value, revitElementId = f.Id.Value, uniqueId = f.UniqueId,
                         name = f.Name, typeName = doc.GetElement(f.GetTypeId())?.Name ?? "Losa",
-                        category = "Suelos", levelId = (long)f.LevelId.Value, levelName = lvl?.Name ?? "Nivel",
+                        category = "Suelos", levelId = f.LevelId.Value, levelName = lvl?.Name ?? "Nivel",
                         mesh = m
                     });
                 }
@@ -199,9 +199,9 @@ namespace RevitMcpAddin
                     }
                     var lvl = doc.GetElement(b.LevelId) as Level;
                     beamsOut.Add(new {
-                        id = (long)b.Id.Value, revitElementId = (long)b.Id.Value, uniqueId = b.UniqueId,
+                        id = b.Id.Value, revitElementId = b.Id.Value, uniqueId = b.UniqueId,
                         name = b.Name, typeName = doc.GetElement(b.GetTypeId())?.Name ?? "Viga",
-                        category = "Armazón estructural", levelId = (long)b.LevelId.Value, levelName = lvl?.Name ?? "Nivel",
+                        category = "Armazón estructural", levelId = b.LevelId.Value, levelName = lvl?.Name ?? "Nivel",
                         start = p1, end = p2, mesh = m
                     });
                 }
@@ -222,9 +222,9 @@ namespace RevitMcpAddin
                 {
                     var lvl = doc.GetElement(p.LevelId) as Level;
                     columnsOut.Add(new {
-                        id = (long)p.Id.Value, revitElementId = (long)p.Id.Value, uniqueId = p.UniqueId,
+                        id = p.Id.Value, revitElementId = p.Id.Value, uniqueId = p.UniqueId,
                         name = p.Name, typeName = doc.GetElement(p.GetTypeId())?.Name ?? "Columna",
-                        category = "Pilares estructurales", levelId = (long)p.LevelId.Value, levelName = lvl?.Name ?? "Nivel",
+                        category = "Pilares estructurales", levelId = p.LevelId.Value, levelName = lvl?.Name ?? "Nivel",
                         mesh = m
                     });
                 }
@@ -241,9 +241,9 @@ namespace RevitMcpAddin
                 {
                     var lvl = doc.GetElement(w.LevelId) as Level;
                     wallsOut.Add(new {
-                        id = (long)w.Id.Value, revitElementId = (long)w.Id.Value, uniqueId = w.UniqueId,
+                        id = w.Id.Value, revitElementId = w.Id.Value, uniqueId = w.UniqueId,
                         name = w.Name, typeName = doc.GetElement(w.GetTypeId())?.Name ?? "Muro",
-                        category = "Muros", levelId = (long)w.LevelId.Value, levelName = lvl?.Name ?? "Nivel",
+                        category = "Muros", levelId = w.LevelId.Value, levelName = lvl?.Name ?? "Nivel",
                         mesh = m
                     });
                 }
@@ -260,8 +260,8 @@ namespace RevitMcpAddin
                 {
                     var lvl = doc.GetElement(fed.LevelId) as Level;
                     foundationsOut.Add(new {
-                        id = (long)fed.Id.Value, name = fed.Name, typeName = doc.GetElement(fed.GetTypeId())?.Name ?? "Cimentación",
-                        levelId = (long)fed.LevelId.Value, levelName = lvl?.Name ?? "Nivel", mesh = m
+                        id = fed.Id.Value, name = fed.Name, typeName = doc.GetElement(fed.GetTypeId())?.Name ?? "Cimentación",
+                        levelId = fed.LevelId.Value, levelName = lvl?.Name ?? "Nivel", mesh = m
                     });
                 }
             }
@@ -281,8 +281,8 @@ namespace RevitMcpAddin
                 {
                     var lvl = doc.GetElement(c.LevelId) as Level;
                     circOut.Add(new {
-                        id = (long)c.Id.Value, name = c.Name, typeName = doc.GetElement(c.GetTypeId())?.Name ?? "Escalera/Rampa",
-                        levelId = (long)c.LevelId.Value, levelName = lvl?.Name ?? "Nivel", mesh = m
+                        id = c.Id.Value, name = c.Name, typeName = doc.GetElement(c.GetTypeId())?.Name ?? "Escalera/Rampa",
+                        levelId = c.LevelId.Value, levelName = lvl?.Name ?? "Nivel", mesh = m
                     });
                 }
             }
@@ -342,7 +342,7 @@ namespace RevitMcpAddin
                 .WhereElementIsNotElementType()
                 .Cast<Level>()
                 .OrderBy(l => l.Elevation)
-                .Select(l => new { id = (long)l.Id.Value, name = l.Name, elevationM = Math.Round(l.Elevation * FtToM, 3) })
+                .Select(l => new { id = l.Id.Value, name = l.Name, elevationM = Math.Round(l.Elevation * FtToM, 3) })
                 .ToList();
 
             // Helper to assign default fallback color based on category/family name.
@@ -384,7 +384,7 @@ namespace RevitMcpAddin
                     var p1 = l.GetEndPoint(0);
                     var p2 = l.GetEndPoint(1);
                     gridsOut.Add(new {
-                        id = (long)g.Id.Value,
+                        id = g.Id.Value,
                         name = g.Name,
                         start = new[] { Math.Round(p1.X * FtToM, 3), Math.Round(p1.Y * FtToM, 3) },
                         end = new[] { Math.Round(p2.X * FtToM, 3), Math.Round(p2.Y * FtToM, 3) }
@@ -717,7 +717,7 @@ namespace RevitMcpAddin
                 // Quantities of zero or less are written as null rather than 0. material falls
                 // back to the category name when no material name was found.
                 elementsList.Add(new {
-                    id = (long)elem.Id.Value, revitId = (long)elem.Id.Value, uniqueId = elem.UniqueId,
+                    id = elem.Id.Value, revitId = elem.Id.Value, uniqueId = elem.UniqueId,
                     name = elem.Name, family = fam, typeName = typ, category = elemCatName,
                     workset = GetWsName(elem), levelId = elemLevelId, levelName = elemLevelName,
                     material = string.IsNullOrEmpty(elemPrimaryMatName) ? elemCatName : elemPrimaryMatName,
@@ -1070,7 +1070,7 @@ namespace RevitMcpAddin
                     XYZ p1 = l.GetEndPoint(0);
                     XYZ p2 = l.GetEndPoint(1);
                     gridsOut.Add(new {
-                        id = (long)g.Id.Value,
+                        id = g.Id.Value,
                         name = g.Name,
                         start = new[] { Math.Round(p1.X * FtToM, 3), Math.Round(p1.Y * FtToM, 3) },
                         end = new[] { Math.Round(p2.X * FtToM, 3), Math.Round(p2.Y * FtToM, 3) }
@@ -1102,7 +1102,7 @@ namespace RevitMcpAddin
                         if (mesh != null)
                         {
                             floorsOut.Add(new {
-                                id = (long)f.Id.Value,
+                                id = f.Id.Value,
                                 name = f.Name,
                                 typeName = doc.GetElement(f.GetTypeId())?.Name ?? "Losa",
                                 mesh = mesh
@@ -1143,7 +1143,7 @@ namespace RevitMcpAddin
                             }
 
                             beamsOut.Add(new {
-                                id = (long)b.Id.Value,
+                                id = b.Id.Value,
                                 name = b.Name,
                                 typeName = doc.GetElement(b.GetTypeId())?.Name ?? "Viga",
                                 start = beamP1,
@@ -1178,7 +1178,7 @@ namespace RevitMcpAddin
                         if (mesh != null)
                         {
                             colsOut.Add(new {
-                                id = (long)p.Id.Value,
+                                id = p.Id.Value,
                                 name = p.Name,
                                 typeName = doc.GetElement(p.GetTypeId())?.Name ?? "Columna",
                                 mesh = mesh
@@ -1211,7 +1211,7 @@ namespace RevitMcpAddin
                         if (mesh != null)
                         {
                             wallsOut.Add(new {
-                                id = (long)w.Id.Value,
+                                id = w.Id.Value,
                                 name = w.Name,
                                 typeName = doc.GetElement(w.GetTypeId())?.Name ?? "Muro",
                                 mesh = mesh
@@ -1241,7 +1241,7 @@ namespace RevitMcpAddin
                         if (mesh != null)
                         {
                             foundationsOut.Add(new {
-                                id = (long)fnd.Id.Value,
+                                id = fnd.Id.Value,
                                 name = fnd.Name,
                                 typeName = doc.GetElement(fnd.GetTypeId())?.Name ?? "Cimentación",
                                 mesh = mesh
@@ -1273,7 +1273,7 @@ namespace RevitMcpAddin
                         if (mesh != null)
                         {
                             circOut.Add(new {
-                                id = (long)c.Id.Value,
+                                id = c.Id.Value,
                                 name = c.Name,
                                 typeName = doc.GetElement(c.GetTypeId())?.Name ?? "Escalera/Rampa",
                                 mesh = mesh
@@ -1289,7 +1289,7 @@ namespace RevitMcpAddin
             {
                 status = "success",
                 project = doc.Title,
-                level = new { id = (long)targetLevel.Id.Value, name = targetLevel.Name, elevationM = Math.Round(targetLevel.Elevation * FtToM, 3) },
+                level = new { id = targetLevel.Id.Value, name = targetLevel.Name, elevationM = Math.Round(targetLevel.Elevation * FtToM, 3) },
                 counts = new {
                     grids = gridsOut.Count,
                     floors = floorsOut.Count,
@@ -1435,7 +1435,7 @@ namespace RevitMcpAddin
                 .OrderBy(l => l.Elevation)
                 .ToList()
                 .Select(lvl => new {
-                    id = (long)lvl.Id.Value,
+                    id = lvl.Id.Value,
                     name = lvl.Name,
                     elevationM = Math.Round(lvl.Elevation * FtToM, 3)
                 }).ToList();
@@ -1460,7 +1460,7 @@ namespace RevitMcpAddin
                     XYZ p1 = l.GetEndPoint(0);
                     XYZ p2 = l.GetEndPoint(1);
                     gridsOut.Add(new {
-                        id = (long)g.Id.Value,
+                        id = g.Id.Value,
                         name = g.Name,
                         start = new[] { Math.Round(p1.X * FtToM, 3), Math.Round(p1.Y * FtToM, 3) },
                         end = new[] { Math.Round(p2.X * FtToM, 3), Math.Round(p2.Y * FtToM, 3) }
@@ -1507,13 +1507,13 @@ namespace RevitMcpAddin
                     // trayType checks for "Canastilla" case-sensitively; anything else is labelled
                     // "Escalera".
                     pathsOut.Add(new {
-                        id = (long)p.Id.Value,
-                        revitId = (long)p.Id.Value,
+                        id = p.Id.Value,
+                        revitId = p.Id.Value,
                         name = p.Name,
                         typeName = doc.GetElement(p.GetTypeId())?.Name ?? p.Name,
                         category = p.Category?.Name ?? "CableTray",
                         discipline = "conduit_trays",
-                        levelId = (long)p.LevelId.Value,
+                        levelId = p.LevelId.Value,
                         levelName = lvl?.Name ?? "Nivel General",
                         start = startPt,
                         end = endPt,
@@ -1565,13 +1565,13 @@ namespace RevitMcpAddin
                     // "EMT". wireGauge uses a default label when "Conductor" is missing.
                     // Non-straight conduits report 0.8 m.
                     conduitsOut.Add(new {
-                        id = (long)rp.Id.Value,
-                        revitId = (long)rp.Id.Value,
+                        id = rp.Id.Value,
+                        revitId = rp.Id.Value,
                         name = rp.Name,
                         typeName = doc.GetElement(rp.GetTypeId())?.Name ?? rp.Name,
                         category = rp.Category?.Name ?? "Conduit",
                         discipline = "conduit_trays",
-                        levelId = (long)rp.LevelId.Value,
+                        levelId = rp.LevelId.Value,
                         levelName = lvl?.Name ?? "Nivel General",
                         start = startPt,
                         end = endPt,
@@ -1615,13 +1615,13 @@ namespace RevitMcpAddin
                     // fixed values for every panel. voltage falls back to a default label when
                     // "Distribution System" is missing.
                     switchgearOut.Add(new {
-                        id = (long)eq.Id.Value,
-                        revitId = (long)eq.Id.Value,
+                        id = eq.Id.Value,
+                        revitId = eq.Id.Value,
                         name = eq.Name,
                         typeName = doc.GetElement(eq.GetTypeId())?.Name ?? eq.Name,
                         category = "ElectricalEquipment",
                         discipline = "power",
-                        levelId = (long)eq.LevelId.Value,
+                        levelId = eq.LevelId.Value,
                         levelName = lvl?.Name ?? "Nivel General",
                         position = locPt,
                         panelName = panelName,
@@ -1668,13 +1668,13 @@ namespace RevitMcpAddin
                     // emergency matches "emergencia" in the lower-cased name, while lampType tests
                     // "Panel" case-sensitively.
                     fixturesOut.Add(new {
-                        id = (long)fx.Id.Value,
-                        revitId = (long)fx.Id.Value,
+                        id = fx.Id.Value,
+                        revitId = fx.Id.Value,
                         name = fx.Name,
                         typeName = doc.GetElement(fx.GetTypeId())?.Name ?? fx.Name,
                         category = "LightingFixture",
                         discipline = "lighting",
-                        levelId = (long)fx.LevelId.Value,
+                        levelId = fx.LevelId.Value,
                         levelName = lvl?.Name ?? "Nivel General",
                         position = locPt,
                         wattage = fxWatt,
@@ -1732,13 +1732,13 @@ foreach (Element ec in devices)
         }
 
         devicesOut.Add(new {
-            id = (long)ec.Id.Value,
-            revitId = (long)ec.Id.Value,
+            id = ec.Id.Value,
+            revitId = ec.Id.Value,
             name = ec.Name,
             typeName = doc.GetElement(ec.GetTypeId())?.Name ?? ec.Name,
             category = ec.Category?.Name ?? "ElectricalFixture",
             discipline = distSystem,
-            levelId = (long)ec.LevelId.Value,
+            levelId = ec.LevelId.Value,
             levelName = lvl?.Name ?? "Nivel General",
             position = locPt,
             deviceType = ec.Name,
@@ -1759,11 +1759,11 @@ foreach (Element ec in devices)
                 if (wm == null) continue;
                 var wlvl = doc.GetElement(we.LevelId) as Level;
                 wallsOut.Add(new {
-                    id = (long)we.Id.Value,
+                    id = we.Id.Value,
                     name = we.Name,
                     typeName = doc.GetElement(we.GetTypeId())?.Name ?? "Muro",
                     category = "Wall",
-                    levelId = (long)we.LevelId.Value,
+                    levelId = we.LevelId.Value,
                     levelName = wlvl?.Name ?? "Nivel",
                     mesh = wm
                 });
@@ -1776,11 +1776,11 @@ foreach (Element ec in devices)
                 if (fm == null) continue;
                 var flvl = doc.GetElement(fe.LevelId) as Level;
                 floorsOut.Add(new {
-                    id = (long)fe.Id.Value,
+                    id = fe.Id.Value,
                     name = fe.Name,
                     typeName = doc.GetElement(fe.GetTypeId())?.Name ?? "Losa",
                     category = "Floor",
-                    levelId = (long)fe.LevelId.Value,
+                    levelId = fe.LevelId.Value,
                     levelName = flvl?.Name ?? "Nivel",
                     mesh = fm
                 });
@@ -1794,11 +1794,11 @@ foreach (Element ec in devices)
                 if (cm == null) continue;
                 var clvl = doc.GetElement(ce.LevelId) as Level;
                 colsOut.Add(new {
-                    id = (long)ce.Id.Value,
+                    id = ce.Id.Value,
                     name = ce.Name,
                     typeName = doc.GetElement(ce.GetTypeId())?.Name ?? "Columna",
                     category = "Column",
-                    levelId = (long)ce.LevelId.Value,
+                    levelId = ce.LevelId.Value,
                     levelName = clvl?.Name ?? "Nivel",
                     mesh = cm
                 });

@@ -914,7 +914,7 @@ namespace RevitMcpAddin
             // counts reflect exported elements, while deleted counts every id the tracker reports.
             var (added, updated, deleted) = ModelChangeTracker.AggregateDeltas(deltas);
             // One extractor serves every changed element and rebuilds its geometry at Fine detail.
-            var mesh = CreateMeshExtractor();
+            var extractMesh = CreateMeshExtractor();
 
             // Extraer elementos añadidos y actualizados
             var addedElements = new List<object>();
@@ -922,7 +922,7 @@ namespace RevitMcpAddin
             {
                 Element elem = doc.GetElement(new ElementId(eid));
                 if (elem == null) continue;
-                var extracted = ExtractSingleElement(doc, elem, mesh);
+                var extracted = ExtractSingleElement(doc, elem, extractMesh);
                 if (extracted != null) addedElements.Add(extracted);
             }
 
@@ -931,7 +931,7 @@ namespace RevitMcpAddin
             {
                 Element elem = doc.GetElement(new ElementId(eid));
                 if (elem == null) continue;
-                var extracted = ExtractSingleElement(doc, elem, mesh);
+                var extracted = ExtractSingleElement(doc, elem, extractMesh);
                 if (extracted != null) updatedElements.Add(extracted);
             }
 

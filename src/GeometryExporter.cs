@@ -253,15 +253,15 @@ namespace RevitMcpAddin
             var fnds = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_StructuralFoundation)
                 .WhereElementIsNotElementType();
-            foreach (Element fed in fnds)
+            foreach (Element fnd in fnds)
             {
-                var m = extractMesh(fed);
+                var m = extractMesh(fnd);
                 if (m != null)
                 {
-                    var lvl = doc.GetElement(fed.LevelId) as Level;
+                    var lvl = doc.GetElement(fnd.LevelId) as Level;
                     foundationsOut.Add(new {
-                        id = fed.Id.Value, name = fed.Name, typeName = doc.GetElement(fed.GetTypeId())?.Name ?? "Cimentación",
-                        levelId = fed.LevelId.Value, levelName = lvl?.Name ?? "Nivel", mesh = m
+                        id = fnd.Id.Value, name = fnd.Name, typeName = doc.GetElement(fnd.GetTypeId())?.Name ?? "Cimentación",
+                        levelId = fnd.LevelId.Value, levelName = lvl?.Name ?? "Nivel", mesh = m
                     });
                 }
             }
@@ -372,12 +372,12 @@ namespace RevitMcpAddin
             var gridsOut = new List<object>();
 
             // Extract Grid Lines
-            var gridsKept = new FilteredElementCollector(doc)
+            var grids = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_Grids)
                 .WhereElementIsNotElementType()
                 .Cast<Grid>()
                 .ToList();
-            foreach (Grid g in gridsKept)
+            foreach (Grid g in grids)
             {
                 if (g.Curve is Line l)
                 {
@@ -606,13 +606,13 @@ namespace RevitMcpAddin
                 if (Enum.TryParse(cn, out BuiltInCategory cat)) filters.Add(new ElementCategoryFilter(cat));
             }
             var elementsList = new List<object>();
-            Dictionary<long, string> spaceLevelNames = new Dictionary<long, string>();
+            Dictionary<long, string> levelNames = new Dictionary<long, string>();
 
             // Level ids mapped to names for each element's levelName. Ids absent from this map get
             // "Nivel General".
             foreach (var lvl in levels)
             {
-                spaceLevelNames[lvl.id] = lvl.name;
+                levelNames[lvl.id] = lvl.name;
             }
 
             // EXPORTACIÓN UNIFICADA CON CONTEXTO DE NIVEL Y GEOMETRÍA LIGERA
@@ -670,7 +670,7 @@ namespace RevitMcpAddin
 
                 // Nivel según el LevelId del elemento.
                 long elemLevelId = elem.LevelId != null && elem.LevelId != ElementId.InvalidElementId ? elem.LevelId.Value : 0;
-                string elemLevelName = spaceLevelNames.TryGetValue(elemLevelId, out var ln) ? ln : "Nivel General";
+                string elemLevelName = levelNames.TryGetValue(elemLevelId, out var ln) ? ln : "Nivel General";
 
                 // Si el elemento no tiene LevelId, se toma de su parámetro de nivel
                 if (elemLevelId <= 0)
@@ -687,7 +687,7 @@ namespace RevitMcpAddin
                         if (p != null && p.AsElementId() != ElementId.InvalidElementId)
                         {
                             elemLevelId = p.AsElementId().Value;
-                            if (spaceLevelNames.TryGetValue(elemLevelId, out var ln2)) elemLevelName = ln2;
+                            if (levelNames.TryGetValue(elemLevelId, out var ln2)) elemLevelName = ln2;
                         }
                     }
                     catch { }

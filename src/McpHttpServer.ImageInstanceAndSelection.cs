@@ -120,7 +120,7 @@ namespace RevitMcpAddin
         }
 
         // -----------------------------------------------------------
-        // NUEVOS ENDPOINTS DE SELECCIÓN INTERACTIVA
+        // ENDPOINTS DE SELECCIÓN INTERACTIVA
         // -----------------------------------------------------------
 
         private async Task<string> RunOnRevitThread(HttpListenerRequest request, Func<UIApplication, Document, JObject, string> executor)

@@ -14,7 +14,7 @@ namespace RevitMcpAddin
     public partial class McpHttpServer
     {
         // ============================================================
-        // v2.6.0: MODO 2 — IMAGEN A BIM (Geometría Pura)
+        // IMAGEN A BIM (Geometría Pura)
         // Analiza la geometría de la imagen y genera
         // ejes y muros reales en Revit.
         // ============================================================

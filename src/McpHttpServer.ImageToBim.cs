@@ -72,7 +72,7 @@ namespace RevitMcpAddin
                 resized = new Bitmap(original, w, h);
 
                 // Alto en mm de Revit (mantener escala)
-                double hPxToMm = widthMm / imgAspect;
+                double heightMm = widthMm / imgAspect;
 
                 // --- Detección de bordes con Sobel ---
                 float[,] gray = new float[w, h];
@@ -181,7 +181,7 @@ namespace RevitMcpAddin
                 List<(double x1mm, double y1mm, double x2mm, double y2mm, string label)> gridLines = new List<(double, double, double, double, string)>();
                 List<(double x1mm, double y1mm, double x2mm, double y2mm)> wallLines = new List<(double, double, double, double)>();
 
-                int gridIdx = 1, arrowIdx = 0;
+                int gridIdx = 1, letterIdx = 0;
                 foreach (var hline in detectedLines)
                 {
                     double rho = hline.rho;
@@ -209,10 +209,10 @@ namespace RevitMcpAddin
                     // Convertir a mm
                     double x1mm = px1 / w * widthMm;
                     // Image y grows downward and model y grows upward. A point at py=0 lands at
-                    // the top, at y=hPxToMm.
-                    double y1mm = (h - py1) / (double)h * hPxToMm; // Y invertido
+                    // the top, at y=heightMm.
+                    double y1mm = (h - py1) / (double)h * heightMm; // Y invertido
                     double x2mm = px2 / w * widthMm;
-                    double y2mm = (h - py2) / (double)h * hPxToMm;
+                    double y2mm = (h - py2) / (double)h * heightMm;
 
                     // With createGrids off, a master line becomes a wall if createWalls is on.
                     if (isMasterLine && createGrids)
@@ -221,7 +221,7 @@ namespace RevitMcpAddin
                         string gridLabel;
                         // Labels are handed out only when a grid is queued. The 90°-class gets
                         // letters from A and the rest get numbers from 1, both in vote order.
-                        if (isVertical) gridLabel = ((char)('A' + arrowIdx++)).ToString();
+                        if (isVertical) gridLabel = ((char)('A' + letterIdx++)).ToString();
                         else gridLabel = (gridIdx++).ToString();
 
                         gridLines.Add((x1mm, y1mm, x2mm, y2mm, gridLabel));
@@ -302,7 +302,7 @@ namespace RevitMcpAddin
                     linesDetected = detectedLines.Count,
                     level = level.Name,
                     widthMm,
-                    heightMm = Math.Round(hPxToMm, 0),
+                    heightMm = Math.Round(heightMm, 0),
                     errors = warnings.Take(5).ToList()
                 });
             }

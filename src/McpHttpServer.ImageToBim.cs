@@ -140,7 +140,6 @@ namespace RevitMcpAddin
                     }
 
                 // --- Extraer picos (líneas rectas) ---
-                double houghPeak = houghThreshold;
                 List<(double rho, double theta, int votes)> detectedLines = new List<(double, double, int)>();
 
                 // Non-maximum suppression en el acumulador
@@ -154,7 +153,7 @@ namespace RevitMcpAddin
                         int v = acc[ry, ti];
                         // Only cells with at least houghThreshold votes (default 40) are
                         // considered as peaks.
-                        if (v < houghPeak) continue;
+                        if (v < houghThreshold) continue;
 
                         // Verificar que es máximo local
                         bool isLocalMax = true;

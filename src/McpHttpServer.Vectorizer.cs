@@ -51,7 +51,7 @@ namespace RevitMcpAddin
 
                 // Cast to double before multiplying, because wB * wF can exceed int range on large
                 // images.
-                double varBetween = (double)wB * (double)wF * (mB - mF) * (mB - mF);
+                double varBetween = (double)wB * wF * (mB - mF) * (mB - mF);
                 if (varBetween > varMax)
                 {
                     varMax = varBetween;

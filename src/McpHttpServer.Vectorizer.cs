@@ -184,16 +184,16 @@ namespace RevitMcpAddin
                         float maxGap = s1.IsHorizontal ? maxBridgeGapH : maxBridgeGapV;
                         if (gap <= maxGap)
                         {
-                            // gapStart is never above 0 and gapEnd never below s1's length,
+                            // spanStart is never above 0 and spanEnd never below s1's length,
                             // because s1's own projections are 0 and its length. A merge can
                             // therefore only grow s1.
-                            float gapStart = Math.Min(min1, min2);
-                            float gapEnd = Math.Max(max1, max2);
+                            float spanStart = Math.Min(min1, min2);
+                            float spanEnd = Math.Max(max1, max2);
                             // P1 is overwritten on the next line, but both new endpoints must be
                             // measured from the old s1.P1 origin, so it is captured first.
                             var s1p1 = s1.P1;
-                            s1.P1 = new VecPoint(s1p1.X + gapStart * dx, s1p1.Y + gapStart * dy);
-                            s1.P2 = new VecPoint(s1p1.X + gapEnd * dx, s1p1.Y + gapEnd * dy);
+                            s1.P1 = new VecPoint(s1p1.X + spanStart * dx, s1p1.Y + spanStart * dy);
+                            s1.P2 = new VecPoint(s1p1.X + spanEnd * dx, s1p1.Y + spanEnd * dy);
                             s1.Update();
                             s1.SnapOrthogonal();
                             // s2 is flagged rather than removed so indices stay valid during the
@@ -627,7 +627,7 @@ namespace RevitMcpAddin
                     inDy /= inLen;
                 }
 
-                int nextNode = -1, nextNodeY = -1;
+                int nextX = -1, nextY = -1;
                 // Starts below any possible cosine, so the first unvisited neighbour is always
                 // accepted.
                 float bestCos = -2.0f;
@@ -649,13 +649,13 @@ namespace RevitMcpAddin
                         if (cos > bestCos)
                         {
                             bestCos = cos;
-                            nextNode = nx;
-                            nextNodeY = ny;
+                            nextX = nx;
+                            nextY = ny;
                         }
                     }
                 }
 
-                if (nextNode == -1) break;
+                if (nextX == -1) break;
 
                 // Terminate at topological junction corners
                 if (degree[currX, currY] != 2 && bestCos <= 0.35f)
@@ -665,8 +665,8 @@ namespace RevitMcpAddin
 
                 prevX = currX;
                 prevY = currY;
-                currX = nextNode;
-                currY = nextNodeY;
+                currX = nextX;
+                currY = nextY;
             }
             return path;
         }

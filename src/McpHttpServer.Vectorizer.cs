@@ -516,7 +516,7 @@ namespace RevitMcpAddin
             return thin;
         }
 
-        private static System.Collections.Generic.List<System.Collections.Generic.List<VecPoint>> ExtractTopologicalPolylines(byte[,] s, int w, int h)
+        private static System.Collections.Generic.List<System.Collections.Generic.List<VecPoint>> ExtractTopologicalPolylines(byte[,] skeleton, int w, int h)
         {
             int[] dx8 = { 0, 1, 1, 1, 0, -1, -1, -1 };
             int[] dy8 = { -1, -1, 0, 1, 1, 1, 0, -1 };
@@ -528,12 +528,12 @@ namespace RevitMcpAddin
             {
                 for (int x = 1; x < w - 1; x++)
                 {
-                    if (s[x, y] == 1)
+                    if (skeleton[x, y] == 1)
                     {
                         int nCount = 0;
                         for (int i = 0; i < 8; i++)
                         {
-                            if (s[x + dx8[i], y + dy8[i]] == 1) nCount++;
+                            if (skeleton[x + dx8[i], y + dy8[i]] == 1) nCount++;
                         }
                         degree[x, y] = nCount;
                     }
@@ -548,14 +548,14 @@ namespace RevitMcpAddin
             {
                 for (int x = 1; x < w - 1; x++)
                 {
-                    if (s[x, y] == 1 && degree[x, y] == 1)
+                    if (skeleton[x, y] == 1 && degree[x, y] == 1)
                     {
                         for (int i = 0; i < 8; i++)
                         {
                             int nx = x + dx8[i], ny = y + dy8[i];
-                            if (nx >= 0 && nx < w && ny >= 0 && ny < h && s[nx, ny] == 1 && !edgeVisited[nx, ny])
+                            if (nx >= 0 && nx < w && ny >= 0 && ny < h && skeleton[nx, ny] == 1 && !edgeVisited[nx, ny])
                             {
-                                var poly = TraceStraightThrough(x, y, nx, ny, s, edgeVisited, degree, w, h, dx8, dy8);
+                                var poly = TraceStraightThrough(x, y, nx, ny, skeleton, edgeVisited, degree, w, h, dx8, dy8);
                                 // Single-pixel traces carry no direction and are dropped.
                                 if (poly.Count > 1) paths.Add(poly);
                             }
@@ -568,14 +568,14 @@ namespace RevitMcpAddin
             {
                 for (int x = 1; x < w - 1; x++)
                 {
-                    if (s[x, y] == 1 && degree[x, y] >= 3)
+                    if (skeleton[x, y] == 1 && degree[x, y] >= 3)
                     {
                         for (int i = 0; i < 8; i++)
                         {
                             int nx = x + dx8[i], ny = y + dy8[i];
-                            if (nx >= 0 && nx < w && ny >= 0 && ny < h && s[nx, ny] == 1 && !edgeVisited[nx, ny])
+                            if (nx >= 0 && nx < w && ny >= 0 && ny < h && skeleton[nx, ny] == 1 && !edgeVisited[nx, ny])
                             {
-                                var poly = TraceStraightThrough(x, y, nx, ny, s, edgeVisited, degree, w, h, dx8, dy8);
+                                var poly = TraceStraightThrough(x, y, nx, ny, skeleton, edgeVisited, degree, w, h, dx8, dy8);
                                 if (poly.Count > 1) paths.Add(poly);
                             }
                         }
@@ -587,14 +587,14 @@ namespace RevitMcpAddin
             {
                 for (int x = 1; x < w - 1; x++)
                 {
-                    if (s[x, y] == 1 && !edgeVisited[x, y])
+                    if (skeleton[x, y] == 1 && !edgeVisited[x, y])
                     {
                         for (int i = 0; i < 8; i++)
                         {
                             int nx = x + dx8[i], ny = y + dy8[i];
-                            if (nx >= 0 && nx < w && ny >= 0 && ny < h && s[nx, ny] == 1 && !edgeVisited[nx, ny])
+                            if (nx >= 0 && nx < w && ny >= 0 && ny < h && skeleton[nx, ny] == 1 && !edgeVisited[nx, ny])
                             {
-                                var poly = TraceStraightThrough(x, y, nx, ny, s, edgeVisited, degree, w, h, dx8, dy8);
+                                var poly = TraceStraightThrough(x, y, nx, ny, skeleton, edgeVisited, degree, w, h, dx8, dy8);
                                 if (poly.Count > 1) paths.Add(poly);
                             }
                         }
@@ -604,7 +604,7 @@ namespace RevitMcpAddin
             return paths;
         }
 
-        private static System.Collections.Generic.List<VecPoint> TraceStraightThrough(int startX, int startY, int firstX, int firstY, byte[,] s, bool[,] edgeVisited, int[,] degree, int w, int h, int[] dirX, int[] dirY)
+        private static System.Collections.Generic.List<VecPoint> TraceStraightThrough(int startX, int startY, int firstX, int firstY, byte[,] skeleton, bool[,] edgeVisited, int[,] degree, int w, int h, int[] dirX, int[] dirY)
         {
             var path = new System.Collections.Generic.List<VecPoint>();
             path.Add(new VecPoint(startX, startY));
@@ -635,7 +635,7 @@ namespace RevitMcpAddin
                 for (int i = 0; i < 8; i++)
                 {
                     int nx = currX + dirX[i], ny = currY + dirY[i];
-                    if (nx >= 0 && nx < w && ny >= 0 && ny < h && s[nx, ny] == 1 && !edgeVisited[nx, ny])
+                    if (nx >= 0 && nx < w && ny >= 0 && ny < h && skeleton[nx, ny] == 1 && !edgeVisited[nx, ny])
                     {
                         float outDx = nx - currX, outDy = ny - currY;
                         float outLen = MathF.Sqrt(outDx * outDx + outDy * outDy);

@@ -163,7 +163,7 @@ namespace RevitMcpAddin
 
         private async Task HandleGetSelectedElements(HttpListenerRequest request, HttpListenerResponse response)
         {
-            string payloadStr = await RunOnRevitThread(request, (app, doc, _) =>
+            string resultJson = await RunOnRevitThread(request, (app, doc, _) =>
             {
                 if (doc == null) return JsonConvert.SerializeObject(new { error = "No hay documento activo." });
                 
@@ -190,12 +190,12 @@ namespace RevitMcpAddin
                 return JsonConvert.SerializeObject(new { status = "success", count = elements.Count, elements });
             });
 
-            await WriteResponseRaw(response, payloadStr);
+            await WriteResponseRaw(response, resultJson);
         }
 
         private async Task HandleGetElementInfo(HttpListenerRequest request, HttpListenerResponse response)
         {
-            string payloadStr = await RunOnRevitThread(request, (app, doc, payload) =>
+            string resultJson = await RunOnRevitThread(request, (app, doc, payload) =>
             {
                 if (doc == null) return Newtonsoft.Json.JsonConvert.SerializeObject(new { error = "No hay documento activo." });
 
@@ -209,7 +209,7 @@ namespace RevitMcpAddin
                 return Newtonsoft.Json.JsonConvert.SerializeObject(new { status = "success", element = info });
             });
 
-            await WriteResponseRaw(response, payloadStr);
+            await WriteResponseRaw(response, resultJson);
         }
     }
 }

@@ -51,7 +51,7 @@ namespace RevitMcpAddin
 
                 // Cast to double before multiplying, because wB * wF can exceed int range on large
                 // images.
-                double varBetween = (double)wB * (double)wF * (mB - mF) * (mB - mF);
+                double varBetween = (double)wB * wF * (mB - mF) * (mB - mF);
                 if (varBetween > varMax)
                 {
                     varMax = varBetween;
@@ -184,16 +184,16 @@ namespace RevitMcpAddin
                         float maxGap = s1.IsHorizontal ? maxBridgeGapH : maxBridgeGapV;
                         if (gap <= maxGap)
                         {
-                            // gapStart is never above 0 and gapEnd never below s1's length,
+                            // spanStart is never above 0 and spanEnd never below s1's length,
                             // because s1's own projections are 0 and its length. A merge can
                             // therefore only grow s1.
-                            float gapStart = Math.Min(min1, min2);
-                            float gapEnd = Math.Max(max1, max2);
+                            float spanStart = Math.Min(min1, min2);
+                            float spanEnd = Math.Max(max1, max2);
                             // P1 is overwritten on the next line, but both new endpoints must be
                             // measured from the old s1.P1 origin, so it is captured first.
                             var s1p1 = s1.P1;
-                            s1.P1 = new VecPoint(s1p1.X + gapStart * dx, s1p1.Y + gapStart * dy);
-                            s1.P2 = new VecPoint(s1p1.X + gapEnd * dx, s1p1.Y + gapEnd * dy);
+                            s1.P1 = new VecPoint(s1p1.X + spanStart * dx, s1p1.Y + spanStart * dy);
+                            s1.P2 = new VecPoint(s1p1.X + spanEnd * dx, s1p1.Y + spanEnd * dy);
                             s1.Update();
                             s1.SnapOrthogonal();
                             // s2 is flagged rather than removed so indices stay valid during the
@@ -516,7 +516,7 @@ namespace RevitMcpAddin
             return thin;
         }
 
-        private static System.Collections.Generic.List<System.Collections.Generic.List<VecPoint>> ExtractTopologicalPolylines(byte[,] s, int w, int h)
+        private static System.Collections.Generic.List<System.Collections.Generic.List<VecPoint>> ExtractTopologicalPolylines(byte[,] skeleton, int w, int h)
         {
             int[] dx8 = { 0, 1, 1, 1, 0, -1, -1, -1 };
             int[] dy8 = { -1, -1, 0, 1, 1, 1, 0, -1 };
@@ -528,12 +528,12 @@ namespace RevitMcpAddin
             {
                 for (int x = 1; x < w - 1; x++)
                 {
-                    if (s[x, y] == 1)
+                    if (skeleton[x, y] == 1)
                     {
                         int nCount = 0;
                         for (int i = 0; i < 8; i++)
                         {
-                            if (s[x + dx8[i], y + dy8[i]] == 1) nCount++;
+                            if (skeleton[x + dx8[i], y + dy8[i]] == 1) nCount++;
                         }
                         degree[x, y] = nCount;
                     }
@@ -548,14 +548,14 @@ namespace RevitMcpAddin
             {
                 for (int x = 1; x < w - 1; x++)
                 {
-                    if (s[x, y] == 1 && degree[x, y] == 1)
+                    if (skeleton[x, y] == 1 && degree[x, y] == 1)
                     {
                         for (int i = 0; i < 8; i++)
                         {
                             int nx = x + dx8[i], ny = y + dy8[i];
-                            if (nx >= 0 && nx < w && ny >= 0 && ny < h && s[nx, ny] == 1 && !edgeVisited[nx, ny])
+                            if (nx >= 0 && nx < w && ny >= 0 && ny < h && skeleton[nx, ny] == 1 && !edgeVisited[nx, ny])
                             {
-                                var poly = TraceStraightThrough(x, y, nx, ny, s, edgeVisited, degree, w, h, dx8, dy8);
+                                var poly = TraceStraightThrough(x, y, nx, ny, skeleton, edgeVisited, degree, w, h, dx8, dy8);
                                 // Single-pixel traces carry no direction and are dropped.
                                 if (poly.Count > 1) paths.Add(poly);
                             }
@@ -568,14 +568,14 @@ namespace RevitMcpAddin
             {
                 for (int x = 1; x < w - 1; x++)
                 {
-                    if (s[x, y] == 1 && degree[x, y] >= 3)
+                    if (skeleton[x, y] == 1 && degree[x, y] >= 3)
                     {
                         for (int i = 0; i < 8; i++)
                         {
                             int nx = x + dx8[i], ny = y + dy8[i];
-                            if (nx >= 0 && nx < w && ny >= 0 && ny < h && s[nx, ny] == 1 && !edgeVisited[nx, ny])
+                            if (nx >= 0 && nx < w && ny >= 0 && ny < h && skeleton[nx, ny] == 1 && !edgeVisited[nx, ny])
                             {
-                                var poly = TraceStraightThrough(x, y, nx, ny, s, edgeVisited, degree, w, h, dx8, dy8);
+                                var poly = TraceStraightThrough(x, y, nx, ny, skeleton, edgeVisited, degree, w, h, dx8, dy8);
                                 if (poly.Count > 1) paths.Add(poly);
                             }
                         }
@@ -587,14 +587,14 @@ namespace RevitMcpAddin
             {
                 for (int x = 1; x < w - 1; x++)
                 {
-                    if (s[x, y] == 1 && !edgeVisited[x, y])
+                    if (skeleton[x, y] == 1 && !edgeVisited[x, y])
                     {
                         for (int i = 0; i < 8; i++)
                         {
                             int nx = x + dx8[i], ny = y + dy8[i];
-                            if (nx >= 0 && nx < w && ny >= 0 && ny < h && s[nx, ny] == 1 && !edgeVisited[nx, ny])
+                            if (nx >= 0 && nx < w && ny >= 0 && ny < h && skeleton[nx, ny] == 1 && !edgeVisited[nx, ny])
                             {
-                                var poly = TraceStraightThrough(x, y, nx, ny, s, edgeVisited, degree, w, h, dx8, dy8);
+                                var poly = TraceStraightThrough(x, y, nx, ny, skeleton, edgeVisited, degree, w, h, dx8, dy8);
                                 if (poly.Count > 1) paths.Add(poly);
                             }
                         }
@@ -604,7 +604,7 @@ namespace RevitMcpAddin
             return paths;
         }
 
-        private static System.Collections.Generic.List<VecPoint> TraceStraightThrough(int startX, int startY, int firstX, int firstY, byte[,] s, bool[,] edgeVisited, int[,] degree, int w, int h, int[] dirX, int[] dirY)
+        private static System.Collections.Generic.List<VecPoint> TraceStraightThrough(int startX, int startY, int firstX, int firstY, byte[,] skeleton, bool[,] edgeVisited, int[,] degree, int w, int h, int[] dirX, int[] dirY)
         {
             var path = new System.Collections.Generic.List<VecPoint>();
             path.Add(new VecPoint(startX, startY));
@@ -627,7 +627,7 @@ namespace RevitMcpAddin
                     inDy /= inLen;
                 }
 
-                int nextNode = -1, nextNodeY = -1;
+                int nextX = -1, nextY = -1;
                 // Starts below any possible cosine, so the first unvisited neighbour is always
                 // accepted.
                 float bestCos = -2.0f;
@@ -635,7 +635,7 @@ namespace RevitMcpAddin
                 for (int i = 0; i < 8; i++)
                 {
                     int nx = currX + dirX[i], ny = currY + dirY[i];
-                    if (nx >= 0 && nx < w && ny >= 0 && ny < h && s[nx, ny] == 1 && !edgeVisited[nx, ny])
+                    if (nx >= 0 && nx < w && ny >= 0 && ny < h && skeleton[nx, ny] == 1 && !edgeVisited[nx, ny])
                     {
                         float outDx = nx - currX, outDy = ny - currY;
                         float outLen = MathF.Sqrt(outDx * outDx + outDy * outDy);
@@ -649,13 +649,13 @@ namespace RevitMcpAddin
                         if (cos > bestCos)
                         {
                             bestCos = cos;
-                            nextNode = nx;
-                            nextNodeY = ny;
+                            nextX = nx;
+                            nextY = ny;
                         }
                     }
                 }
 
-                if (nextNode == -1) break;
+                if (nextX == -1) break;
 
                 // Terminate at topological junction corners
                 if (degree[currX, currY] != 2 && bestCos <= 0.35f)
@@ -665,8 +665,8 @@ namespace RevitMcpAddin
 
                 prevX = currX;
                 prevY = currY;
-                currX = nextNode;
-                currY = nextNodeY;
+                currX = nextX;
+                currY = nextY;
             }
             return path;
         }

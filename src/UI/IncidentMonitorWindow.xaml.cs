@@ -209,7 +209,7 @@ namespace RevitMcpAddin.UI
 
             // Equals CurrentRevision - 1, floored at 0. For example, revision 4 shows " · +3 loc",
             // and revision 0 or 1 shows nothing.
-            long missedCount = Math.Max(0, (long)ModelChangeTracker.CurrentRevision - 1);
+            long missedCount = Math.Max(0, ModelChangeTracker.CurrentRevision - 1);
             string missedAttr = missedCount > 0 ? " · +" + missedCount + " loc" : "";
             // The local-server label takes precedence, so the rate-limit note appears only when
             // the cloud is in use.

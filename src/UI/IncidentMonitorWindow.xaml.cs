@@ -218,10 +218,10 @@ namespace RevitMcpAddin.UI
             string mDocCode = doc?.BelnelinProject?.ModelCode ?? doc?.Title ?? "";
             // A cloud revision code wins. Without one, a code is built from the model code (or the
             // document title) and the local revision. With neither, there is no revision label.
-            string revLabel = !string.IsNullOrWhiteSpace(svc.CloudModelRevCode) ? " · Rev. " + svc.CloudModelRevCode : (!string.IsNullOrWhiteSpace(mDocCode) ? " · Rev. " + BelnelinVersion.FormatRevisionCode(mDocCode, ModelChangeTracker.CurrentRevision, 6) : "");
+            string revLabel = !string.IsNullOrWhiteSpace(svc.CloudModelRevCode) ? " · Rev. " + svc.CloudModelRevCode : (!string.IsNullOrWhiteSpace(mDocCode) ? " · Rev. " + BelnelinVersion.FormatRevisionCode(mDocCode, ModelChangeTracker.CurrentRevision, BelnelinVersion.RevisionDigits) : "");
             // Every render overwrites the footer, so status messages set by the buttons last only
             // until the next render.
-            TxtFooterStatus.Text = $"v2.6.1{revLabel}{missedAttr}{srv} · {DateTime.Now:HH:mm:ss} · {pendingMine} pendientes";
+            TxtFooterStatus.Text = $"{BelnelinVersion.AppVersion}{revLabel}{missedAttr}{srv} · {DateTime.Now:HH:mm:ss} · {pendingMine} pendientes";
         }
 
         private static void StyleFilterButton(Button btn, bool active)

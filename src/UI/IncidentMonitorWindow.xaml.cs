@@ -215,10 +215,10 @@ namespace RevitMcpAddin.UI
             // the cloud is in use.
             string srv = svc.UsingLocalServer ? " · :8028" : (svc.Cloud.IsFirestoreRateLimited ? " · Nube pausada" : "");
 
-            string mDocCode = doc?.BelnelinProject?.ModelCode ?? doc?.Title ?? "";
+            string docCode = doc?.BelnelinProject?.ModelCode ?? doc?.Title ?? "";
             // A cloud revision code wins. Without one, a code is built from the model code (or the
             // document title) and the local revision. With neither, there is no revision label.
-            string revLabel = !string.IsNullOrWhiteSpace(svc.CloudModelRevCode) ? " · Rev. " + svc.CloudModelRevCode : (!string.IsNullOrWhiteSpace(mDocCode) ? " · Rev. " + BelnelinVersion.FormatRevisionCode(mDocCode, ModelChangeTracker.CurrentRevision, BelnelinVersion.RevisionDigits) : "");
+            string revLabel = !string.IsNullOrWhiteSpace(svc.CloudModelRevCode) ? " · Rev. " + svc.CloudModelRevCode : (!string.IsNullOrWhiteSpace(docCode) ? " · Rev. " + BelnelinVersion.FormatRevisionCode(docCode, ModelChangeTracker.CurrentRevision, BelnelinVersion.RevisionDigits) : "");
             // Every render overwrites the footer, so status messages set by the buttons last only
             // until the next render.
             TxtFooterStatus.Text = $"{BelnelinVersion.AppVersion}{revLabel}{missedAttr}{srv} · {DateTime.Now:HH:mm:ss} · {pendingMine} pendientes";
@@ -408,8 +408,8 @@ namespace RevitMcpAddin.UI
         private void BtnSignIn_Click(object sender, RoutedEventArgs e)
         {
             // Empty when the open model is not a Belnelin project.
-            string mCode = BelnelinIncidentMonitorService.Instance.CurrentDoc?.BelnelinProject?.ModelCode ?? "";
-            BelnelinIncidentMonitorService.Instance.Session.StartGoogleLogin(mCode);
+            string modelCode = BelnelinIncidentMonitorService.Instance.CurrentDoc?.BelnelinProject?.ModelCode ?? "";
+            BelnelinIncidentMonitorService.Instance.Session.StartGoogleLogin(modelCode);
             TxtFooterStatus.Text = "Completa el acceso con Google en el navegador...";
         }
 

@@ -117,8 +117,7 @@ namespace RevitMcpAddin.UI
         /// </summary>
         private void PopulateMcpConfig()
         {
-            string json = "{\n  \"mcpServers\": {\n    \"revit-mcp-caldalia\": {\n      \"url\": \"http://localhost:8081/sse\",\n      \"transport\": \"sse\",\n      \"description\": \"MCP - Caldalia Autodesk Revit Bridge\"\n    }\n  }\n}";
-            TxtMcpConfigJson.Text = json;
+            TxtMcpConfigJson.Text = "{\n  \"mcpServers\": {\n    \"revit-mcp-caldalia\": {\n      \"url\": \"http://localhost:8081/sse\",\n      \"transport\": \"sse\",\n      \"description\": \"MCP - Caldalia Autodesk Revit Bridge\"\n    }\n  }\n}";
         }
 
         /// <summary>
@@ -500,8 +499,7 @@ namespace RevitMcpAddin.UI
                 {
                     try
                     {
-                        var resultStr = t.Result;
-                        dynamic r = JsonConvert.DeserializeObject(resultStr);
+                        dynamic r = JsonConvert.DeserializeObject(t.Result);
                         if ((string)r.status == "success")
                         {
                             AppendLog($"[{DateTime.Now:HH:mm:ss}] ✅ {r.message}  |  Modo: {r.mode}  |  Resolución: {r.resolution}");
@@ -747,7 +745,6 @@ namespace RevitMcpAddin.UI
             _requestHandler.TaskQueue.Enqueue(app =>
             {
                 var uiDoc = app.ActiveUIDocument;
-                var doc = uiDoc?.Document;
                 var selIds = uiDoc?.Selection?.GetElementIds();
                 if (selIds == null || selIds.Count == 0)
                 {

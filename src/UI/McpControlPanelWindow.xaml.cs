@@ -130,8 +130,8 @@ namespace RevitMcpAddin.UI
             // Usar Dispatcher para actualizar la UI de WPF desde los hilos del servidor HTTP
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                var color = isError ? "❌" : "✅";
-                AppendLog($"[{DateTime.Now:HH:mm:ss}] {color} [{source}] {message}");
+                var icon = isError ? "❌" : "✅";
+                AppendLog($"[{DateTime.Now:HH:mm:ss}] {icon} [{source}] {message}");
                 TxtRequestCount.Text = McpHttpServer.RequestCounter.ToString();
                 UpdateDocumentInfo();
             }), System.Windows.Threading.DispatcherPriority.Background);

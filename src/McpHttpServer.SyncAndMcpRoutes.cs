@@ -86,14 +86,14 @@ namespace RevitMcpAddin
                 object cachedData = new 
                 { 
                     status = "success",
-                    appVersion = "v2.6.1",
+                    appVersion = BelnelinVersion.AppVersion,
                     connected = snapshot.HasDocument,
                     project = snapshot.HasDocument ? snapshot.Title : ModelChangeTracker.ActiveProjectName,
                     inBelnelin = snapshot.IsInBelnelin,
                     belnelinProjectId = snapshot.BelnelinProject?.ProjectId ?? "",
                     revitVersion = "2026",
                     currentRevision = ModelChangeTracker.CurrentRevision,
-                    currentRevCode = BelnelinVersion.FormatRevisionCode(snapshot.BelnelinProject?.ModelCode ?? (snapshot.HasDocument ? snapshot.Title : ModelChangeTracker.ActiveProjectName), ModelChangeTracker.CurrentRevision, 6),
+                    currentRevCode = BelnelinVersion.FormatRevisionCode(snapshot.BelnelinProject?.ModelCode ?? (snapshot.HasDocument ? snapshot.Title : ModelChangeTracker.ActiveProjectName), ModelChangeTracker.CurrentRevision, BelnelinVersion.RevisionDigits),
                     lastModified = ModelChangeTracker.LastModifiedTime,
                     timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
                 };

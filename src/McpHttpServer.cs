@@ -420,7 +420,7 @@ namespace RevitMcpAddin
                     await WriteResponse(response, new
                     {
                         ok = true,
-                        appVersion = "v2.6.1",
+                        appVersion = Belnelin.BelnelinVersion.AppVersion,
                         signedIn = s != null && s.IsValid,
                         email = s?.Email ?? "",
                         userName = s?.UserName ?? "",
@@ -431,7 +431,7 @@ namespace RevitMcpAddin
                         projectCode = d?.BelnelinProject?.ModelCode ?? "",
                         currentRev = ModelChangeTracker.CurrentRevision,
                         currentRevCode = !string.IsNullOrWhiteSpace(revisionSource)
-                            ? Belnelin.BelnelinVersion.FormatRevisionCode(revisionSource, ModelChangeTracker.CurrentRevision, 6)
+                            ? Belnelin.BelnelinVersion.FormatRevisionCode(revisionSource, ModelChangeTracker.CurrentRevision, Belnelin.BelnelinVersion.RevisionDigits)
                             : "",
                         pendingAssignedCount = svc.GetMyPendingIncidents().Count,
                     });

@@ -834,7 +834,7 @@ namespace RevitMcpAddin.Belnelin
                         ["projectCode"] = pid.ToUpperInvariant(),
                         ["modelRev"] = nextRev,
                         ["revCode"] = revCode,
-                        ["version"] = "v2.6.1",
+                        ["version"] = BelnelinVersion.AppVersion,
                         ["source"] = "Escritorio",
                         ["action"] = "MODEL_SYNC",
                         ["phase"] = (phase == "syncing") ? "syncing" : "ready",
@@ -872,7 +872,7 @@ namespace RevitMcpAddin.Belnelin
                             ["itemsJson"] = new JObject { ["stringValue"] = newItems.ToString(Formatting.None) },
                             ["modelRevsJson"] = new JObject { ["stringValue"] = modelRevs.ToString(Formatting.None) },
                             ["rev"] = new JObject { ["integerValue"] = nowMs.ToString() },
-                            ["latestVersion"] = new JObject { ["stringValue"] = "v2.6.1" },
+                            ["latestVersion"] = new JObject { ["stringValue"] = BelnelinVersion.AppVersion },
                             ["updatedAt"] = new JObject { ["stringValue"] = nowIso }
                         }
                     };

@@ -327,9 +327,9 @@ namespace RevitMcpAddin.Belnelin
                 }
 
                 // Estrategia secundaria: extraer prefijo de grupo (ej. "DT" de "DT_MN_MOD_ENERG_M")
-                var afterPrefix = ExtractProjectPrefix(modelBase);
-                if (string.IsNullOrEmpty(afterPrefix)) afterPrefix = ExtractProjectPrefix(titleBase);
-                if (!string.IsNullOrEmpty(afterPrefix) && _groupsByCode.TryGetValue(afterPrefix, out var grp))
+                var groupPrefix = ExtractProjectPrefix(modelBase);
+                if (string.IsNullOrEmpty(groupPrefix)) groupPrefix = ExtractProjectPrefix(titleBase);
+                if (!string.IsNullOrEmpty(groupPrefix) && _groupsByCode.TryGetValue(groupPrefix, out var grp))
                 {
                     // Crear un BelnelinProjectRef sintético apuntando al nombre completo
                     var code = (!string.IsNullOrEmpty(modelBase) ? modelBase : titleBase).ToUpperInvariant();

@@ -379,7 +379,7 @@ namespace RevitMcpAddin.Belnelin
             var activeCode = curDoc?.BelnelinProject?.ModelCode ?? activePid.ToUpperInvariant();
             var myEmail = (sess.Email ?? "").Trim().ToLowerInvariant();
 
-            var (localOk, localRev, localCode, localSummary, localPhase, localAuthor, localAuthorEmail, localRest) =
+            var (localOk, localRev, localCode, localSummary, localPhase, localAuthor, localAuthorEmail, localIncidents) =
                 await Cloud.TryFetchLocalPulseAsync(activePid, sess, ct).ConfigureAwait(false);
 
             // A reachable local server replaces the remote path entirely, with no throttle and no
@@ -395,9 +395,9 @@ namespace RevitMcpAddin.Belnelin
                 {
                     ApplyModelRevisionSnapshot(activePid, activeCode, localRev, localCode, localSummary, localPhase, localAuthor, localAuthorEmail, myEmail);
                 }
-                if (localRest != null)
+                if (localIncidents != null)
                 {
-                    ApplyIncidentsList(localRest);
+                    ApplyIncidentsList(localIncidents);
                 }
                 return;
             }

@@ -130,17 +130,15 @@ namespace RevitMcpAddin.Belnelin
         private DateTime _lastCatalogRefreshUtc = DateTime.MinValue;
 
         // Cache en disco del catálogo para que la match funcione aunque la nube esté caída.
-        private static readonly string LocalCacheDir = Path.Combine(
+        public static readonly string LocalDataDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Elbevex", "Belnelin");
-        private static readonly string CatalogCacheFile = Path.Combine(LocalCacheDir, "project_groups_cache.json");
+        private static readonly string CatalogCacheFile = Path.Combine(LocalDataDir, "project_groups_cache.json");
 
         public BelnelinCloudClient()
         {
             LoadCatalogFromDiskCache();
         }
-
-        public static string LocalDataDir => LocalCacheDir;
 
         /// <summary>
         /// Sanitiza un valor (project_id, código de modelo):
@@ -216,7 +214,7 @@ namespace RevitMcpAddin.Belnelin
                         _lastCatalogRefreshUtc = DateTime.UtcNow;
                         try
                         {
-                            Directory.CreateDirectory(LocalCacheDir);
+                            Directory.CreateDirectory(LocalDataDir);
                             File.WriteAllText(CatalogCacheFile, raw, Encoding.UTF8);
                         }
                         catch { /* cache opcional */ }

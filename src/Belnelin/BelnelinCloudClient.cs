@@ -130,17 +130,15 @@ namespace RevitMcpAddin.Belnelin
         private DateTime _lastCatalogRefreshUtc = DateTime.MinValue;
 
         // Cache en disco del catálogo para que la match funcione aunque la nube esté caída.
-        private static readonly string LocalCacheDir = Path.Combine(
+        public static readonly string LocalDataDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Elbevex", "Belnelin");
-        private static readonly string CatalogCacheFile = Path.Combine(LocalCacheDir, "project_groups_cache.json");
+        private static readonly string CatalogCacheFile = Path.Combine(LocalDataDir, "project_groups_cache.json");
 
         public BelnelinCloudClient()
         {
             LoadCatalogFromDiskCache();
         }
-
-        public static string LocalDataDir => LocalCacheDir;
 
         /// <summary>
         /// Sanitiza un valor (project_id, código de modelo):
@@ -216,7 +214,7 @@ namespace RevitMcpAddin.Belnelin
                         _lastCatalogRefreshUtc = DateTime.UtcNow;
                         try
                         {
-                            Directory.CreateDirectory(LocalCacheDir);
+                            Directory.CreateDirectory(LocalDataDir);
                             File.WriteAllText(CatalogCacheFile, raw, Encoding.UTF8);
                         }
                         catch { /* cache opcional */ }
@@ -327,9 +325,9 @@ namespace RevitMcpAddin.Belnelin
                 }
 
                 // Estrategia secundaria: extraer prefijo de grupo (ej. "DT" de "DT_MN_MOD_ENERG_M")
-                var afterPrefix = ExtractProjectPrefix(modelBase);
-                if (string.IsNullOrEmpty(afterPrefix)) afterPrefix = ExtractProjectPrefix(titleBase);
-                if (!string.IsNullOrEmpty(afterPrefix) && _groupsByCode.TryGetValue(afterPrefix, out var grp))
+                var groupPrefix = ExtractProjectPrefix(modelBase);
+                if (string.IsNullOrEmpty(groupPrefix)) groupPrefix = ExtractProjectPrefix(titleBase);
+                if (!string.IsNullOrEmpty(groupPrefix) && _groupsByCode.TryGetValue(groupPrefix, out var grp))
                 {
                     // Crear un BelnelinProjectRef sintético apuntando al nombre completo
                     var code = (!string.IsNullOrEmpty(modelBase) ? modelBase : titleBase).ToUpperInvariant();
@@ -834,7 +832,7 @@ namespace RevitMcpAddin.Belnelin
                         ["projectCode"] = pid.ToUpperInvariant(),
                         ["modelRev"] = nextRev,
                         ["revCode"] = revCode,
-                        ["version"] = "v2.6.1",
+                        ["version"] = BelnelinVersion.AppVersion,
                         ["source"] = "Escritorio",
                         ["action"] = "MODEL_SYNC",
                         ["phase"] = (phase == "syncing") ? "syncing" : "ready",
@@ -872,7 +870,7 @@ namespace RevitMcpAddin.Belnelin
                             ["itemsJson"] = new JObject { ["stringValue"] = newItems.ToString(Formatting.None) },
                             ["modelRevsJson"] = new JObject { ["stringValue"] = modelRevs.ToString(Formatting.None) },
                             ["rev"] = new JObject { ["integerValue"] = nowMs.ToString() },
-                            ["latestVersion"] = new JObject { ["stringValue"] = "v2.6.1" },
+                            ["latestVersion"] = new JObject { ["stringValue"] = BelnelinVersion.AppVersion },
                             ["updatedAt"] = new JObject { ["stringValue"] = nowIso }
                         }
                     };
